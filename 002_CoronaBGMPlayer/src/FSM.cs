@@ -256,7 +256,12 @@ namespace CoronaBGMPlayer
             {
                 try
                 {
-                    PipeSecurity pipeSecurity = new PipeSecurity();
+                    // Pipe ACLs and message mode exist only on Windows; elsewhere the pipe is a
+                    // plain byte-mode pipe and the native side reassembles the messages.
+                    PipeSecurity? pipeSecurity = null;
+                    if (OperatingSystem.IsWindows())
+                    {
+                    pipeSecurity = new PipeSecurity();
 
                     using var currentIdentity = WindowsIdentity.GetCurrent();
                     SecurityIdentifier? user = currentIdentity.User;
@@ -273,8 +278,9 @@ namespace CoronaBGMPlayer
                     {
                         Trace.WriteLine("Cannot obtain current user's owner token, GameIPC may fail with insufficient permissions");
                     }
+                    }
 
-                    using var connection = PipeStream.New("RA3CoronaBGMPlayer", PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 0, 0, pipeSecurity, HandleInheritability.None, 0);
+                    using var connection = PipeStream.New("RA3CoronaBGMPlayer", PipeDirection.InOut, 1, OperatingSystem.IsWindows() ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, pipeSecurity, HandleInheritability.None, 0);
                     await connection.WaitForConnectionAsync(token);
                     Trace.WriteLine("IPC Connected!");
                     lock (_lock)
@@ -350,6 +356,8 @@ namespace CoronaBGMPlayer
             private FSMPointer() : base(IntPtr.Zero, true)
             {
             }
+
+            public override bool IsInvalid => handle == IntPtr.Zero;
 
             public void SetCallback(Action<string> callback)
             {

@@ -89,7 +89,9 @@ namespace CoronaBGMPlayer
             // ReadFully makes the mixer return silence when it has no inputs, so the output device
             // keeps playing between tracks.
             _sampleProvider = new SampleProvider(waveFormat) { ReadFully = true };
-            InitializeOutputDevice(Config);
+            // The default WASAPI device exists only on Windows; elsewhere the device comes from Config.
+            if (OperatingSystem.IsWindows())
+                InitializeOutputDevice(Config);
         }
 
         public void Dispose()

@@ -106,7 +106,7 @@ namespace ARModLauncher
             // Log before the dialog, because the box blocks until dismissed and may itself fail;
             // by then the log line is already written.
             Log($"{name}: {e}");
-            ShowMessageBox(string.Format(Properties.Resources.Error_ProblemOfClient, name, e.Message), Properties.Resources.Error_General, MessageBoxIcon.Error);
+            ShowMessageBox(string.Format(ARModLauncher.Properties.Resources.Error_ProblemOfClient, name, e.Message), ARModLauncher.Properties.Resources.Error_General, MessageBoxIcon.Error);
         }
 
         [SuppressMessage("Style", "IDE1006:命名样式", Justification = "<挂起>")]
@@ -120,6 +120,8 @@ namespace ARModLauncher
             }
             else
             {
+                // The music starts with the main window; the guide ends in a restart.
+                BgmController.Initialize();
                 new MainWindow().Show();
             }
         }
@@ -142,20 +144,20 @@ namespace ARModLauncher
             // overwritten to match the launcher language.
             if (AppData.LauncherConfig.LauncherLanguage == LauncherLang.ENG)
             {
-                Properties.Resources.Culture = System.Globalization.CultureInfo.GetCultureInfo("en-US");
+                ARModLauncher.Properties.Resources.Culture = System.Globalization.CultureInfo.GetCultureInfo("en-US");
                 AppData.LauncherConfig.GameLanguage = GameLang.ENG;
             }
             else
             {
-                Properties.Resources.Culture = System.Globalization.CultureInfo.GetCultureInfo("zh-CN");
+                ARModLauncher.Properties.Resources.Culture = System.Globalization.CultureInfo.GetCultureInfo("zh-CN");
                 AppData.LauncherConfig.GameLanguage = GameLang.CHS;
             }
             // Setting the default thread cultures as well makes threads that never set their own
             // culture format and localize like the UI thread.
-            System.Globalization.CultureInfo.CurrentCulture = Properties.Resources.Culture;
-            System.Globalization.CultureInfo.CurrentUICulture = Properties.Resources.Culture;
-            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = Properties.Resources.Culture;
-            System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = Properties.Resources.Culture;
+            System.Globalization.CultureInfo.CurrentCulture = ARModLauncher.Properties.Resources.Culture;
+            System.Globalization.CultureInfo.CurrentUICulture = ARModLauncher.Properties.Resources.Culture;
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = ARModLauncher.Properties.Resources.Culture;
+            System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = ARModLauncher.Properties.Resources.Culture;
         }
 
         public static void ChangeLanguage(LauncherLang language)
@@ -285,7 +287,7 @@ namespace ARModLauncher
             // false without a message here, and the version is set only after both checks pass.
             if (This._dsoundDll?.Available != true)
             {
-                ShowMessageBox(Properties.Resources.Error_DSoundSetFail, MessageBoxIcon.Error, isBigFont: true);
+                ShowMessageBox(ARModLauncher.Properties.Resources.Error_DSoundSetFail, MessageBoxIcon.Error, isBigFont: true);
                 return false;
             }
 
@@ -301,7 +303,7 @@ namespace ARModLauncher
             // Same two checks as DSoundSetNextModVersion; the config is set only when both pass.
             if (This._dsoundDll?.Available != true)
             {
-                ShowMessageBox(Properties.Resources.Error_DSoundSetFail, MessageBoxIcon.Error, isBigFont: true);
+                ShowMessageBox(ARModLauncher.Properties.Resources.Error_DSoundSetFail, MessageBoxIcon.Error, isBigFont: true);
                 return false;
             }
 
@@ -416,7 +418,7 @@ namespace ARModLauncher
             else
             {
                 Log("MapCreator exe Not Found!");
-                ShowMessageBox(Properties.Resources.Error_MapCreatorNotFound, MessageBoxIcon.Error);
+                ShowMessageBox(ARModLauncher.Properties.Resources.Error_MapCreatorNotFound, MessageBoxIcon.Error);
             }
         }
 
@@ -432,7 +434,7 @@ namespace ARModLauncher
             string buttonNoContent = "",
             string buttonContent = "",
             bool isBigFont = false
-            ) => ShowMessageBox(content, Properties.Resources.Message_DefaultTitle, icon, button, buttonNoContent, buttonContent, isBigFont);
+            ) => ShowMessageBox(content, ARModLauncher.Properties.Resources.Message_DefaultTitle, icon, button, buttonNoContent, buttonContent, isBigFont);
 
         public static MessageBoxResult ShowMessageBox(
             string content,
@@ -480,7 +482,7 @@ namespace ARModLauncher
                 var buttonFalseContent = buttonNoContent;
                 // Blank or whitespace text for the confirm button falls back to the default label.
                 // The "no" text is passed through even when empty.
-                var buttoTrueContent = string.IsNullOrWhiteSpace(buttonContent) ? Properties.Resources.Message_DefaultButtonContent : buttonContent;
+                var buttoTrueContent = string.IsNullOrWhiteSpace(buttonContent) ? ARModLauncher.Properties.Resources.Message_DefaultButtonContent : buttonContent;
                 var bigFont = isBigFont;
 
                 LauncherFixer.MsgType type;

@@ -129,8 +129,8 @@ namespace Assets
             o.waypointName = new SubAsset<string>("waypointName", name, o.namedSubAssets);
             o.waypointTypeOption = new SubAsset<string>("waypointTypeOption", "", o.namedSubAssets);
             o.waypointPathLabel1 = new SubAsset<string>("waypointPathLabel1", label, o.namedSubAssets);
-            o.waypointPathLabel2 = new SubAsset<string>("waypointPathLabel1", "", o.namedSubAssets);
-            o.waypointPathLabel3 = new SubAsset<string>("waypointPathLabel1", "", o.namedSubAssets);
+            o.waypointPathLabel2 = new SubAsset<string>("waypointPathLabel2", "", o.namedSubAssets);
+            o.waypointPathLabel3 = new SubAsset<string>("waypointPathLabel3", "", o.namedSubAssets);
             objectList.Add(o);
             return o;
         }

@@ -45,8 +45,8 @@ namespace Assets
         }
         public override void Default()
         {
-            // create 14 default scriptlist
-            for (int i = 0; i < 14; i++)
+            // create 15 default scriptlist, one per side of SidesList.Default
+            for (int i = 0; i < 15; i++)
                 scriptList.Add(new ScriptList());
         }
 

@@ -90,6 +90,8 @@ namespace RA3Map
 
 				assetContainer = new AssetContainer(mapData);
 				UpdateFromAssetContainer();
+				mapWidth = assetContainer.mapWidth;
+				mapHeight = assetContainer.mapHeight;
 			}
 
 			LogUtil.WriteLine("*\t Done parsing \"{0}\"", file);

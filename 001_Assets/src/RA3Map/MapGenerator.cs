@@ -651,7 +651,7 @@ namespace RA3Map
 
             // Border 1000 becomes 100 cells, so the map must be wider and taller than 200 cells or
             // the random range is empty.
-            Vec2D[] rLocations = RandomLocations(mapWidth, mapHeight, startAreaSize, 1000, 1000);
+            Vec2D[] rLocations = RandomLocations(mapWidth, mapHeight, startAreaSize, 1000, Math.Min(1000, (mapWidth - 200) * (mapHeight - 200)));
             int rCounter = 0;
             bool pass;
             Vec2D location;
@@ -715,7 +715,7 @@ namespace RA3Map
                 // The radius is 400 world units, which is 40 cells.
                 double x = location.x + 40 * 10 * System.Math.Cos(System.Math.PI * 2 * i / playerCount);
                 double y = location.y + 40 * 10 * System.Math.Sin(System.Math.PI * 2 * i / playerCount);
-                objectsList.AddPlayerStart(new Vec3D(x, y), i, false);
+                objectsList.AddPlayerStart(new Vec3D(x, y), i + 1, false);
                 startingLocations.Add(new Vec2D(x, y));
             }
             circlePoint = location;
@@ -773,7 +773,7 @@ namespace RA3Map
             // Border 80 is 8 cells. The candidate count must not exceed the free cells inside that
             // border, or RandomLocations never returns. For example, 200 x 200 needs 20,000 of
             // 33,856.
-            Vec2D[] rLocations = RandomLocations(mapWidth, mapHeight, startAreaSize, 80, mapWidth * mapWidth / 2);
+            Vec2D[] rLocations = RandomLocations(mapWidth, mapHeight, startAreaSize, 80, Math.Min(mapWidth * mapHeight / 2, (mapWidth - 16) * (mapHeight - 16)));
             int rCounter = 0;
             for (int i = 1; i <= playerCount; i++)
             {
@@ -945,7 +945,7 @@ namespace RA3Map
                         }
                         //don't overlap with any objectsList and in same area
                         int differentBy = countTotalDiffArea(width, 6, height);
-                        int separatedBy = countTotalDiffArea((int)(width + 6.0 * Math.Cos(cLast)), 6, (int)(height + 6.0 * Math.Cos(cLast)));
+                        int separatedBy = countTotalDiffArea((int)(width + 6.0 * Math.Cos(cLast * Math.PI / 180)), 6, (int)(height + 6.0 * Math.Sin(cLast * Math.PI / 180)));
                         if (differentBy == 0 && separatedBy == 0)
                         {
                             if (pass)

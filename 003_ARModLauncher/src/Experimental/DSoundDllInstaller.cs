@@ -171,7 +171,7 @@ namespace ARModLauncher.Experimental
             {
                 throw new UserMessage($"所需要的文件 {DllPrototypePath} 可能已经缺失或损坏，建议您检查电脑杀毒软件设置或尝试重新安装客户端。");
             }
-            else if (!dllExists && notifyWhenMissingFile && App.ShowMessageBox("未能在游戏路径里找到 DLL 预加载模式所需的文件，是否尝试重新设置？", MessageBoxIcon.Warning, MessageBoxButton.YesNo, isTopmost: true) != MessageBoxResult.Yes)
+            else if (!dllExists && notifyWhenMissingFile && App.ShowMessageBox("未能在游戏路径里找到 DLL 预加载模式所需的文件，是否尝试重新设置？", MessageBoxIcon.Warning, MessageBoxButton.YesNo) != MessageBoxResult.Yes)
             {
                 return false;
             }
@@ -270,7 +270,7 @@ namespace ARModLauncher.Experimental
             });
         }
 
-        private static bool IsOurDll(IPEImage image, [NotNullWhen(true)] out Version? dllVersion)
+        private static bool IsOurDll(PEImage image, [NotNullWhen(true)] out Version? dllVersion)
         {
             dllVersion = null;
             var rsrc = image.Resources;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using AsmResolver.PE;
 using AsmResolver.PE.File;
-using AsmResolver.PE.File.Headers;
 using AsmResolver.IO;
 using ARModLauncher.Languages;
 using ARModLauncher.Properties;

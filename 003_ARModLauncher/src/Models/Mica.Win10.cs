@@ -91,7 +91,7 @@ namespace ARModLauncher.Models
 					}
 					catch (Exception ex)
 					{
-						var _ = App.ShowMessageBox(ex.Message);
+						var _ = App.ShowMessageBox(ex.Message, Panuon.UI.Silver.MessageBoxIcon.Error);
 					}
 				}
 

@@ -145,6 +145,22 @@ internal static class FsUtils {
     }
 
     /// <summary>
+    /// 打开资源管理器并选中该文件
+    /// </summary>
+    public static void OpenAndLocateFile(string filePath) {
+        var pidl = ILCreateFromPathW(Path.GetFullPath(filePath));
+        if (pidl == IntPtr.Zero) {
+            throw new FileNotFoundException("Cannot locate file", filePath);
+        }
+
+        try {
+            Marshal.ThrowExceptionForHR(SHOpenFolderAndSelectItems(pidl, 0, IntPtr.Zero, 0));
+        } finally {
+            ILFree(pidl);
+        }
+    }
+
+    /// <summary>
     /// 递归删除某个目录及其目录下的全部文件
     /// </summary>
     /// <param name="directoryPath">要编辑的目录</param>

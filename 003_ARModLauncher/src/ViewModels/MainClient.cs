@@ -373,11 +373,15 @@ class MainClient : OptionProxy
 
                 if (Version.TryParse(OnlineData.LauncherVersion, out var launcherVersion) && curVersion.CompareTo(launcherVersion) < 0)
                 {
-                    App.CreateUrlWindow(Properties.Resources.Main_UpdateLauncherCaption,
+                    // The action button downloads and starts the installer; the launcher then exits
+                    // so that the installer can replace it.
+                    if (App.CreateUrlWindow(Properties.Resources.Main_UpdateLauncherCaption,
                         String.Format(Properties.Resources.Main_UpdateLauncherDesc, OnlineData.LauncherVersion),
                         MessageBoxIcon.Info,
                         Properties.Resources.Main_LauncherUpdateUrlName,
-                        AppData.LauncherUpdateUrl, Properties.Resources.Message_DefaultButtonContent, UrlType.LauncherUpdate);
+                        AppData.LauncherUpdateUrl, Properties.Resources.Message_DefaultButtonContent, UrlType.LauncherUpdate) == MessageBoxResult.Yes
+                        && await TryUpdateLauncher(MainStatus.Initializing, false))
+                        initQueue.Enqueue(MainStatus.ExitApplication);
                 }
             }
             catch
@@ -434,7 +438,7 @@ class MainClient : OptionProxy
             if (exp is OperationCanceledException)
             {
                 App.ShowMessageBox(Properties.Resources.Update_LauncherCancelledNotification,
-                    Properties.Resources.PubConstStrName);
+                    Properties.Resources.PubConstStrName, MessageBoxIcon.Info);
             }
             else
             {

@@ -205,6 +205,6 @@ class MockViewModel : OptionProxy
         // Any value other than Hidden, including the enum's default before the first click,
         // becomes Hidden, and Hidden becomes Shown, so the panel needs two clicks when it starts
         // in a state other than Hidden.
-        ExtraOptionStatus = ExtraOptionStatus == SimpleStatus.Hidden ? SimpleStatus.Shown : SimpleStatus.Hidden;
+        ExtraOptionStatus = ExtraOptionStatus == SimpleStatus.Hidden ? SimpleStatus.Show : SimpleStatus.Hidden;
     }
 }

@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using Window = System.Windows.Window;
 
 namespace ARModLauncher.ViewModels;
 
@@ -42,7 +43,7 @@ internal class Options : OptionProxy
             if (_isInsider == value)
                 return;
             _isInsider = value;
-            RaisePropertyChanged();
+            RaisePropertyChanged(nameof(IsInsider));
         }
     }
 
@@ -89,7 +90,7 @@ internal class Options : OptionProxy
                 return;
             if (WorldBuilderDetected && WorldBuilderPath != null)
                 Game4GBPatchInstaller.InstallPatch(WorldBuilderPath, value);
-            RaisePropertyChanged();
+            RaisePropertyChanged(nameof(Enable4GBPatchWB));
         }
     }
     public ParameterCommand<Window> DeleteSkirmishIni { get; }
@@ -179,7 +180,7 @@ internal class Options : OptionProxy
             if (RunAsAdmin)
             {
                 AutoFixInfo info = new(Resources.Message_NoAccessTitle, Resources.Message_NoAccessDesc, "", Resources.Message_NoAccessButtonContent, Resources.Message_NoAccessButtonNoContent, false, true,
-                    icon: LauncherFixer.MsgType.Ask);
+                    msgType: LauncherFixer.MsgType.Ask);
                 MessageBoxResult result = App.CreateMessageWindow(info);
                 if (result == MessageBoxResult.Yes)
                     LauncherFixer.ActionDictionary[LauncherFixer.ErrType.NoAccess]();
@@ -201,7 +202,7 @@ internal class Options : OptionProxy
                 if (EnableAutoHook)
                     EnableAutoHook = false;
                 UseDSoundDll = true;
-                await App.EnableDSoundDll();
+                await App.EnableDSoundDll(true);
             }
         });
 
@@ -212,7 +213,7 @@ internal class Options : OptionProxy
             if (GenerateDump)
             {
                 AutoFixInfo info = new(Resources.Message_WarnTitle, Resources.Message_DumpDesc, "", Resources.Message_DumpButtonContent, Resources.Message_DumpButtonNoContent, false, true,
-                    icon: LauncherFixer.MsgType.Warning);
+                    msgType: LauncherFixer.MsgType.Warning);
                 MessageBoxResult result = App.CreateMessageWindow(info);
                 if (result != MessageBoxResult.Yes)
                     GenerateDump = false;
@@ -229,7 +230,7 @@ internal class Options : OptionProxy
                 // including closing the window, turns it back off.
                 AutoFixInfo info = new(Resources.Message_WarnTitle, Resources.Message_DesyncDebugDesc, "",
                     Resources.Message_DesyncDebugButtonNoContent, Resources.Message_DesyncDebugButtonContent, false, true,
-                    icon: LauncherFixer.MsgType.Warning);
+                    msgType: LauncherFixer.MsgType.Warning);
                 MessageBoxResult result = App.CreateMessageWindow(info);
                 if (result != MessageBoxResult.No)
                     GenerateDesyncDebugFile = false;
@@ -253,6 +254,9 @@ internal class Options : OptionProxy
             { FileName = AppData.LauncherConfig.ARWBFolder, Verb = "open" }.ShellExecuteUnElevated());
         OpenInternalModFolder = new ActionCommand(() => new ProcessStartInfo
             { FileName = AppData.LauncherConfig.ARModFolder, Verb = "open" }.ShellExecuteUnElevated());
+        // Add-ons sit in <data folder>\ARCrates or ARCampaign; the one of the selected mode is opened.
+        OpenSubModFolder = new ActionCommand(() => new ProcessStartInfo
+            { FileName = Directory.CreateDirectory(Path.Combine(AppData.LauncherConfig.ActualDataFolder, SelectedSpMode == ARSpMode.Campaign ? "ARCampaign" : "ARCrates")).FullName, Verb = "open" }.ShellExecuteUnElevated());
 
         DeleteSkirmishIni = new ParameterCommand<Window>(window =>
         {
@@ -273,7 +277,7 @@ internal class Options : OptionProxy
         ReInstallBattleNet = new ActionCommand(() =>
         {
             AutoFixInfo info = new(Resources.Message_ReinstallBattleNet, Resources.Message_ReinstallBattleNetDesc, "", Resources.Message_RestartButtonContent, Resources.Message_RestartButtonNoContent, false, true,
-                icon: LauncherFixer.MsgType.Ask);
+                msgType: LauncherFixer.MsgType.Ask);
             MessageBoxResult result = App.CreateMessageWindow(info);
             // The folder is deleted recursively only after Yes and only if it exists.
             // UpdateBattleNet is set before the restart action runs.
@@ -299,7 +303,7 @@ internal class Options : OptionProxy
             if (string.IsNullOrEmpty(SelectedPlaysetTitle))
                 return;
             AutoFixInfo info = new(Resources.Message_DefaultTitle, string.Format(Resources.Message_DeletePlaysetDesc, SelectedPlaysetTitle), "", Resources.Message_DefaultButtonContent, Resources.Message_ButtonCancelContent, false, true,
-                icon: LauncherFixer.MsgType.Ask);
+                msgType: LauncherFixer.MsgType.Ask);
             MessageBoxResult result = App.CreateMessageWindow(info);
             if (result == MessageBoxResult.Yes)
             {

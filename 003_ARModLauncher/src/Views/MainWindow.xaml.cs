@@ -97,6 +97,9 @@ namespace ARModLauncher.Views
             };
 
             BattleNet.Ping();
+
+            // The view model's start-up (online data, licence, game path, updates) runs once the window is shown.
+            ((MainClient)DataContext).Init.Execute(null);
         }
 
         private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)

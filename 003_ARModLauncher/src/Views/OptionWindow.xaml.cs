@@ -15,11 +15,11 @@ namespace ARModLauncher.Views
         /// Null when the DataContext is not an Options instance, so the drop handlers use
         /// null-conditional access.
         /// </summary>
-        internal Options options
+        internal ViewModels.Options options
         {
             get
             {
-                return DataContext as Options;
+                return DataContext as ViewModels.Options;
             }
         }
 

@@ -13,7 +13,7 @@ using Jint.Native;
 using Jint.Native.Object;
 using Jint.Runtime.Interop;
 using Microsoft.Web.WebView2.Wpf;
-using Esprima;
+using ParserException = Acornima.ParseErrorException;
 using System.Linq.Expressions;
 using Jint.Runtime;
 using RA3Map;
@@ -69,7 +69,7 @@ namespace mapCreatorFront.Core
             } catch (JavaScriptException e)
             {
                 isSucc = false;
-                scriptLogUtil.log($"{e.Error} (Line {e.LineNumber}, Column {e.Column}), -> {ReadLine(code, e.LineNumber)})");
+                scriptLogUtil.log($"{e.Error} (Line {e.Location.Start.Line}, Column {e.Location.Start.Column}), -> {ReadLine(code, e.Location.Start.Line)})");
             }
             catch (Exception e)
             {
@@ -204,7 +204,7 @@ namespace mapCreatorFront.Core
                             catch (JavaScriptException e)
                             {
                                 isSucc = false;
-                                scriptLogUtil.log($"{e.Error} (Line {e.LineNumber}, Column {e.Column}), -> {ReadLine(code, e.LineNumber)})");
+                                scriptLogUtil.log($"{e.Error} (Line {e.Location.Start.Line}, Column {e.Location.Start.Column}), -> {ReadLine(code, e.Location.Start.Line)})");
                             }
                             catch (Exception e)
                             {
@@ -258,7 +258,7 @@ namespace mapCreatorFront.Core
                             catch (JavaScriptException e)
                             {
                                 isSucc = false;
-                                scriptLogUtil.log($"{e.Error} (Line {e.LineNumber}, Column {e.Column}), -> {ReadLine(code, e.LineNumber)})");
+                                scriptLogUtil.log($"{e.Error} (Line {e.Location.Start.Line}, Column {e.Location.Start.Column}), -> {ReadLine(code, e.Location.Start.Line)})");
                             }
                             catch (Exception e)
                             {
@@ -310,7 +310,7 @@ namespace mapCreatorFront.Core
                              catch (JavaScriptException e)
                              {
                                  isSucc = false;
-                                 scriptLogUtil.log($"{e.Error} (Line {e.LineNumber}, Column {e.Column}), -> {ReadLine(code, e.LineNumber)})");
+                                 scriptLogUtil.log($"{e.Error} (Line {e.Location.Start.Line}, Column {e.Location.Start.Column}), -> {ReadLine(code, e.Location.Start.Line)})");
                              }
                              catch (Exception e)
                              {

@@ -69,7 +69,7 @@ namespace RMGlib.Core
         public void fillPolygon(int terrainHeight, string texture, params CustomMap.Pair[] pairs)
         {
             brush.Color = Color.FromArgb(255, Color.FromArgb(terrainHeight));
-            graphics.FillPolygon(brush,pairs.Select(pair=>new Point((int)pair.first,(int)pair.second)).ToArray());
+            graphics.FillPolygon(brush,pairs.Select(pair=>new Point(Convert.ToInt32(pair.first),Convert.ToInt32(pair.second))).ToArray());
         }
 
         /// <summary>
@@ -89,12 +89,15 @@ namespace RMGlib.Core
             }
 
             //存储随后的像素值
-            for (int i=0;i<buffer.Length;i+=3)
+            // Each BMP row is padded to a multiple of four bytes.
+            int stride = (bitmap.Width * 3 + 3) / 4 * 4;
+            for (int i=0;i<bitmap.Width*bitmap.Height*3;i+=3)
             {
+                int p = i/3/bitmap.Width*stride + i/3%bitmap.Width*3;
                 // BMP stores each pixel as blue, green, red, so this rebuilds colorGuard's
                 // packing. Pixel index i/3 becomes x = index % width and y = index / width. With
                 // width 4, i = 15 gives (1, 1).
-                customMap.setHeight(i/3%bitmap.Width,i/3/bitmap.Width,buffer[i]+(buffer[i+1]<<8)+(buffer[i+2]<<16));
+                customMap.setHeight(i/3%bitmap.Width,i/3/bitmap.Width,buffer[p]+(buffer[p+1]<<8)+(buffer[p+2]<<16));
             }
 
             //回收资源

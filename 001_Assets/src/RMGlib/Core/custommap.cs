@@ -257,7 +257,7 @@ namespace RMGlib.Core
         /// </summary>
         public void initTextures(object[] t)
         {
-            textures = (string[])t;
+            textures = t.Cast<string>().ToArray();
             if (textures.Length > 15)
             {
                 error = true;

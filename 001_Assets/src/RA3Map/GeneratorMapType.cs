@@ -1,0 +1,15 @@
+namespace RA3Map
+{
+    /// <summary>
+    /// The JSON config sets this as an integer, so the member order is the contract with the page.
+    /// </summary>
+    public enum GeneratorMapType
+    {
+        PureLand,
+        LandWithWater,
+        Islands,
+        TournamentLand,
+        TournamentWater,
+        Test
+    }
+}
