@@ -1,4 +1,6 @@
+using System.IO;
 using System.Text.Json;
+using RA3Map;
 
 namespace RMGlib.Core.Utility
 {
@@ -26,9 +28,14 @@ namespace RMGlib.Core.Utility
             this.path = path;
         }
 
+        /// <summary>
+        /// The generated map's preview is the path, as the page shows it: the one with objects when it was saved.
+        /// </summary>
         public static GenerateResult success()
         {
-            return new GenerateResult(SUCCESS, "", "");
+            var folder = Path.Combine(GeneralConfig.tmpMapPath, MapConfig.mapName);
+            var objPath = Path.Combine(folder, MapConfig.mapName + "_withObj.tga");
+            return new GenerateResult(SUCCESS, "", File.Exists(objPath) ? objPath : Path.Combine(folder, MapConfig.mapName + "_art.tga"));
         }
 
         public string toJson()
