@@ -86,6 +86,7 @@ namespace mapCreatorFront.Tests
             Assert.Equal(GenerateResult.SUCCESS, result.GetProperty("code").GetInt32());
             Assert.Equal(321, workspace.mapBridge.customMap.getHeight(3, 4));
             Assert.True(File.Exists(Path.Combine(workspace.root, "tmpmap", "random", "random.map")));
+            Assert.Equal(Path.Combine(workspace.root, "tmpmap", "random", "random_withObj.tga"), result.GetProperty("path").GetString());
         }
 
         [Fact]
@@ -93,8 +94,10 @@ namespace mapCreatorFront.Tests
         {
             using var workspace = new Workspace();
             var broken = workspace.write("plugins/script/broken.js", "// broken\n// tips\nmap.addWaypoint(1, 1, 'a');\nundefinedFunction();\n");
+            var later = workspace.write("plugins/script/later.js", "// later\n// tips\nmap.setHeight(3, 4, 321);\n");
 
-            var result = parse(workspace.mapBridge.genRandomMap(randomConfig.Replace("{0}", "random"), plugins((broken, true))));
+            // The entry after the failing one must not wipe its log.
+            var result = parse(workspace.mapBridge.genRandomMap(randomConfig.Replace("{0}", "random"), plugins((broken, true), (later, false))));
 
             Assert.Equal(GenerateResult.SCRIPT_ERROR, result.GetProperty("code").GetInt32());
             Assert.StartsWith("地图生成成功，但是以下脚本执行失败\n", result.GetProperty("msg").GetString());

@@ -185,9 +185,9 @@ namespace mapCreatorFront.Core
                     //是否全部脚本执行成功
                     bool isSucc = true;
             //执行脚本
+                    scriptLogUtil.reset();
             foreach (var scriptActionConfig in scriptActionConfigs)
                     {
-                        scriptLogUtil.reset();
                         if (scriptActionConfig.isChecked)
                         {
                             var path = scriptActionConfig.path;
@@ -239,9 +239,9 @@ namespace mapCreatorFront.Core
                     //是否全部脚本执行成功
                     bool isSucc = true;
                     //执行脚本
+                    scriptLogUtil.reset();
                     foreach (var scriptActionConfig in scriptActionConfigs)
                     {
-                        scriptLogUtil.reset();
                         if (scriptActionConfig.isChecked)
                         {
                             var path = scriptActionConfig.path;
@@ -291,9 +291,9 @@ namespace mapCreatorFront.Core
                      //是否全部脚本执行成功
                      bool isSucc = true;
                      //执行脚本
+                     scriptLogUtil.reset();
                      foreach (var scriptActionConfig in scriptActionConfigs)
                      {
-                         scriptLogUtil.reset();
                          if (scriptActionConfig.isChecked)
                          {
                              var path = scriptActionConfig.path;
