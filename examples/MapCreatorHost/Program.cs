@@ -28,6 +28,7 @@ namespace MapCreatorHost
                 switch (args[i])
                 {
                     case "run":
+                        mapBridge.reset();
                         Console.WriteLine(mapBridge.executeCode(args[i + 1]));
                         i += 2;
                         break;

@@ -179,12 +179,14 @@ namespace MapCreatorCoreLib.Tests
         }
 
         [Fact]
-        public void OnlyMiniMapSavesNothingAndSaveToRa3CopiesTheSavedMap()
+        public void OnlyMiniMapWritesThePreviewsAloneAndSaveToRa3CopiesTheSavedMap()
         {
             var map = new CustomMap("randomMap").getRealMap();
             var result = JsonSerializer.Deserialize<GenerateResult>(map.generate(config("mini", GeneratorMapType.PureLand).Replace("\"onlyMiniMap\": false", "\"onlyMiniMap\": true")));
             Assert.Equal(GenerateResult.SUCCESS, result.code);
-            Assert.False(Directory.Exists(Path.Combine(GeneralConfig.tmpMapPath, "mini")));
+            Assert.Equal(Path.Combine(GeneralConfig.tmpMapPath, "mini", "mini_withObj.tga"), result.path);
+            Assert.Equal(new[] { "mini_art.tga", "mini_withObj.tga" },
+                Directory.GetFiles(Path.Combine(GeneralConfig.tmpMapPath, "mini")).Select(Path.GetFileName).OrderBy(f => f));
 
             map.generate(config("toGame", GeneratorMapType.PureLand));
             map.SaveToRa3();

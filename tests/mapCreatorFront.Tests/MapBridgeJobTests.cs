@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 using RMGlib.Core.Utility;
 using Xunit;
@@ -44,6 +45,27 @@ namespace mapCreatorFront.Tests
             Assert.Equal(Path.Combine(workspace.root, "tmpmap", "small", "small_withObj.tga"), result.GetProperty("path").GetString());
             Assert.True(File.Exists(Path.Combine(workspace.root, "tmpmap", "small", "small.map")));
             Assert.StartsWith("data:image/png;base64,", workspace.fileUtil.getBase64("file:///" + result.GetProperty("path").GetString()));
+        }
+
+        [Fact]
+        public void runButton_resetsTheMapBeforeEachRun()
+        {
+            using var workspace = new Workspace();
+            var failing = workspace.write("scripts/failing.js", "map.setup(3000, 200, 2);\n");
+            var path = workspace.write("scripts/small.js", smallMap + "logger.log('players ' + map.getPlayerNum());");
+
+            foreach (var script in new[] { failing, path, path })
+            {
+                workspace.mapBridge.reset();
+                var result = parse(workspace.mapBridge.executeCode(script));
+
+                Assert.Equal(script == failing ? GenerateResult.ERROR : GenerateResult.SUCCESS, result.GetProperty("code").GetInt32());
+            }
+
+            var saved = new RA3Map.Map();
+            saved.Load(Path.Combine(workspace.root, "tmpmap", "small", "small.map"));
+            Assert.Equal(new[] { "Player_1_Start", "Player_2_Start" },
+                saved.assetContainer.objectList.objectList.Where(o => o.typeName == "*Waypoints/Waypoint").Select(o => o.waypointName.data));
         }
 
         [Fact]

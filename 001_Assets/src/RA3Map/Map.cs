@@ -549,8 +549,22 @@ namespace RA3Map
 			return preview;
 		}
 
+		/// <summary>
+		/// Writes the previews into the map's temporary folder, as SaveToTmp does, but no map file.
+		/// </summary>
 		private void generateMiniMapForQQ()
 		{
+			beforeSave();
+
+			string folderPath = Path.Combine(GeneralConfig.tmpMapPath, MapConfig.mapName);
+			if (Directory.Exists(folderPath))
+			{
+				new DirectoryInfo(folderPath).Delete(true);
+			}
+			Directory.CreateDirectory(folderPath);
+
+			generateMiniMap(Path.Combine(folderPath, MapConfig.mapName + "_art.tga"));
+			getPreviewWithObject().Save(Path.Combine(folderPath, MapConfig.mapName + "_withObj.tga"), ImageFormat.Png);
 		}
 
 		public MapGenerator getMapGenerator()

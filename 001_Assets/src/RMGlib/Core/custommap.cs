@@ -141,6 +141,11 @@ namespace RMGlib.Core
         public void reset()
         {
             map = new RA3Map.Map();
+            error = false;
+            errorMsg = "";
+            textures = new string[] { };
+            texturesSet = new HashSet<String>();
+            playerPosSet = new bool[6];
         }
 
 
