@@ -3,67 +3,28 @@ using ExtendedXmlSerializer.ContentModel.Conversion;
 
 namespace ExtendedXmlSerializer.Configuration;
 
-public interface IConfigurationContainer
-{
-    IExtendedXmlSerializer Create();
-}
-
-public class ConfigurationContainer : IConfigurationContainer
+/// <summary>
+/// The serializer always behaves as the options XmlInterop turns on ask, and writes no XML
+/// namespaces to gather at the root, so these calls just return the container.
+/// </summary>
+public class ConfigurationContainer
 {
     internal List<ISerializerConverter> Converters { get; } = new();
-    internal bool ThreadProtection { get; private set; }
-    internal bool AutoFormatting { get; private set; }
-    internal bool ImmutableTypes { get; private set; }
-    internal bool ParameterizedContent { get; private set; }
 
-    /// <summary>
-    /// Serialize and Deserialize run one at a time.
-    /// </summary>
-    public ConfigurationContainer EnableThreadProtection()
-    {
-        ThreadProtection = true;
-        return this;
-    }
+    public ConfigurationContainer EnableThreadProtection() => this;
 
-    /// <summary>
-    /// Members of simple types (text, numbers, converted types) are written as attributes instead of
-    /// child elements.
-    /// </summary>
-    public ConfigurationContainer UseAutoFormatting()
-    {
-        AutoFormatting = true;
-        return this;
-    }
+    public ConfigurationContainer UseAutoFormatting() => this;
 
-    /// <summary>
-    /// This serializer writes no XML namespaces, so there are none to gather at the root.
-    /// </summary>
     public ConfigurationContainer UseOptimizedNamespaces() => this;
 
-    /// <summary>
-    /// Read-only properties that match a constructor parameter are written and read.
-    /// </summary>
-    public ConfigurationContainer EnableImmutableTypes()
-    {
-        ImmutableTypes = true;
-        return this;
-    }
+    public ConfigurationContainer EnableImmutableTypes() => this;
 
-    /// <summary>
-    /// Objects are built through their widest public constructor whose parameters all name properties.
-    /// </summary>
-    public ConfigurationContainer EnableParameterizedContent()
-    {
-        ParameterizedContent = true;
-        return this;
-    }
+    public ConfigurationContainer EnableParameterizedContent() => this;
 
     public TypeConfiguration<T> Type<T>() => new(this);
-
-    public IExtendedXmlSerializer Create() => new ExtendedXmlSerializer(this);
 }
 
-public class TypeConfiguration<T> : IConfigurationContainer
+public class TypeConfiguration<T>
 {
     private readonly ConfigurationContainer _container;
 
@@ -74,7 +35,7 @@ public class TypeConfiguration<T> : IConfigurationContainer
 
     public TypeRegistration<TRegistered> Register<TRegistered>() => new(_container);
 
-    public IExtendedXmlSerializer Create() => _container.Create();
+    public IExtendedXmlSerializer Create() => new ExtendedXmlSerializer(_container);
 }
 
 public class TypeRegistration<T>

@@ -20,8 +20,10 @@ public interface IExtendedXmlSerializer
 /// <summary>
 /// The root element is named after the type, a property after the property, and an item of a
 /// collection after its own type, so a list typed object[] reads back the types it held. Dictionary
-/// entries are Item elements with Key and Value. For example:
+/// entries are Item elements with Key and Value. Members of simple types (text, numbers, converted
+/// types) are attributes. For example:
 /// &lt;XmlBgmData&gt;&lt;Items&gt;&lt;MusicFile MusicId="a" Path="a.wav" /&gt;&lt;/Items&gt;&lt;/XmlBgmData&gt;
+/// Serialize and Deserialize run one at a time.
 /// </summary>
 internal class ExtendedXmlSerializer : IExtendedXmlSerializer
 {
@@ -36,42 +38,24 @@ internal class ExtendedXmlSerializer : IExtendedXmlSerializer
 
     public string Serialize(XmlWriterSettings settings, object instance)
     {
-        using var _ = Protect();
-        var builder = new StringBuilder();
-        using (var writer = XmlWriter.Create(builder, settings))
+        lock (_lock)
         {
-            WriteElement(writer, instance.GetType().Name, instance);
+            var builder = new StringBuilder();
+            using (var writer = XmlWriter.Create(builder, settings))
+            {
+                WriteElement(writer, instance.GetType().Name, instance);
+            }
+            return builder.ToString();
         }
-        return builder.ToString();
     }
 
     public T Deserialize<T>(string data)
     {
-        using var _ = Protect();
-        var root = XDocument.Parse(data).Root ?? throw new XmlException("No root element");
-        return (T)ReadElement(root, typeof(T), typeof(T).Assembly)!;
-    }
-
-    private IDisposable? Protect()
-    {
-        if (!_configuration.ThreadProtection)
+        lock (_lock)
         {
-            return null;
+            var root = XDocument.Parse(data).Root ?? throw new XmlException("No root element");
+            return (T)ReadElement(root, typeof(T), typeof(T).Assembly)!;
         }
-        Monitor.Enter(_lock);
-        return new Releaser(_lock);
-    }
-
-    private sealed class Releaser : IDisposable
-    {
-        private readonly object _lock;
-
-        public Releaser(object @lock)
-        {
-            _lock = @lock;
-        }
-
-        public void Dispose() => Monitor.Exit(_lock);
     }
 
     #region writing
@@ -116,7 +100,7 @@ internal class ExtendedXmlSerializer : IExtendedXmlSerializer
     private void WriteMembers(XmlWriter writer, IEnumerable<(string Name, object? Value)> members)
     {
         var present = members.Where(member => member.Value is not null).ToList();
-        var asAttribute = present.ToLookup(member => _configuration.AutoFormatting && IsText(member.Value!.GetType()));
+        var asAttribute = present.ToLookup(member => IsText(member.Value!.GetType()));
         foreach (var (name, value) in asAttribute[true])
         {
             writer.WriteAttributeString(name, Format(value!));
@@ -216,11 +200,13 @@ internal class ExtendedXmlSerializer : IExtendedXmlSerializer
             ?? throw new XmlException($"Unknown type {name} for {declared.Name}");
     }
 
+    /// <summary>
+    /// The widest public constructor whose parameters all name properties.
+    /// </summary>
     private ConstructorInfo? GetConstructor(Type type)
     {
         var properties = type.GetProperties(BindingFlags.Public | BindingFlags.Instance);
         return type.GetConstructors()
-            .Where(constructor => constructor.GetParameters().Length == 0 || _configuration.ParameterizedContent)
             .Where(constructor => constructor.GetParameters().All(parameter => properties.Any(property => Matches(property, parameter))))
             .OrderByDescending(constructor => constructor.GetParameters().Length)
             .FirstOrDefault();
@@ -287,15 +273,14 @@ internal class ExtendedXmlSerializer : IExtendedXmlSerializer
             : null;
 
     /// <summary>
-    /// Settable properties, and with immutable types enabled also read-only ones that a constructor
-    /// parameter names.
+    /// Settable properties, and read-only ones that a constructor parameter names.
     /// </summary>
     private IReadOnlyList<PropertyInfo> GetMembers(Type type)
     {
         var parameters = type.GetConstructors().SelectMany(constructor => constructor.GetParameters()).ToList();
         return type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
             .Where(property => property.GetIndexParameters().Length == 0 && property.CanRead)
-            .Where(property => property.SetMethod?.IsPublic == true || (_configuration.ImmutableTypes && parameters.Any(parameter => Matches(property, parameter))))
+            .Where(property => property.SetMethod?.IsPublic == true || parameters.Any(parameter => Matches(property, parameter)))
             .ToList();
     }
 

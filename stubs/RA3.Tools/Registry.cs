@@ -8,7 +8,7 @@ namespace RA3.Tools;
 [SupportedOSPlatform("windows")]
 public static class Registry
 {
-    internal const string GameKeyPath = @"SOFTWARE\Electronic Arts\Electronic Arts\Red Alert 3";
+    public const string GameKeyPath = @"SOFTWARE\Electronic Arts\Electronic Arts\Red Alert 3";
 
     /// <summary>
     /// Makes the game read the maps from the user's data folder, where the launcher and the map creator put them.

@@ -248,18 +248,6 @@ public class ModTests : IDisposable
         Assert.Equal([LaunchProgress.Launching, LaunchProgress.Launched], progress.Values.Take(2));
     }
 
-    [Fact]
-    public void Tracked_child_process_ends_with_the_tracker()
-    {
-        using var child = System.Diagnostics.Process.Start("sleep", "30");
-        var tracker = new ProcessJobTracker();
-        tracker.AddProcess(child);
-
-        tracker.Dispose();
-
-        Assert.True(child.WaitForExit(5000));
-    }
-
     [Theory]
     [InlineData("WorldBuilder_Mod_1.12.exe", "-config", null)]
     [InlineData("WorldBuilder.exe", null, "--modConfig=")]

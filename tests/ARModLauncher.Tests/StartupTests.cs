@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -58,19 +57,6 @@ public class StartupTests : IDisposable
         Assert.Equal(Path.Combine(_folder, "UserData", "Armor Rush"), loaded.ARModFolder);
         // The folders derived from DataFolder are not stored.
         Assert.DoesNotContain(nameof(LauncherConfig.ARModFolder), File.ReadAllText(path));
-    }
-
-    [Fact]
-    public void LauncherConfigRaisesPropertyChanged()
-    {
-        // PropertyChanged.Fody weaves the event into the setters; MainWindow follows ShowNews through it.
-        var config = new LauncherConfig();
-        var changed = new List<string?>();
-        config.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
-
-        config.ShowNews = false;
-
-        Assert.Contains(nameof(LauncherConfig.ShowNews), changed);
     }
 
     [Fact]

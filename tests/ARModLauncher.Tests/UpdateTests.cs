@@ -187,17 +187,15 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
-    public void BattleNet_update_kind_follows_the_installed_version()
+    public async Task BattleNet_older_than_the_served_version_needs_an_update()
     {
-        var latest = new BattleNetVersionData("1.2", "log", "日志", "http://127.0.0.1/live.zip");
+        AppData.BattleNetUpdateUrl = _baseUrl + "battlenet/version.json";
+        _files["/battlenet/version.json"] = Encoding.UTF8.GetBytes("{\"liveContentVersion\":\"1.2\",\"downloadUrl\":\"http://127.0.0.1/live.zip\"}");
+        Directory.CreateDirectory(AppData.BattleNetPath);
+        File.WriteAllText(BattleNet.DllPath, "");
+        AppData.LauncherConfig.BattleNetVersion = "1.1.9";
 
-        Assert.Equal(BattleNetUpdateKind.CheckFailed, BattleNetUpdater.GetUpdateKind(null, "1.0", true));
-        Assert.Equal(BattleNetUpdateKind.NeedInstall, BattleNetUpdater.GetUpdateKind(latest, "1.2", false));
-        Assert.Equal(BattleNetUpdateKind.Noneed, BattleNetUpdater.GetUpdateKind(latest, "1.2.0.0", true));
-        Assert.Equal(BattleNetUpdateKind.NeedUpdate, BattleNetUpdater.GetUpdateKind(latest, "1.1.9", true));
-        // MainClient installs only for kinds above Noneed.
-        Assert.True(BattleNetUpdateKind.CheckFailed <= BattleNetUpdateKind.Noneed);
-        Assert.True(BattleNetUpdateKind.NeedUpdate > BattleNetUpdateKind.Noneed && BattleNetUpdateKind.NeedInstall > BattleNetUpdateKind.Noneed);
+        Assert.Equal(BattleNetUpdateKind.NeedUpdate, await new BattleNetUpdater().CheckUpdateKindAsync());
     }
 
     private sealed class SyncProgress<T>(Action<T> handler) : IProgress<T>

@@ -353,6 +353,8 @@ script.begin().setName('added').condition('CONDITION_TRUE').onTrue('NO_OP').ed('
             Assert.Equal("zone", Assert.Single(changed.triggerAreas.areas).name);
             int player1 = changed.sidesList.players.FindIndex(p => p.playerName.data == "Player_1");
             Assert.Contains("added", changed.playerScriptsList.scriptList[player1].scriptGroups["folder"].scripts.Keys);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(workspace.root, "maps", "base", "base_art.tga")),
+                File.ReadAllBytes(Path.Combine(workspace.root, "tmpmap", "changed", "changed_art.tga")));
         }
 
         [Fact]

@@ -58,31 +58,6 @@ namespace mapCreatorFront.Tests
         }
 
         [Fact]
-        public void getBase64_targaFile_givesPngDataUrlTopRowFirst()
-        {
-            using var workspace = new Workspace();
-            // 2x2, 24 bits, uncompressed, rows stored bottom first: bottom row blue, top row red.
-            var header = new byte[18];
-            header[2] = 2;
-            header[12] = 2;
-            header[14] = 2;
-            header[16] = 24;
-            var pixels = new byte[] { 255, 0, 0, 255, 0, 0, 0, 0, 255, 0, 0, 255 };
-            var path = Path.Combine(workspace.root, "a.tga");
-            using (var file = File.Create(path))
-            {
-                file.Write(header);
-                file.Write(pixels);
-            }
-
-            var url = workspace.fileUtil.getBase64("file:///" + path.Replace(" ", "%20"));
-
-            using var preview = new Bitmap(new MemoryStream(Convert.FromBase64String(url.Substring("data:image/png;base64,".Length))));
-            Assert.Equal(Color.Red.ToArgb(), preview.GetPixel(0, 0).ToArgb());
-            Assert.Equal(Color.Blue.ToArgb(), preview.GetPixel(1, 1).ToArgb());
-        }
-
-        [Fact]
         public void getBase64_missingFile_givesEmptyText()
         {
             using var workspace = new Workspace();

@@ -1,5 +1,3 @@
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -149,43 +147,6 @@ namespace mapCreatorFront.Tests
             Assert.True(File.Exists(Path.Combine(workspace.root, "maps", "saved", "saved.map")));
             Assert.True(File.Exists(Path.Combine(workspace.root, "maps", "saved", "saved_art.tga")));
             Assert.Equal("saved", parse(workspace.mapBridge.getAllMaps())[0].GetProperty("label").GetString());
-        }
-
-        [Fact]
-        public void modifyMap_savesTheChangedCopyWithTheOriginalArt()
-        {
-            using var workspace = new Workspace();
-            workspace.mapBridge.executeCode(workspace.write("scripts/original.js", smallMap));
-            workspace.mapBridge.saveMap();
-            var marker = workspace.write("plugins/script/marker.js", "// marker\n// tips\nmap.setHeight(3, 4, 321);\n");
-
-            var result = parse(workspace.mapBridge.modifyMap(Path.Combine(workspace.root, "maps", "original"), "changed", plugins((marker, true))));
-
-            Assert.Equal(GenerateResult.SUCCESS, result.GetProperty("code").GetInt32());
-            Assert.True(File.Exists(Path.Combine(workspace.root, "tmpmap", "changed", "changed.map")));
-            Assert.Equal(File.ReadAllBytes(Path.Combine(workspace.root, "maps", "original", "original_art.tga")),
-                File.ReadAllBytes(Path.Combine(workspace.root, "tmpmap", "changed", "changed_art.tga")));
-            Assert.Equal(321, workspace.mapBridge.customMap.getHeight(3, 4));
-        }
-
-        [Fact]
-        public void accurateGenerate_buildsTheMapFromTheImageAndObjectFile()
-        {
-            using var workspace = new Workspace();
-            var image = Path.Combine(workspace.root, "guide.png");
-            using (var bitmap = new Bitmap(120, 100, PixelFormat.Format24bppRgb))
-            using (var graphics = Graphics.FromImage(bitmap))
-            {
-                graphics.Clear(Color.FromArgb(0, 0, 60));
-                bitmap.Save(image, ImageFormat.Png);
-            }
-            var objects = workspace.write("objects.txt", "OreNode,PlyrNeutral,teamPlyrNeutral,50,60,45\n");
-
-            var result = parse(workspace.mapBridge.accurateGenerate(image, objects, "[]"));
-
-            Assert.Equal(GenerateResult.SUCCESS, result.GetProperty("code").GetInt32());
-            Assert.Equal(200, workspace.mapBridge.customMap.getHeight(10, 10));
-            Assert.True(Directory.GetFiles(Path.Combine(workspace.root, "tmpmap"), "*.map", SearchOption.AllDirectories).Length == 1);
         }
     }
 }

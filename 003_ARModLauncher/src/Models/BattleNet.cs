@@ -140,6 +140,10 @@ internal class BattleNetUpdater
 {
     public BattleNetVersionData? VersionData { get; private set; }
 
+    /// <summary>
+    /// No readable latest version: CheckFailed; not installed: NeedInstall; installed version at
+    /// least the latest: Noneed; otherwise (older or unreadable): NeedUpdate.
+    /// </summary>
     public async Task<BattleNetUpdateKind> CheckUpdateKindAsync()
     {
         try
@@ -153,24 +157,12 @@ internal class BattleNetUpdater
             VersionData = null;
         }
 
-        var kind = GetUpdateKind(VersionData, AppData.LauncherConfig.BattleNetVersion, File.Exists(BattleNet.DllPath));
+        var kind = VersionData is null || !Version.TryParse(VersionData.LiveContentVersion, out var latestVersion) ? BattleNetUpdateKind.CheckFailed
+            : !File.Exists(BattleNet.DllPath) ? BattleNetUpdateKind.NeedInstall
+            : Version.TryParse(AppData.LauncherConfig.BattleNetVersion, out var installed) && installed >= latestVersion ? BattleNetUpdateKind.Noneed
+            : BattleNetUpdateKind.NeedUpdate;
         App.Log($"BattleNet installed {AppData.LauncherConfig.BattleNetVersion}, latest {VersionData?.LiveContentVersion}: {kind}");
         return kind;
-    }
-
-    /// <summary>
-    /// No readable latest version: CheckFailed; not installed: NeedInstall; installed version at
-    /// least the latest: Noneed; otherwise (older or unreadable): NeedUpdate.
-    /// </summary>
-    internal static BattleNetUpdateKind GetUpdateKind(BattleNetVersionData? latest, string? installedVersion, bool isInstalled)
-    {
-        if (latest is null || !Version.TryParse(latest.LiveContentVersion, out var latestVersion))
-            return BattleNetUpdateKind.CheckFailed;
-        if (!isInstalled)
-            return BattleNetUpdateKind.NeedInstall;
-        if (Version.TryParse(installedVersion, out var installed) && installed >= latestVersion)
-            return BattleNetUpdateKind.Noneed;
-        return BattleNetUpdateKind.NeedUpdate;
     }
 
     /// <summary>

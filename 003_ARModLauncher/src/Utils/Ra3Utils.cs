@@ -17,8 +17,6 @@ internal static class Ra3Utils
     /// </summary>
     private const string SteamAppID = "17480";
 
-    private const string GameRegistryKey = @"SOFTWARE\Electronic Arts\Electronic Arts\Red Alert 3";
-
     private const string UserGpuPreferencesKey = @"Software\Microsoft\DirectX\UserGpuPreferences";
 
     public enum GpuPreference
@@ -40,7 +38,7 @@ internal static class Ra3Utils
         }
 
         using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-        using var key = baseKey.OpenSubKey(GameRegistryKey);
+        using var key = baseKey.OpenSubKey(RA3.Tools.Registry.GameKeyPath);
         var path = key?.GetValue("Install Dir") as string;
         return string.IsNullOrWhiteSpace(path) ? null : path.TrimEnd('\\', '/');
     }
@@ -62,12 +60,7 @@ internal static class Ra3Utils
     /// <summary>
     /// A valid installation holds RA3.exe and the 1.12 game data.
     /// </summary>
-    public static bool IsRA3PathValid(string path)
-    {
-        return !string.IsNullOrWhiteSpace(path)
-               && File.Exists(Path.Combine(path, "RA3.exe"))
-               && File.Exists(Path.Combine(path, "Data", "ra3_1.12.game"));
-    }
+    public static bool IsRA3PathValid(string path) => new RA3.Tools.RA3Instance(path).IsRA3PathValid();
 
     /// <summary>
     /// A Steam copy (inside a steamapps folder) needs steam_appid.txt until it has one.

@@ -31,33 +31,18 @@ namespace RMGlib.Core.Utility
     {
         private static readonly Dictionary<string, ArgumentModel> argumentTypes = new Dictionary<string, ArgumentModel>
         {
-            { "int", new ArgumentModel(0, "int", "0") },
             { "value", new ArgumentModel(0, "int", "0") },
-            { "count", new ArgumentModel(0, "int", "1") },
             { "cash_value", new ArgumentModel(0, "int", "10000") },
-            { "real", new ArgumentModel(1, "float", "1.0") },
-            { "seconds", new ArgumentModel(1, "float", "1.0") },
-            { "distance", new ArgumentModel(1, "float", "100.0") },
-            { "percent", new ArgumentModel(1, "float", "50.0") },
-            { "script", new ArgumentModel(2, "string", "\"script\"") },
             { "team", new ArgumentModel(3, "string", "\"Player_1/teamPlayer_1\"") },
             { "counter", new ArgumentModel(4, "string", "\"counter\"") },
             { "flag", new ArgumentModel(5, "string", "\"flag\"") },
             { "comparison", new ArgumentModel(6, "int", "0") },
-            { "waypoint", new ArgumentModel(7, "string", "\"Player_1_Start\"") },
             { "boolean", new ArgumentModel(8, "bool", "true") },
-            { "trigger_area", new ArgumentModel(9, "string", "\"area\"") },
             { "text", new ArgumentModel(10, "string", "\"text\"") },
             { "player", new ArgumentModel(11, "string", "\"Player_1\"") },
-            { "sound", new ArgumentModel(12, "string", "\"sound\"") },
-            { "subroutine", new ArgumentModel(13, "string", "\"script\"") },
-            { "unit", new ArgumentModel(14, "string", "\"unit\"") },
             { "object_type", new ArgumentModel(15, "string", "\"OreNode\"") },
             { "position", new ArgumentModel(16, "position", "map.Vec3D(0, 0, 0)") },
             { "angle", new ArgumentModel(17, "float", "0.0") },
-            { "special_power", new ArgumentModel(30, "string", "\"power\"") },
-            { "science", new ArgumentModel(31, "string", "\"science\"") },
-            { "upgrade", new ArgumentModel(32, "string", "\"upgrade\"") },
         };
 
         private static Dictionary<string, ScriptModel> conditions;
