@@ -18,6 +18,7 @@ namespace CoronaBGMPlayer
         protected readonly MusicManager _manager;
         protected readonly Lua _lua = new Lua();
         private int _disposed;
+        private readonly object _updateLock = new();
         /// <summary>
         /// The manager starts with this single one-second track with id "null" until a real track
         /// list is assigned.
@@ -44,18 +45,21 @@ namespace CoronaBGMPlayer
             _player.SamplesRead += (_, value) =>
             {
                 // The audio thread can still fire after Dispose has released the state machine and
-                // Lua, so updates stop once the flag is set.
-                if (Interlocked.CompareExchange(ref _disposed, 0, 0) != 0)
+                // Lua, so updates stop once the flag is set; the lock lets a running batch finish first.
+                lock (_updateLock)
                 {
-                    return;
+                    if (Interlocked.CompareExchange(ref _disposed, 0, 0) != 0)
+                    {
+                        return;
+                    }
+                    // The remainder is taken and zeroed atomically, then added back, so a concurrent
+                    // batch cannot reuse the same leftover.
+                    var read = Interlocked.Exchange(ref previousRemainder, 0);
+                    long fullTicks = Math.DivRem(value * TimeSpan.TicksPerSecond + read, samplesPerSecond, out read);
+                    Interlocked.Add(ref previousRemainder, read);
+                    TimeSpan.FromTicks(fullTicks);
+                    Update(TimeSpan.FromTicks(fullTicks));
                 }
-                // The remainder is taken and zeroed atomically, then added back, so a concurrent
-                // batch cannot reuse the same leftover.
-                var read = Interlocked.Exchange(ref previousRemainder, 0);
-                long fullTicks = Math.DivRem(value * TimeSpan.TicksPerSecond + read, samplesPerSecond, out read);
-                Interlocked.Add(ref previousRemainder, read);
-                TimeSpan.FromTicks(fullTicks);
-                Update(TimeSpan.FromTicks(fullTicks));
             };
         }
 
@@ -140,7 +144,10 @@ namespace CoronaBGMPlayer
         /// </summary>
         public virtual void Dispose()
         {
-            Interlocked.Exchange(ref _disposed, 1);
+            lock (_updateLock)
+            {
+                Interlocked.Exchange(ref _disposed, 1);
+            }
             _stateMachine.Dispose();
             _player.Dispose();
             _lua.Dispose();

@@ -16,9 +16,9 @@ namespace CoronaBGMPlayer
         /// </summary>
         public static MemoryStream? GetStream(string key)
         {
-            if (allMusics.ContainsKey(key))
+            if (allMusics.TryGetValue(key, out var bytes))
             {
-                return new MemoryStream(allMusics[key], false);
+                return new MemoryStream(bytes, false);
             }
             return null;
         }
@@ -26,7 +26,7 @@ namespace CoronaBGMPlayer
         public static void SetStream(string key, MemoryStream musicStream)
         {
             // Overwrites any existing entry, unlike LoadFromPAKFile.
-            allMusics[key] = musicStream.GetBuffer();
+            allMusics[key] = musicStream.ToArray();
         }
 
         /// <summary>
@@ -37,14 +37,17 @@ namespace CoronaBGMPlayer
         {
             try
             {
-                using var archiveStream = File.Open(filePath, FileMode.Open);
+                using var archiveStream = File.OpenRead(filePath);
                 using var decrypted = MusicStreamCrypto.GetDecryptedStream(archiveStream);
                 using var archive = new ZipArchive(decrypted);
                 foreach (var entry in archive.Entries)
                 {
                     MemoryStream memoryStream = new();
-                    entry.Open().CopyTo(memoryStream);
-                    allMusics.TryAdd(entry.FullName, memoryStream.GetBuffer());
+                    using (var entryStream = entry.Open())
+                    {
+                        entryStream.CopyTo(memoryStream);
+                    }
+                    allMusics.TryAdd(entry.FullName, memoryStream.ToArray());
                 }
             }
             catch

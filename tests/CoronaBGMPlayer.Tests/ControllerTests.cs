@@ -41,11 +41,15 @@ public class ControllerTests
             using var pak = File.Create(Path.Combine(bgm.Folder, "bgm.pak"));
             MusicStreamCrypto.GetEncryptedStream(zip).CopyTo(pak);
         }
+        var toneLength = new FileInfo(tone).Length;
         File.Delete(tone);
+        // Another reader holding the archive open must not keep it from loading.
+        using var reader = File.OpenRead(Path.Combine(bgm.Folder, "bgm.pak"));
 
         bgm.Play("<MusicFile MusicId=\"-PAK-\" Path=\"bgm.pak\" /><MusicFile MusicId=\"a\" Path=\"musics/a.wav\" />" + Bgm.Track("A", "a"));
 
         Bgm.WaitFor(() => bgm.Controller.CurrentPosition > TimeSpan.FromSeconds(0.5));
+        Assert.Equal(toneLength, MusicStreamLibrary.GetStream("musics/a.wav")!.Length);
         Assert.True(bgm.OutputPeak() > 0.7f);
     }
 
