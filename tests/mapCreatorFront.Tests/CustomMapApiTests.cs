@@ -355,6 +355,13 @@ script.begin().setName('added').condition('CONDITION_TRUE').onTrue('NO_OP').ed('
             Assert.Contains("added", changed.playerScriptsList.scriptList[player1].scriptGroups["folder"].scripts.Keys);
             Assert.Equal(File.ReadAllBytes(Path.Combine(workspace.root, "maps", "base", "base_art.tga")),
                 File.ReadAllBytes(Path.Combine(workspace.root, "tmpmap", "changed", "changed_art.tga")));
+
+            // An unchecked entry after a failing one keeps its log.
+            var broken = workspace.write("plugins/script/broken.js", "// broken\n// tips\nundefinedFunction();\n");
+            plugins = JsonSerializer.Serialize(new[] { new { name = "broken", tips = "", path = broken, isChecked = true }, new { name = "change", tips = "", path = plugin, isChecked = false } });
+            result = JsonDocument.Parse(workspace.mapBridge.modifyMap(Path.Combine(workspace.root, "maps", "base"), "failed", plugins)).RootElement;
+            Assert.Equal(GenerateResult.SCRIPT_ERROR, result.GetProperty("code").GetInt32());
+            Assert.Contains("undefinedFunction is not defined (Line 3", result.GetProperty("msg").GetString());
         }
 
         [Fact]
@@ -383,6 +390,13 @@ script.begin().setName('added').condition('CONDITION_TRUE').onTrue('NO_OP').ed('
                 Assert.Equal("Asphalt01", saved.blendTile.textures[saved.blendTile.GetTexture(60, 10)].name);
                 var barracks = Assert.Single(saved.objectList.objectList, o => o.typeName == "AlliedBarracks");
                 Assert.Equal((300f, 700f, "Player_1/teamPlayer_1"), (barracks.position.x, barracks.position.y, barracks.originalOwner.data));
+
+                // An unchecked entry after a failing one keeps its log.
+                var broken = workspace.write("plugins/script/broken.js", "// broken\n// tips\nundefinedFunction();\n");
+                var plugins = JsonSerializer.Serialize(new[] { new { name = "broken", tips = "", path = broken, isChecked = true }, new { name = "other", tips = "", path = broken, isChecked = false } });
+                result = JsonDocument.Parse(workspace.mapBridge.accurateGenerate(image, objects, plugins)).RootElement;
+                Assert.Equal(GenerateResult.SCRIPT_ERROR, result.GetProperty("code").GetInt32());
+                Assert.Contains("undefinedFunction is not defined (Line 3", result.GetProperty("msg").GetString());
 
                 using (var small = new Bitmap(50, 50))
                 {

@@ -118,7 +118,8 @@ namespace mapCreatorFront.Core
             {
                 try
                 {
-                    var format = System.Drawing.Image.FromFile(dialog.FileName).PixelFormat;
+                    System.Drawing.Imaging.PixelFormat format;
+                    using (var image = System.Drawing.Image.FromFile(dialog.FileName)) format = image.PixelFormat;
                     if (format == System.Drawing.Imaging.PixelFormat.Format24bppRgb || format == System.Drawing.Imaging.PixelFormat.Format32bppArgb)
                     {
                         return Result.success(dialog.FileName).toJson();
@@ -146,7 +147,7 @@ namespace mapCreatorFront.Core
                     using (MemoryStream ms = new MemoryStream())
                     {
                         TGASharpLib.TGA file = TGASharpLib.TGA.FromFile(sub);
-                        file.ToBitmap(true).Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                        using (var bitmap = file.ToBitmap(true)) bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                         byte[] arr = ms.GetBuffer().Take((int)ms.Length).ToArray();
                         string strbaser64 = Convert.ToBase64String(arr);
                         return "data:image/png;base64," + strbaser64;
