@@ -179,6 +179,17 @@ namespace MapCreatorCoreLib.Tests
         }
 
         [Fact]
+        public void AreasCountRegionsOf65536CellsAndIdsPast65535()
+        {
+            var steps = new float[256, 256];
+            for (int i = 0; i < steps.Length; i++) steps[i % 256, i / 256] = i;
+
+            Assert.Equal(65536, new Areas(256, 256, new float[256, 256]).areaSizes[1]);
+            var many = new Areas(256, 256, steps);
+            Assert.Equal((65536, 65537), (many[255, 255], many.maxArea));
+        }
+
+        [Fact]
         public void OnlyMiniMapWritesThePreviewsAloneAndSaveToRa3CopiesTheSavedMap()
         {
             var map = new CustomMap("randomMap").getRealMap();

@@ -162,7 +162,7 @@ map.save();");
             Assert.Equal(new[] { "OreNode", "AlliedBarracks", "*Waypoints/Waypoint", "*Waypoints/Waypoint", "*Waypoints/Waypoint" }, objects.Select(o => o.typeName));
             Assert.Equal(("Player_1/teamPlayer_1", 200f, 90f), (objects[1].originalOwner.data, objects[1].position.x, objects[1].angle));
             Assert.Equal(new[] { "keep", "_Waypoint4", "_Waypoint5" }, objects.Skip(2).Select(o => o.waypointName.data));
-            Assert.Equal("route", objects[4].waypointPathLabel1.data);
+            Assert.Equal(("route", "", ""), (objects[4].waypointPathLabel1.data, objects[4].waypointPathLabel2?.data, objects[4].waypointPathLabel3?.data));
             Assert.Equal(500f, objects[4].position.x);
             var area = Assert.Single(saved.triggerAreas.areas);
             Assert.Equal(("zone", 50f), (area.name, area.points[2].y));
@@ -284,10 +284,10 @@ function pair(x, y) { var p = new core.CustomMap.Pair(); p.first = x; p.second =
 terrain.fillPolygon(260, '', pair(20, 10), pair(29, 10), pair(29, 19), pair(20, 19));
 terrain.setCustomMap(map);
 terrain.save();
-logger.log('shapes ' + map.getHeight(5, 14) + ' ' + map.getHeight(15, 15) + ' ' + map.getHeight(25, 5) + ' ' + map.getHeight(0, 19));");
+logger.log('shapes ' + map.getHeight(5, 5) + ' ' + map.getHeight(15, 4) + ' ' + map.getHeight(25, 15) + ' ' + map.getHeight(0, 19));");
 
             Assert.Equal(GenerateResult.SUCCESS, code);
-            // The bitmap's rows are read bottom-up: image row 5 is map row 14. A width of 30 pads each BMP row.
+            // Image (x, y) is map (x, y), though BMP stores rows bottom-up. A width of 30 pads each BMP row.
             Assert.Contains("shapes 300 280 260 120\n", msg);
         }
 

@@ -8,8 +8,8 @@ namespace Assets
     {
         public List<AssetBlock> assets = new List<AssetBlock>();
         /// <summary>
-        /// Only Default and addInstanceIdIfAbsent fill this list. The reading constructor leaves it
-        /// empty, so ids loaded from a file are not seen by containInstanceId.
+        /// Default, the reading constructor and addInstanceIdIfAbsent fill this list, so ids loaded
+        /// from a file are seen by containInstanceId.
         /// </summary>
         List<uint> instanceIdSet = new List<uint>();
 
@@ -23,6 +23,7 @@ namespace Assets
             for(int i = 0; i < assetNumber; i++)
             {
                 assets.Add(new AssetBlock(br));
+                instanceIdSet.Add(assets[^1].id);
             }
 
             CheckParsedSize(br);
@@ -70,7 +71,7 @@ namespace Assets
         public class AssetBlock
         {
             uint type;
-            uint id;
+            internal uint id;
 
             public AssetBlock(uint Type, uint Id) { type = Type; id = Id; }
             public AssetBlock(BinaryReader br)

@@ -145,12 +145,12 @@ namespace Assets
             // World coordinates are divided by 10 and shifted by borderWidth to get pixels.
             int width = Asset.assetContainer!.mapWidth;
             int height = Asset.assetContainer.mapHeight;
-            Brush waypointNameFill = new SolidBrush(Color.FromArgb(192, Color.Gray));
-            Brush waypointFill = new SolidBrush(Color.FromArgb(128, Color.Black));
-            Brush oreNodeFill = new SolidBrush(Color.Purple);
+            using Brush waypointNameFill = new SolidBrush(Color.FromArgb(192, Color.Gray));
+            using Brush waypointFill = new SolidBrush(Color.FromArgb(128, Color.Black));
+            using Brush oreNodeFill = new SolidBrush(Color.Purple);
             if (bitmap is null)
                 bitmap = new Bitmap(width, height);
-            Graphics graphics = Graphics.FromImage(bitmap);
+            using Graphics graphics = Graphics.FromImage(bitmap);
             // Labels count waypoints in list order starting at 1, not by waypointID.
             int index = 1;
             foreach (var obj in this.objectList)
@@ -161,7 +161,8 @@ namespace Assets
                     // y 1000 and border 10, the circle top is 499 - (100 + 15 + 10) = 374.
                     graphics.FillEllipse(waypointNameFill, (obj.position.x / 10f) - 15 + Asset.assetContainer.borderWidth, height - 1 - ((obj.position.y / 10f) + 15 + Asset.assetContainer.borderWidth), 30, 30);
                     graphics.FillEllipse(waypointFill, (obj.position.x / 10f) - 10 + Asset.assetContainer.borderWidth, height - 1 - ((obj.position.y / 10f) + 10 + Asset.assetContainer.borderWidth), 20, 20);
-                    graphics.DrawString((index++).ToString(), new Font("Arial", 12), waypointNameFill, (obj.position.x / 10f) - 8 + Asset.assetContainer.borderWidth, height - 1 - (obj.position.y / 10f) - 9 - Asset.assetContainer.borderWidth);
+                    using Font font = new Font("Arial", 12);
+                    graphics.DrawString((index++).ToString(), font, waypointNameFill, (obj.position.x / 10f) - 8 + Asset.assetContainer.borderWidth, height - 1 - (obj.position.y / 10f) - 9 - Asset.assetContainer.borderWidth);
                 }
                 else if (obj.typeName == "OreNode")
                 {

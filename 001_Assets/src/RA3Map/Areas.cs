@@ -17,9 +17,9 @@ namespace RA3Map
         const int maxAreasCount = (1 << 12);//仅第一次变换高度图时能定义的最大区域数
         private int width;
         private int height;
-        public ushort maxArea;
-        public ushort[] areaSizes;
-        public ushort[,] areas;
+        public int maxArea;
+        public int[] areaSizes;
+        public int[,] areas;
         public bool[,] areaEdges;
         /// <summary>
         /// 最大可连通块，0表示空无
@@ -38,7 +38,7 @@ namespace RA3Map
         /// </summary>
         public List<Direction> FormalDirections = new List<Direction>{ new Direction {x = -1, y = 0 },
             new Direction {x = 0, y = -1 }, new Direction {x = 1, y = 0 }, new Direction {x = 0, y = 1 } };
-        public ushort this[int x, int y]
+        public int this[int x, int y]
         {
             get => areas[x, y];
         }
@@ -52,9 +52,9 @@ namespace RA3Map
             // Every cell starts in void, and maxArea 1 means there are no real regions yet.
             this.width = width;
             this.height = height;
-            this.areas = new ushort[width, height];
+            this.areas = new int[width, height];
             this.areaEdges = new bool[width, height];
-            this.areaSizes = new ushort[1];//存在0void块
+            this.areaSizes = new int[1];//存在0void块
             this.maxArea = 1;//实际区域数加一
         }
         /// <summary>
@@ -71,11 +71,11 @@ namespace RA3Map
             this.width = width;
             this.height = height;
             this.areaEdges = new bool[width, height];
-            this.areas = new ushort[width, height];
-            List<ushort> sizes = new List<ushort>(1024);
+            this.areas = new int[width, height];
+            List<int> sizes = new List<int>(1024);
             sizes.Add(0);//void的索引为0
             int areaCount = 0;
-            ushort area = 1;
+            int area = 1;
             // Scans row by row. Each cell not yet assigned seeds a breadth-first flood fill that
             // only takes neighbours of exactly equal height, so any height difference at all
             // splits regions.
@@ -156,7 +156,7 @@ namespace RA3Map
         /// early once either count exceeds maxDifferent, and the results are then partial.
         /// </summary>
         public int CountDifferentArea(Vec2D p1, Vec2D p2, float rectHalfWidth,
-            ushort area, out int outOfBound, out int totalChecked, int maxDifferent)
+            int area, out int outOfBound, out int totalChecked, int maxDifferent)
         {
             int res = 0;
             totalChecked = 0;
@@ -200,7 +200,7 @@ namespace RA3Map
         /// <param name="x"></param>
         /// <param name="y"></param>
         /// <param name="area"></param>
-        public void ChangeArea(int x, int y, ushort area)
+        public void ChangeArea(int x, int y, int area)
         {
             // Moves one cell's count from its old region to the new one. area must be below
             // areaSizes.Length.

@@ -233,7 +233,7 @@ namespace RA3Map
 
 		private void assignAccurateInfo()
 		{
-			Image img = Image.FromFile(MapConfig.accurateInfoImage);
+			using Image img = Image.FromFile(MapConfig.accurateInfoImage);
 			// Both sides must be from 100 to 2000 pixels inclusive. The map name becomes the image
 			// file name without its extension.
 			if (img.Width is >= 100 and <= 2000 && img.Height is >= 100 and <= 2000)
@@ -416,7 +416,8 @@ namespace RA3Map
 			if (generateMinimap)
 			{
 				generateMiniMap(minimapFilePath);
-				getPreviewWithObject().Save(Path.Combine(folderPath, name + "_withObj.tga"),
+				using Bitmap preview = getPreviewWithObject();
+				preview?.Save(Path.Combine(folderPath, name + "_withObj.tga"),
 
 					ImageFormat.Png);
 			}
@@ -460,7 +461,8 @@ namespace RA3Map
 				string minimapFilePath = Path.Combine(folderPath, MapConfig.mapName + "_art.tga");
 				if (File.Exists(minimapFilePath))
 				{
-					return MiniMapUtil.drawObjectsToMiniMap(new Bitmap(Image.FromFile(minimapFilePath)),
+					using Image art = Image.FromFile(minimapFilePath);
+					return MiniMapUtil.drawObjectsToMiniMap(new Bitmap(art),
 						objectList);
 				}
 				else
@@ -564,7 +566,8 @@ namespace RA3Map
 			Directory.CreateDirectory(folderPath);
 
 			generateMiniMap(Path.Combine(folderPath, MapConfig.mapName + "_art.tga"));
-			getPreviewWithObject().Save(Path.Combine(folderPath, MapConfig.mapName + "_withObj.tga"), ImageFormat.Png);
+			using Bitmap preview = getPreviewWithObject();
+			preview?.Save(Path.Combine(folderPath, MapConfig.mapName + "_withObj.tga"), ImageFormat.Png);
 		}
 
 		public MapGenerator getMapGenerator()
@@ -595,7 +598,7 @@ namespace RA3Map
 				Directory.Delete(tmpPath, true);
 			}
 			// Partial parsing must be on before Load so only the listed assets are parsed. It is
-			// turned off again after the copy is saved.
+			// turned off again when this returns or throws.
 			ParseConfig.partialParse = true;
 
 			ParseConfig.parseAssetNames = new List<string>()
@@ -610,22 +613,28 @@ namespace RA3Map
 				"HeightMapData",
 				"AssetList"
 			};
-			Load(Path.Combine(IOUtility.RA3MapFolder, originalMaName, originalMaName + ".map"));
+			try
+			{
+				Load(Path.Combine(IOUtility.RA3MapFolder, originalMaName, originalMaName + ".map"));
 			
-			invokeCode?.Invoke();
+				invokeCode?.Invoke();
 			
-			// No preview is generated here. The original art file is copied instead, preferring
-			// "_art.tga" over ".tga".
-			SaveToTmp(false);
+				// No preview is generated here. The original art file is copied instead, preferring
+				// "_art.tga" over ".tga".
+				SaveToTmp(false);
 
-			if (File.Exists(Path.Combine(IOUtility.RA3MapFolder, originalMaName, originalMaName + "_art.tga")))
-			{
-				File.Copy(Path.Combine(IOUtility.RA3MapFolder, originalMaName, originalMaName + "_art.tga"), Path.Combine(tmpPath, MapConfig.mapName + "_art.tga"));
-			}else if (File.Exists(Path.Combine(IOUtility.RA3MapFolder, originalMaName, originalMaName + ".tga")))
-			{
-				File.Copy(Path.Combine(IOUtility.RA3MapFolder, originalMaName, originalMaName + ".tga"), Path.Combine(tmpPath, MapConfig.mapName + "_art.tga"));
+				if (File.Exists(Path.Combine(IOUtility.RA3MapFolder, originalMaName, originalMaName + "_art.tga")))
+				{
+					File.Copy(Path.Combine(IOUtility.RA3MapFolder, originalMaName, originalMaName + "_art.tga"), Path.Combine(tmpPath, MapConfig.mapName + "_art.tga"));
+				}else if (File.Exists(Path.Combine(IOUtility.RA3MapFolder, originalMaName, originalMaName + ".tga")))
+				{
+					File.Copy(Path.Combine(IOUtility.RA3MapFolder, originalMaName, originalMaName + ".tga"), Path.Combine(tmpPath, MapConfig.mapName + "_art.tga"));
+				}
 			}
-			ParseConfig.partialParse = false;
+			finally
+			{
+				ParseConfig.partialParse = false;
+			}
 		}
 	}
 }

@@ -302,7 +302,7 @@ namespace RA3Map
                     {
                         maxElevation = heightMap[x, y];
                     }
-                    else if (heightMap[x, y] < minElevation)
+                    if (heightMap[x, y] < minElevation)
                     {
                         minElevation = heightMap[x, y];
                     }
@@ -595,7 +595,7 @@ namespace RA3Map
 
         void createHeightMapWithNoise()
         {
-            noiseMap = PerlineNoise.NoiseMap(mapWidth, mapHeight, landMapDetailLevel);
+            noiseMap = PerlineNoise.NoiseMap(mapWidth, mapHeight, mapType is GeneratorMapType.Islands or GeneratorMapType.TournamentWater ? waterMapDetailLevel : landMapDetailLevel);
             for (int y = 0; y < mapHeight; y++)
             {
                 for (int x = 0; x < mapWidth; x++)
@@ -670,7 +670,7 @@ namespace RA3Map
 
                 int width = (int)(location.x / 10);
                 int height = (int)(location.y / 10);
-                ushort area = areas.areas[(int)(location.x / 10), (int)(location.y / 10)];
+                int area = areas.areas[(int)(location.x / 10), (int)(location.y / 10)];
 
                 // Only areas that received at least one ramp are accepted when onMainLand is set.
                 if (onMainLand && areaRamps[areas[width, height]] < 1)
@@ -787,7 +787,7 @@ namespace RA3Map
 
                     int width = (int)(location.x / 10);
                     int height = (int)(location.y / 10);
-                    ushort area = areas.areas[(int)(location.x / 10), (int)(location.y / 10)];
+                    int area = areas.areas[(int)(location.x / 10), (int)(location.y / 10)];
 
                     // A continue in this do-while still evaluates the loop condition, so rejected
                     // candidates use up the shared list.
@@ -849,10 +849,10 @@ namespace RA3Map
                 if (pass)
                 {
                     // The facing is a multiple of 90 degrees offset by 45, in radians.
-                    double direction = NativeRandom.nextInt(3) * Math.PI / 2 + Math.PI / 4;
+                    double direction = NativeRandom.nextInt(4) * Math.PI / 2 + Math.PI / 4;
                     int width = (int)point.x / 10;
                     int height = (int)point.y / 10;
-                    ushort area = areas[width, height];
+                    int area = areas[width, height];
                     // The footprint runs from 8 cells behind to 26 cells ahead along the facing,
                     // with half width 8. It must lie wholly inside one area and inside the map.
                     Vec2D p1 = new Vec2D(+26, 0).Rotate(direction) + point / 10;

@@ -39,7 +39,8 @@ namespace RMGlib.Core
             // The SVG width and height are truncated to whole pixels.
             using (var bitmap = new Bitmap((int)svgDocument.Width.Value, (int)svgDocument.Height.Value ,PixelFormat.Format16bppRgb565))
             {
-                svgDocument.RenderElement(SvgRenderer.FromImage(bitmap));
+                using var renderer = SvgRenderer.FromImage(bitmap);
+                svgDocument.RenderElement(renderer);
                 // Writes the render to svgTest.png in the working directory.
                 bitmap.Save("svgTest.png",ImageFormat.Png);
             }

@@ -56,7 +56,8 @@ namespace RMGlib.Core
         public void fillCircle(float x, float y, float r,int terrainHeight,string texture)
         {
 
-            graphics.FillEllipse(new SolidBrush(colorGuard(terrainHeight)),x-r,y-r,r*2,r*2);
+            using SolidBrush fill = new SolidBrush(colorGuard(terrainHeight));
+            graphics.FillEllipse(fill,x-r,y-r,r*2,r*2);
         }
 
         public void fillEllipse(float x,float y,float width,float height, float r, int terrainHeight, string texture)
@@ -89,11 +90,11 @@ namespace RMGlib.Core
             }
 
             //存储随后的像素值
-            // Each BMP row is padded to a multiple of four bytes.
+            // Each BMP row is padded to a multiple of four bytes, and the rows are stored bottom-up.
             int stride = (bitmap.Width * 3 + 3) / 4 * 4;
             for (int i=0;i<bitmap.Width*bitmap.Height*3;i+=3)
             {
-                int p = i/3/bitmap.Width*stride + i/3%bitmap.Width*3;
+                int p = (bitmap.Height-1-i/3/bitmap.Width)*stride + i/3%bitmap.Width*3;
                 // BMP stores each pixel as blue, green, red, so this rebuilds colorGuard's
                 // packing. Pixel index i/3 becomes x = index % width and y = index / width. With
                 // width 4, i = 15 gives (1, 1).

@@ -26,7 +26,8 @@ namespace RMGlib.Core.Utility
         {
             // Both arrays must be at least as large as the info image in each dimension, or
             // indexing throws.
-            System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(System.Drawing.Image.FromFile(MapConfig.accurateInfoImage));
+            using System.Drawing.Image image = System.Drawing.Image.FromFile(MapConfig.accurateInfoImage);
+            System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(image);
             for (int x=0;x<bitmap.Width;x++)
             {
                 for (int y = 0; y < bitmap.Height; y++)
