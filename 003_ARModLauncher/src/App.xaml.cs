@@ -625,13 +625,11 @@ namespace ARModLauncher
         /// </summary>
         private static MessageBoxResult DefaultGuiMessageBoxService(AutoFixInfo autoFixInfo, Window? owner, MessageBoxImage icon, MessageBoxButton button)
         {
-            if (owner is null)
-                owner = Current?.MainWindow;
-
             try
             {
+                // MainWindow is read on the dispatcher's thread, as it can only be read there.
                 var ret = Current?.Dispatcher is not null
-                    ? Current.Dispatcher.Invoke(() => owner == null
+                    ? Current.Dispatcher.Invoke(() => (owner ??= Current.MainWindow) == null
                         ? CreateMessageWindow(autoFixInfo)
                         : CreateMessageWindow(autoFixInfo, owner)
                     )

@@ -181,10 +181,11 @@ internal class EntryPoint
         {
             using Mutex mutex = new(true, mutexName, out var createNew);
             // Wait up to 10 s for the previous instance to release the mutex, then proceed either
-            // way. This mutex is disposed before the real check.
+            // way; an instance that exits without releasing it leaves it abandoned, which counts as
+            // released. This mutex is disposed before the real check.
             if (!createNew)
             {
-                mutex.WaitOne(10000);
+                try { mutex.WaitOne(10000); } catch (AbandonedMutexException) { }
             }
         }
 

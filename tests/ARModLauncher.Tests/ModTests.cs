@@ -91,6 +91,7 @@ public class ModTests : IDisposable
         Assert.Equal(["Test_1.0", "Armor Rush_1.5", "Armor Rush_1.4"], data.AllMods.Select(mod => mod.ModFullName));
         Assert.Equal([false, true, false], data.AllMods.Select(mod => mod.IsNewFile));
         Assert.Equal(["Test_0.9m", "Armor Rush_1.5m"], data.AllWBMods.Select(mod => mod.ModFullName));
+        Assert.Equal("Test_0.9m", _config.SelectedWBModName);
         Assert.Equal(["Armor Rush_1.5"], data.AllARCratesSupportVersions);
         Assert.Equal(["Armor Rush_1.4"], data.AllARCampaignSupportVersions);
         var launchMod = data.SelectedLaunchMod!;
@@ -229,6 +230,10 @@ public class ModTests : IDisposable
         Assert.Equal($"C:\\WB\\WorldBuilder.exe -x \"--modConfig={wbMod.ModSkudefFilePath}\"", answer.NewArguments);
         Assert.Equal("game-licence", answer.GameLicense);
     }
+
+    [Fact]
+    public async Task Missing_required_file_fails_verification() =>
+        Assert.False(await Experimental.IntegrityVerifier.VerifyFile(new(Path.Combine(_root, "missing.dll"), 0, 0, true), Experimental.IntegrityVerifier.Mode.Fast));
 
     [Fact]
     public async Task LaunchModAsync_starts_the_game_with_the_temporary_skudef()

@@ -1,8 +1,11 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using ARModLauncher.BackgroundTasks;
 using ARModLauncher.Models;
+using ARModLauncher.ViewModels;
 
 namespace ARModLauncher.Tests;
 
@@ -120,6 +123,22 @@ public class StartupTests : IDisposable
         Assert.Equal(InitResult.NotAuthorized, result);
         Assert.False(AppData.OnlineData.IsConnectedToInternet);
         Assert.Equal("Saved news", AppData.OnlineData.NewsTitle);
+    }
+
+    [Fact]
+    public async Task MainClientTakesTheOnlineDataThatInitializationDownloaded()
+    {
+        new OnlineData { NewsTitle = "Saved news" }.Save(AppData.OnlineDataPath);
+        AppData.Initialize();
+        using var server = new VersionInfoServer("""{"NewsTitle":"Online news"}""");
+        AppData.ApiUrl = server.Url;
+        // Built without its constructor, which needs the running WPF application.
+        var client = (MainClient)RuntimeHelpers.GetUninitializedObject(typeof(MainClient));
+        client.initQueue = new();
+
+        await (Task)typeof(MainClient).GetMethod("InitializeApp", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(client, null)!;
+
+        Assert.Equal("Online news", client.OnlineData.NewsTitle);
     }
 
     private static int FreePort()

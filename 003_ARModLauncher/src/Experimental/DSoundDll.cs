@@ -75,11 +75,12 @@ namespace ARModLauncher.Experimental
         }
 
         /// <summary>
-        /// When setup reports true, a task that is already running is left as it is.
+        /// When setup reports true, a task that is already running is left as it is; with none
+        /// running, one is started.
         /// </summary>
         public async Task<bool> EnsureAvailaible(bool notifyWhenMissingFile)
         {
-            if (!await DSoundDllInstaller.SetUpDSoundDll(notifyWhenMissingFile))
+            if (await DSoundDllInstaller.SetUpDSoundDll(notifyWhenMissingFile) && !Available)
             {
                 await Start(false);
             }
@@ -133,9 +134,9 @@ namespace ARModLauncher.Experimental
                     {
                         await oldTask;
                     }
-                    catch (OperationCanceledException)
+                    catch (Exception)
                     {
-                        // ignore when old task got cancelled.
+                        // ignore when old task got cancelled, or faulted: Start has logged its fault.
                     }
                 }
             }
@@ -230,7 +231,7 @@ namespace ARModLauncher.Experimental
                     taskSource.TrySetException(new Exception($"{nameof(timeout)} is true"));
                     return;
                 }
-                taskSource.SetResult();
+                taskSource.TrySetResult();
             }, null, -1, true);
             try
             {

@@ -60,9 +60,9 @@ internal static class IntegrityVerifier
 
   public static async Task<bool> VerifyFile(HashRecord record, Mode mode, CancellationToken cancel = default)
   {
-    // A missing optional file passes, while a required one still goes on to be hashed.
-    if (!File.Exists(record.Path) && !record.IsFileRequired)
-      return true;
+    // A missing optional file passes, while a missing required one fails.
+    if (!File.Exists(record.Path))
+      return !record.IsFileRequired;
 
     uint expected = mode switch
     {

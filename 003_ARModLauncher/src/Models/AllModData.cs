@@ -196,7 +196,16 @@ internal partial class AllModData : INotifyPropertyChanged
     public ModFile? SelectedWBMod
     {
         get => _SelectedWBMod;
-        set => _SelectedWBMod = value;
+        set
+        {
+            if (Equals(_SelectedWBMod, value))
+                return;
+            _SelectedWBMod = value;
+            OnPropertyChanged();
+            if (LauncherConfig != null)
+                LauncherConfig.SelectedWBModName =
+                    value == null ? string.Empty : value.ModFullName;
+        }
     }
 
     public IReadOnlyList<SkyBoxFile> AllSkyBoxes

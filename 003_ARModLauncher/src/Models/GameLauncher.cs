@@ -38,13 +38,15 @@ namespace ARModLauncher.Models
 
         public static void StartInjectExtraDll()
         {
-            InjectTask = Task.Run(() =>
+            // The task is stored before it starts, so the loop below always sees its own run.
+            Task task = null;
+            task = new Task(() =>
             {
                 App.Log("InjectExtraDllTask started.");
                 var attempt = 60;
                 // The loop stops early once InjectTask no longer refers to this run. With 60
                 // attempts and a 1 s sleep, it waits about a minute for the game process.
-                var runningTask = InjectTask; // In case waiting timed out but the target window is finally present
+                var runningTask = task; // In case waiting timed out but the target window is finally present
                 while (InjectTask != null && InjectTask == runningTask && attempt > 0)
                 {
                     Injector.TryGetEasyHook();
@@ -64,8 +66,11 @@ namespace ARModLauncher.Models
                 }
                 App.Log("InjectExtraDllTask failed, timed out.");
             });
-            // Clears the field when this run ends, whether it injected or timed out.
-            InjectTask.ContinueWith(_ => InjectTask = null);
+            InjectTask = task;
+            task.Start(TaskScheduler.Default);
+            // Clears the field when this run ends, whether it injected or timed out, unless a newer
+            // run has replaced it.
+            task.ContinueWith(t => { if (InjectTask == t) InjectTask = null; });
         }
 
         public static string GetComputedLaunchArguments()

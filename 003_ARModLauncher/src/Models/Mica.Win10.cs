@@ -128,7 +128,7 @@ namespace ARModLauncher.Models
 
 			switch (buildNumber)
 			{
-				case > Min21h2Limit and < MicaBuildLimitInclued:
+				case > Min21h2Limit and <= MicaBuildLimitInclued:
 					EnableMicaBeta((HwndSource)sender);
 					break;
 				case >= MicaBuildLimitExclued:

@@ -11,9 +11,9 @@ internal static class FsUtils {
 
     /// <summary>
     /// Fields are marshalled in declaration order as the shell32 structure, so their order and
-    /// types must not change.
+    /// types must not change. The default packing matches the 64-bit structure.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 2)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     struct SHFILEOPSTRUCT {
         public IntPtr hwnd;            // 父窗口
         public FO_Func wFunc;          // 操作

@@ -355,10 +355,10 @@ class MainClient : OptionProxy
 
     async Task InitializeApp()
     {
-        // Captured before App.InitializeAsync, so OnlineData gets the value from entry, not any
-        // value replaced while that call runs.
-        var onlineData = AppData.OnlineData;
+        // Read after App.InitializeAsync, so OnlineData gets the data that call loaded or
+        // refreshed.
         await App.InitializeAsync(initQueue);
+        var onlineData = AppData.OnlineData;
 
         OnlineData = onlineData;
 

@@ -696,6 +696,7 @@ namespace ARModLauncher.ViewModels
 
                 Bgm.Weight = value;
                 RaisePropertyChanged(nameof(BgmWeight));
+                MusicVolume = CalculateVolume();
             }
         }
 

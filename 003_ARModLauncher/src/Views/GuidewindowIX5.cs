@@ -101,7 +101,8 @@ namespace ARModLauncher.Views
 
         public void SkipAllPage()
         {
-            // _pageIndex isn't updated here, so later Next and Prev count from the earlier page.
+            // _pageIndex moves to the last page too, so later Next and Prev count from it.
+            _pageIndex = _pageCount;
             Navigate("GuidePage6");
         }
 

@@ -42,8 +42,8 @@ namespace ARModLauncher.Views
             var postData = JsonSerializer.Serialize(new { qq = textBoxAccount.Text, psw = textBoxPassword.Password, uuid = _uuid });
             var result = await NetUtils.ApiPostAsync(api, postData);
 
-            // The result is shown whatever it is, and the launcher then restarts.
-            Growl.InfoGlobal(new GrowlInfo() { ShowDateTime = true, ShowCloseButton = true, Message = $"Result: {result}" });
+            // The result is shown whatever it is, and the launcher restarts once it is closed.
+            App.ShowMessageBox($"Result: {result}", Panuon.UI.Silver.MessageBoxIcon.Info);
             Application.Current.Shutdown();
             // DelayedStart makes the new process wait for this one's mutex.
             EntryPoint.Restart(

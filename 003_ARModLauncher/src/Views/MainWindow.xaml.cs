@@ -230,12 +230,12 @@ namespace ARModLauncher.Views
                 {
                     using (var client = new HttpClient())
                     {
-                        var response = client.GetAsync(downloadURL).Result;
+                        var response = await client.GetAsync(downloadURL);
 
                         if (response.IsSuccessStatusCode)
                         {
                             using (var fileStream = File.Create(localPath))
-                                response.Content.ReadAsStreamAsync().Result.CopyTo(fileStream);
+                                (await response.Content.ReadAsStreamAsync()).CopyTo(fileStream);
                         }
                     }
                 }
@@ -295,7 +295,8 @@ namespace ARModLauncher.Views
                         {
                             bitmap = new BitmapImage();
                             bitmap.BeginInit();
-                            bitmap.CacheOption = BitmapCacheOption.None;
+                            // OnLoad decodes the whole image in EndInit, before the stream is disposed.
+                            bitmap.CacheOption = BitmapCacheOption.OnLoad;
                             bitmap.StreamSource = stream;
                             bitmap.EndInit();
                             bitmap.Freeze();

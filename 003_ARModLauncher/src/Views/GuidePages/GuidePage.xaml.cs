@@ -45,7 +45,7 @@ public partial class GuidePage1 : BasePage
         IsUIEnabled = false;
         DataContext = this;
         // Non-Chinese text uses 28 instead of the XAML default of 32.
-        if (Thread.CurrentThread.CurrentCulture.Name != "zh-CN") WelcomeBackText.FontSize = 28;
+        if (!IsChinese()) WelcomeBackText.FontSize = 28;
 
         if (!IsChinese())
         {
@@ -126,7 +126,7 @@ public partial class GuidePage2 : BasePage
         
         TextRange range = new(ReadmeTextBox.Document.ContentStart, ReadmeTextBox.Document.ContentEnd);
 
-        using FileStream fStream = new(path, FileMode.OpenOrCreate);
+        using FileStream fStream = new(path, FileMode.Open);
         range.Load(fStream, DataFormats.Rtf);
     }
 
@@ -320,6 +320,7 @@ public partial class GuidePage3 : BasePage
                 // Every recheck of a Steam install ticks the box again, including each edit of the
                 // path text.
                 CheckBoxSteamAppID.IsChecked = true;
+                AppData.LauncherConfig.UseDSoundDll = false;
             }
             else if (Ra3Utils.DoesRA3NeedDSoundDll(GamePath))
             {
@@ -338,6 +339,7 @@ public partial class GuidePage3 : BasePage
                 BorderText = Properties.Resources.XAMLGuideStep2BorderTextSuccess;
                 Border.Style = ResourceHelper.GetResource<Style>("BorderTipSuccess");
                 CheckBoxSteamAppID.Visibility = Visibility.Hidden;
+                AppData.LauncherConfig.UseDSoundDll = false;
             }
 
             // Next is enabled only through CanContinue, so only a valid path can be saved.
