@@ -13,7 +13,7 @@ using Jint.Native;
 using Jint.Native.Object;
 using Jint.Runtime.Interop;
 using Microsoft.Web.WebView2.Wpf;
-using ParserException = Acornima.ParseErrorException;
+using Acornima;
 using System.Linq.Expressions;
 using Jint.Runtime;
 using RA3Map;
@@ -62,7 +62,7 @@ namespace mapCreatorFront.Core
             {
                 engine.Execute("function main() { " + code + "} \n main()");
             }
-            catch (ParserException e)
+            catch (ParseErrorException e)
             {
                 isSucc = false;
                 scriptLogUtil.log($"{e.Error} (Line {e.LineNumber}, Column {e.Column}), -> {ReadLine(code, e.LineNumber)})");
@@ -196,7 +196,7 @@ namespace mapCreatorFront.Core
                             {
                                 engine.Execute("function main() { " + code + "} \n main()");
                         }
-                            catch (ParserException e)
+                            catch (ParseErrorException e)
                             {
                                 isSucc = false;
                                 scriptLogUtil.log($"{e.Error} (Line {e.LineNumber}, Column {e.Column}), -> {ReadLine(code, e.LineNumber)})");
@@ -250,7 +250,7 @@ namespace mapCreatorFront.Core
                             {
                             engine.Execute("function main() { " + code + "} \n main()");
                         }
-                            catch (ParserException e)
+                            catch (ParseErrorException e)
                             {
                                 isSucc = false;
                                 scriptLogUtil.log($"{e.Error} (Line {e.LineNumber}, Column {e.Column}), -> {ReadLine(code, e.LineNumber)})");
@@ -302,7 +302,7 @@ namespace mapCreatorFront.Core
                              {
                                  engine.Execute("function main() { " + code + "} \n main()");
                              }
-                             catch (ParserException e)
+                             catch (ParseErrorException e)
                              {
                                  isSucc = false;
                                  scriptLogUtil.log($"{e.Error} (Line {e.LineNumber}, Column {e.Column}), -> {ReadLine(code, e.LineNumber)})");
