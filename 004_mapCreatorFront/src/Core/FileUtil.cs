@@ -113,8 +113,7 @@ namespace mapCreatorFront.Core
             var dialog = new Microsoft.Win32.OpenFileDialog();
             dialog.FileName = "Document";
             dialog.Filter = "(*.png,*.jpg)|*.png;*.jpg";
-            var r = dialog.ShowDialog();
-            if (r == true)
+            if (dialog.ShowDialog() == true)
             {
                 try
                 {
@@ -149,8 +148,7 @@ namespace mapCreatorFront.Core
                         TGASharpLib.TGA file = TGASharpLib.TGA.FromFile(sub);
                         using (var bitmap = file.ToBitmap(true)) bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                         byte[] arr = ms.GetBuffer().Take((int)ms.Length).ToArray();
-                        string strbaser64 = Convert.ToBase64String(arr);
-                        return "data:image/png;base64," + strbaser64;
+                        return "data:image/png;base64," + Convert.ToBase64String(arr);
                     }
                 }
                 else
@@ -170,8 +168,7 @@ namespace mapCreatorFront.Core
             dialog.FileName = "Document";
             dialog.DefaultExt = ".txt";
             dialog.Filter = "TXT file (.txt)|*.txt";
-            var r = dialog.ShowDialog();
-            if (r == true)
+            if (dialog.ShowDialog() == true)
             {
                 return Result.success(dialog.FileName).toJson();
             }
