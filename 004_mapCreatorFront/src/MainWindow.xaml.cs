@@ -18,13 +18,13 @@ namespace mapCreatorFront
             var env = await CoreWebView2Environment.CreateAsync(null, null, options);
 
             await webView.EnsureCoreWebView2Async(env);
-            webView.CoreWebView2.WebMessageReceived += UpdateAddressBar;
+            webView.CoreWebView2.WebMessageReceived += OnWebMessageReceived;
             
             webView.CoreWebView2.Navigate("file:///" + Directory.GetCurrentDirectory() + "/h5/index.html");
             mapBridge.init(webView);
             webView.CoreWebView2.AddHostObjectToScript("fileUtil", new FileUtil());
         }
-        void UpdateAddressBar(object sender,CoreWebView2WebMessageReceivedEventArgs args)
+        void OnWebMessageReceived(object sender,CoreWebView2WebMessageReceivedEventArgs args)
         {
             try
             {
