@@ -1,4 +1,4 @@
-// Namespaces that first-commit files import with `using` lines. Only RMGlib.Core.Assets holds a
+// Namespaces that files of this library import with `using` lines. Only RMGlib.Core.Assets holds a
 // type: the base of Assets.Object that `Assets.Object` binds to inside the RMGlib.Core namespaces.
 
 namespace RA3Map.Assets
