@@ -30,7 +30,7 @@ namespace Assets
         /// </summary>
         protected override void SaveData(BinaryWriter bw)
         {
-            bw.Write(enabled ? (int)1 : (int)0);
+            bw.Write(enabled ? 1 : 0);
             bw.Write(start);
             bw.Write(end);
 

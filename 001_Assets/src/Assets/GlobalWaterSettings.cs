@@ -33,7 +33,7 @@ namespace Assets
         /// </summary>
         protected override void SaveData(BinaryWriter bw)
         {
-            bw.Write(reflection ? (int)1 : (int)0);
+            bw.Write(reflection ? 1 : 0);
             bw.Write(reflectionPlaneZ);
         }
 

@@ -623,7 +623,7 @@ namespace RA3Map
 
                                 height2 = heightVals[i - 1] + (float)heightInterpolation * (heightVals[i] - heightVals[i - 1]);
                             }
-                            heightMap[x, y] = (float)height2;
+                            heightMap[x, y] = height2;
                             // Texture index i matches heightTextures[i-1], because of the grid
                             // texture at index 0.
                             tileMap[x, y] = blendTileData.GetTile(x, y, i);
@@ -1112,7 +1112,7 @@ namespace RA3Map
 
         void GenerateTestMap()
         {
-            noiseMap = PerlineNoise.NoiseMap(mapWidth, mapHeight, (int)landMapDetailLevel);
+            noiseMap = PerlineNoise.NoiseMap(mapWidth, mapHeight, landMapDetailLevel);
             for (int y = 0; y < mapHeight; y++)
                 for (int x = 0; x < mapWidth; x++)
                 {

@@ -310,8 +310,8 @@ namespace RMGlib.Core
             var writer = new BinaryWriter(File.Create("test2.tga"));
 
             writer.Write(0x00020000);
-            writer.Write((int)0);
-            writer.Write((int)0);
+            writer.Write(0);
+            writer.Write(0);
             short width = (short)bitmap.Width;
             short height = (short)bitmap.Height;
             writer.Write(width);

@@ -715,10 +715,10 @@ namespace RMGlib.Core
                     var direction = BlendDirection.Right;
                     var left = blendTile.GetTexture(i - 1, j);
                     var right = blendTile.GetTexture(i + 1, j);
-                    var bottom = blendTile.GetTexture((int)i, (int)j + 1);
-                    var top = blendTile.GetTexture((int)i, (int)j - 1);
+                    var bottom = blendTile.GetTexture(i, j + 1);
+                    var top = blendTile.GetTexture(i, j - 1);
 
-                    var cur = blendTile.GetTexture((int)i, (int)j);
+                    var cur = blendTile.GetTexture(i, j);
 
 
                     var lb = blendTile.GetTexture(i - 1, j + 1);

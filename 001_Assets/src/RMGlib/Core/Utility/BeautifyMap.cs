@@ -48,7 +48,7 @@ namespace RMGlib.Core.Utility
         private bool terrainAboveWater(int positionX, int positionY)
         {
             // Strictly greater, so terrain exactly at water height does not count as above water.
-            return assetContainer.heightMap.elevations[positionX, positionY].CompareTo((float)waterHeight) > 0;
+            return assetContainer.heightMap.elevations[positionX, positionY].CompareTo(waterHeight) > 0;
         }
 
         private static bool isOre(Assets.Object o)
