@@ -22,21 +22,18 @@ namespace Assets
         public TriggerArea(BinaryReader br)
         {
             name = IOUtility.ReadString(br);
-            short c = br.ReadInt16();
-            if (c != 0)
+            short reserved = br.ReadInt16();
+            if (reserved != 0)
                 LogUtil.WriteLine("!\t Asset: TriggerArea expected short 0");
             id = br.ReadInt32();
             int pointnumber = br.ReadInt32();
             points = new Vec2D[pointnumber];
             for (int j = 0; j < points.Length; j++)
             {
-                // 有引用
-                ref var p = ref points[j];
-                // Writing through the ref fills the array element itself.
-                p = new Vec2D(br);
+                points[j] = new Vec2D(br);
             }
-            int a3 = br.ReadInt32();
-            if (a3 != 0)
+            int trailer = br.ReadInt32();
+            if (trailer != 0)
                 LogUtil.WriteLine("!\t Asset: TriggerArea expected int 0");
         }
         /// <summary>
