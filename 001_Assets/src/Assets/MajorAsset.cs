@@ -32,7 +32,7 @@ namespace Assets
         /// <summary>
         /// Raw body bytes of a chunk that is kept unparsed.
         /// </summary>
-        protected byte[] aj;
+        protected byte[] rawData;
         /// <summary>
         /// Properties keyed by name.
         /// </summary>

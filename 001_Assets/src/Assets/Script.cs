@@ -155,15 +155,15 @@ namespace Assets
                 orCondition.Register(assetContainer);
             }
 
-            int removedIndex = Asset.assetContainer.nameIDs["ScriptAction"];
+            int actionID = Asset.assetContainer.nameIDs["ScriptAction"];
             foreach (ScriptContent action in scriptActionTrues) {
-                action.ID = removedIndex;
+                action.ID = actionID;
                 action.Register(assetContainer);
             }
 
-            removedIndex = Asset.assetContainer.nameIDs["ScriptActionFalse"] ;
+            actionID = Asset.assetContainer.nameIDs["ScriptActionFalse"] ;
             foreach (ScriptContent action in scriptActionFalses) {
-                action.ID = removedIndex;
+                action.ID = actionID;
                 action.Register(assetContainer);
             }
         }

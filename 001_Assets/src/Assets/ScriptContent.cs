@@ -27,15 +27,15 @@ namespace Assets
         }
         public ScriptContent(BinaryReader br) : base(br) {
             contentType = br.ReadInt32();
-            int fourC = br.ReadInt32();
+            int key = br.ReadInt32();
             // The packed int keeps the sub-asset type in the low byte and the name index in the
             // bits above it. For example, type 3 with index 5 gives 5 * 256 + 3 = 1283.
-            subAssetType = (SubAsset.SubAssetType)(byte)(fourC & 0xFF);
-            nameIndex = (fourC >> 8);
+            subAssetType = (SubAsset.SubAssetType)(byte)(key & 0xFF);
+            nameIndex = (key >> 8);
             // First throws when the name index is not registered.
             contentName = Asset.assetContainer.nameIDs.First(item => (item.Value == nameIndex)).Key;
-            uint NumberArgument = br.ReadUInt32();
-            for (int i = 0; i < NumberArgument; i++) {
+            uint argumentCount = br.ReadUInt32();
+            for (int i = 0; i < argumentCount; i++) {
                 arguments.Add(new ScriptArgument(br));
             }
 

@@ -10,7 +10,7 @@ namespace Assets
         /// </summary>
         public UnknownMajorAsset(BinaryReader br) : base(br)
         {
-            aj = br.ReadBytes(dataSize);
+            rawData = br.ReadBytes(dataSize);
             Asset.assetContainer.nameIDs.Remove("UnknownMajorAsset");
         }
 
@@ -21,7 +21,7 @@ namespace Assets
 
         protected override void SaveData(BinaryWriter bw)
         {
-            bw.Write(aj);
+            bw.Write(rawData);
         }
 
         public override void Default()
