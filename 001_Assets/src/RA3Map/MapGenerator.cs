@@ -143,9 +143,9 @@ namespace RA3Map
             float Distance_P1_P2 = p1.Distance(p2);
             // The reference side of the water line is sampled at the segment midpoint, not at p1.
             // Cells count as different when they fall on the other side of waterHeight.
-            var p1Height = this.heightMap[(int)((p1.x+p2.x)/2), (int)((p1.y+p2.y)/2)];
+            var midHeight = this.heightMap[(int)((p1.x+p2.x)/2), (int)((p1.y+p2.y)/2)];
             
-            bool isP1Water = p1Height > waterHeight;
+            bool midAboveWater = midHeight > waterHeight;
             for (int y = (int)(System.Math.Min(p1.y, p2.y) - rectHalfWidth); y <= (int)(System.Math.Max(p1.y, p2.y) + rectHalfWidth); y++)
             {
                 for (int x = (int)(System.Math.Min(p1.x, p2.x) - rectHalfWidth); x <= (int)(System.Math.Max(p1.x, p2.x) + rectHalfWidth); x++)
@@ -175,7 +175,7 @@ namespace RA3Map
                     ++totalChecked;
                     // Any passability other than 0 also counts as different, so cliffs inside the
                     // rectangle block placement.
-                    if (passabilityMap[x, y] != 0 || (heightMap[x, y] > waterHeight) != isP1Water) //Count this block
+                    if (passabilityMap[x, y] != 0 || (heightMap[x, y] > waterHeight) != midAboveWater) //Count this block
                         ++different;
                 }
             }
@@ -668,12 +668,12 @@ namespace RA3Map
 
                 location = rLocations[rCounter++];
 
-                int width = (int)(location.x / 10);
-                int height = (int)(location.y / 10);
+                int cellX = (int)(location.x / 10);
+                int cellY = (int)(location.y / 10);
                 int area = areas.areas[(int)(location.x / 10), (int)(location.y / 10)];
 
                 // Only areas that received at least one ramp are accepted when onMainLand is set.
-                if (onMainLand && areaRamps[areas[width, height]] < 1)
+                if (onMainLand && areaRamps[areas[cellX, cellY]] < 1)
                     continue;
                 foreach (Vec2D l in startingLocations)
                     if (location.Distance(l) < minDistance)
@@ -684,7 +684,7 @@ namespace RA3Map
                 int halfSize = 40;
                 // The window spans 81 x 80 cells around the centre, which covers the 40-cell start
                 // circle.
-                int totalDiffArea = countTotalDiffArea(width, halfSize, height);
+                int totalDiffArea = countTotalDiffArea(cellX, halfSize, cellY);
                 if (totalDiffArea <= 0)
                 {
                     if (pass)
@@ -785,18 +785,18 @@ namespace RA3Map
 
                     location = rLocations[rCounter++];
 
-                    int width = (int)(location.x / 10);
-                    int height = (int)(location.y / 10);
+                    int cellX = (int)(location.x / 10);
+                    int cellY = (int)(location.y / 10);
                     int area = areas.areas[(int)(location.x / 10), (int)(location.y / 10)];
 
                     // A continue in this do-while still evaluates the loop condition, so rejected
                     // candidates use up the shared list.
-                    if (onMainLand && areaRamps[areas[width, height]] < 1)
+                    if (onMainLand && areaRamps[areas[cellX, cellY]] < 1)
                         continue;
                     foreach (Vec2D l in startingLocations)
                         if (location.Distance(l) < minDistance)
                             pass = false;
-                    if (!pass || areas.areaSizes[area] < startAreaSize || heightMap[width, height] < minHeight)
+                    if (!pass || areas.areaSizes[area] < startAreaSize || heightMap[cellX, cellY] < minHeight)
                         continue;
                     
                     // This is a diagonal rectangle in cells, from -30 to +30 along 45 degrees with
@@ -850,9 +850,9 @@ namespace RA3Map
                 {
                     // The facing is a multiple of 90 degrees offset by 45, in radians.
                     double direction = NativeRandom.nextInt(4) * Math.PI / 2 + Math.PI / 4;
-                    int width = (int)point.x / 10;
-                    int height = (int)point.y / 10;
-                    int area = areas[width, height];
+                    int cellX = (int)point.x / 10;
+                    int cellY = (int)point.y / 10;
+                    int area = areas[cellX, cellY];
                     // The footprint runs from 8 cells behind to 26 cells ahead along the facing,
                     // with half width 8. It must lie wholly inside one area and inside the map.
                     Vec2D p1 = new Vec2D(+26, 0).Rotate(direction) + point / 10;
@@ -888,7 +888,7 @@ namespace RA3Map
             NativeRandom.reset(MapConfig.oreLocationSeed);
             // This caps the number of failed area checks per node. After that, the candidate with
             // the fewest differing cells is used.
-            var MaxOrenodeCount = 20;
+            var maxRetries = 20;
             for (int p = 0; p < playerCount; p++)
             {
                 Vec2D c = startingLocations[p];
@@ -909,9 +909,9 @@ namespace RA3Map
                         float pDis = NativeRandom.nextIntRange(400, 500); //DISTANCE BETWEEN START POINT
                         float pDir = (float)(Math.PI * 2 * NativeRandom.nextDouble());
                         point = new Vec2D(Math.Cos(pDir) * pDis + c.x, Math.Sin(pDir) * pDis + c.y);
-                        int width = (int)(point.x / 10);
-                        int height = (int)(point.y / 10);
-                        if (!mapBound.ContainsPoint(width, height))
+                        int cellX = (int)(point.x / 10);
+                        int cellY = (int)(point.y / 10);
+                        if (!mapBound.ContainsPoint(cellX, cellY))
                             continue;
                         else
                             if (totalTries > 10000)
@@ -920,7 +920,7 @@ namespace RA3Map
                             break;
                         }
                         //make sure ore fits in the same passability area as player start
-                        if (areas.areas[width, height] != sArea && sameArea)
+                        if (areas.areas[cellX, cellY] != sArea && sameArea)
                             continue;
                         // This is the direction from the node toward its start, in degrees within
                         // [0, 360), snapped to the nearest diagonal. 100 becomes 135, 10 becomes
@@ -944,8 +944,8 @@ namespace RA3Map
                             }
                         }
                         //don't overlap with any objectsList and in same area
-                        int differentBy = countTotalDiffArea(width, 6, height);
-                        int separatedBy = countTotalDiffArea((int)(width + 6.0 * Math.Cos(cLast * Math.PI / 180)), 6, (int)(height + 6.0 * Math.Sin(cLast * Math.PI / 180)));
+                        int differentBy = countTotalDiffArea(cellX, 6, cellY);
+                        int separatedBy = countTotalDiffArea((int)(cellX + 6.0 * Math.Cos(cLast * Math.PI / 180)), 6, (int)(cellY + 6.0 * Math.Sin(cLast * Math.PI / 180)));
                         if (differentBy == 0 && separatedBy == 0)
                         {
                             if (pass)
@@ -953,7 +953,7 @@ namespace RA3Map
                         }
                         else
                         {
-                            if (retries >= MaxOrenodeCount)
+                            if (retries >= maxRetries)
                             {
                                 point = cBest;
                                 break;
@@ -1263,30 +1263,30 @@ namespace RA3Map
         {
             //Want to try and weigh it so they have uniform amounts of ramps
             this.areaRamps = new int[areas.maxArea + 1];
-            var passTiles = new List<int>();
-            var passTiles2 = new List<int>();
+            var impassableX = new List<int>();
+            var impassableY = new List<int>();
             var sw = System.Diagnostics.Stopwatch.StartNew();
 
             for (int x = 0; x < mapWidth; x++)
                 for (int y = 0; y < mapHeight; y++)
                     if (blendTileData.passability[x, y] == Passability.Impassable)
                     {
-                        passTiles.Add(x);
-                        passTiles2.Add(y);
+                        impassableX.Add(x);
+                        impassableY.Add(y);
                     }
             // The seed is reset before each shuffle so the two equal-length lists get the same
             // permutation and each x stays paired with its y.
             NativeRandom.reset(MapConfig.rampLocationSeed);
-            ListUtil.Shuffle(passTiles);
+            ListUtil.Shuffle(impassableX);
             NativeRandom.reset(MapConfig.rampLocationSeed);
-            ListUtil.Shuffle(passTiles2);
+            ListUtil.Shuffle(impassableY);
 
             int i = 0;
             List<Vec2D> rampLocations = new List<Vec2D>();
-            while (i < passTiles.Count)
+            while (i < impassableX.Count)
             {
-                int x = passTiles[i];
-                int y = passTiles2[i++];
+                int x = impassableX[i];
+                int y = impassableY[i++];
 
                 Vec2D xy = new Vec2D(x, y);
                 //Loop through each direction, direction of ramp is where there is none of it
@@ -1597,9 +1597,9 @@ namespace RA3Map
                 while (this.areaRamps[a] < areas.areaSizes[a] / 350 &&
                     areas.areaSizes[a] > minAreaForRamp && rCounter < rampLocations.Length)
                 {
-                    int width = (int)rampLocations[rCounter].x / 10;
-                    int height = (int)rampLocations[rCounter++].y / 10;
-                    if (!areas.areaEdges[width, height] || areas[width, height] != a)
+                    int cellX = (int)rampLocations[rCounter].x / 10;
+                    int cellY = (int)rampLocations[rCounter++].y / 10;
+                    if (!areas.areaEdges[cellX, cellY] || areas[cellX, cellY] != a)
                         continue;
 
                     //Want to find the general direction of the wall
@@ -1607,14 +1607,14 @@ namespace RA3Map
                     int sumY = 0;
                     // Sums the absolute offsets of this area's edge cells in a 16 x 16 window. The
                     // larger sum marks the axis the wall runs along.
-                    for (int yy = Math.Max(0, height - 8); yy < Math.Min(mapHeight, height + 8); yy++)
-                        for (int xx = Math.Max(0, width - 8); xx < Math.Min(mapWidth, width + 8); xx++)
+                    for (int yy = Math.Max(0, cellY - 8); yy < Math.Min(mapHeight, cellY + 8); yy++)
+                        for (int xx = Math.Max(0, cellX - 8); xx < Math.Min(mapWidth, cellX + 8); xx++)
                             if (areas.areaEdges[xx, yy] && areas[xx, yy] == a)
                             {
-                                sumX += Math.Abs(xx - width);
-                                sumY += Math.Abs(yy - height);
+                                sumX += Math.Abs(xx - cellX);
+                                sumY += Math.Abs(yy - cellY);
                             }
-                    Vec2D xy = new Vec2D(width, height);
+                    Vec2D xy = new Vec2D(cellX, cellY);
                     Vec2D sideVec = new Vec2D(sumX, sumY).Rotate((float)Math.PI / 2); //Direction of other wall
                     sideVec *= 8 / sideVec.Length(); //8 from either side from center of wall(16 long)
                     Vec2D side1 = xy + sideVec;
