@@ -607,7 +607,7 @@ namespace RA3Map
                         //This key determines the height, interpolate values better if calculations are to be done
                         if (noiseMap[x, y] < heightKeys[i])
                         {
-                            var height2 = heightVals[i - 1];
+                            var cellHeight = heightVals[i - 1];
                             // Bands whose smooth value is below 0.1 are flat at heightVals[i-1].
                             // Otherwise heights are interpolated toward heightVals[i].
                             if (heightSmooth[i - 1] >= 0.1f)
@@ -621,9 +621,9 @@ namespace RA3Map
                                 else
                                     heightInterpolation = 1 - System.Math.Pow(1 - heightInterpolation, heightSmooth[i - 1]);
 
-                                height2 = heightVals[i - 1] + (float)heightInterpolation * (heightVals[i] - heightVals[i - 1]);
+                                cellHeight = heightVals[i - 1] + (float)heightInterpolation * (heightVals[i] - heightVals[i - 1]);
                             }
-                            heightMap[x, y] = height2;
+                            heightMap[x, y] = cellHeight;
                             // Texture index i matches heightTextures[i-1], because of the grid
                             // texture at index 0.
                             tileMap[x, y] = blendTileData.GetTile(x, y, i);
@@ -891,24 +891,24 @@ namespace RA3Map
             var maxRetries = 20;
             for (int p = 0; p < playerCount; p++)
             {
-                Vec2D c = startingLocations[p];
+                Vec2D start = startingLocations[p];
                 List<Vec2D> oreAdded = new List<Vec2D>();
                 int totalTries = 0;
                 for (int i = 0; i < 2; i++)
                 {
-                    int sArea = areas.areas[(int)(c.x / 10), (int)(c.y / 10)];
+                    int startArea = areas.areas[(int)(start.x / 10), (int)(start.y / 10)];
                     Vec2D point;
-                    float cLast = 45;
+                    float oreAngle = 45;
                     int retries = 0;
                     int different = int.MaxValue;
-                    Vec2D cBest = new Vec2D(0, 0);
+                    Vec2D bestPoint = new Vec2D(0, 0);
                     while (true)
                     {
                         totalTries++;
                         bool pass = true;
-                        float pDis = NativeRandom.nextIntRange(400, 500); //DISTANCE BETWEEN START POINT
-                        float pDir = (float)(Math.PI * 2 * NativeRandom.nextDouble());
-                        point = new Vec2D(Math.Cos(pDir) * pDis + c.x, Math.Sin(pDir) * pDis + c.y);
+                        float distance = NativeRandom.nextIntRange(400, 500); //DISTANCE BETWEEN START POINT
+                        float direction = (float)(Math.PI * 2 * NativeRandom.nextDouble());
+                        point = new Vec2D(Math.Cos(direction) * distance + start.x, Math.Sin(direction) * distance + start.y);
                         int cellX = (int)(point.x / 10);
                         int cellY = (int)(point.y / 10);
                         if (!mapBound.ContainsPoint(cellX, cellY))
@@ -920,19 +920,19 @@ namespace RA3Map
                             break;
                         }
                         //make sure ore fits in the same passability area as player start
-                        if (areas.areas[cellX, cellY] != sArea && sameArea)
+                        if (areas.areas[cellX, cellY] != startArea && sameArea)
                             continue;
                         // This is the direction from the node toward its start, in degrees within
                         // [0, 360), snapped to the nearest diagonal. 100 becomes 135, 10 becomes
                         // 45, and 350 becomes 315.
-                        double directionFromCandE_inDeg = Math.Atan2(c.y - point.y, c.x - point.x) * 180 / Math.PI;
-                        if (directionFromCandE_inDeg < 0)
+                        double directionToStartInDeg = Math.Atan2(start.y - point.y, start.x - point.x) * 180 / Math.PI;
+                        if (directionToStartInDeg < 0)
                         {
-                            directionFromCandE_inDeg += 360;
+                            directionToStartInDeg += 360;
                         }
                             
                         //gives 45, 135, 225, or 315
-                        cLast = (int)((directionFromCandE_inDeg - 45) / 90 + 0.5) * 90 + 45;
+                        oreAngle = (int)((directionToStartInDeg - 45) / 90 + 0.5) * 90 + 45;
                         
                         //check to make sure not too close to any OreNode
                         foreach (Vec2D cell in oreAdded)
@@ -945,7 +945,7 @@ namespace RA3Map
                         }
                         //don't overlap with any objectsList and in same area
                         int differentBy = countTotalDiffArea(cellX, 6, cellY);
-                        int separatedBy = countTotalDiffArea((int)(cellX + 6.0 * Math.Cos(cLast * Math.PI / 180)), 6, (int)(cellY + 6.0 * Math.Sin(cLast * Math.PI / 180)));
+                        int separatedBy = countTotalDiffArea((int)(cellX + 6.0 * Math.Cos(oreAngle * Math.PI / 180)), 6, (int)(cellY + 6.0 * Math.Sin(oreAngle * Math.PI / 180)));
                         if (differentBy == 0 && separatedBy == 0)
                         {
                             if (pass)
@@ -955,7 +955,7 @@ namespace RA3Map
                         {
                             if (retries >= maxRetries)
                             {
-                                point = cBest;
+                                point = bestPoint;
                                 break;
                             }
                             else
@@ -964,15 +964,15 @@ namespace RA3Map
                                 if (differentBy < different)
                                 {
                                     different = differentBy;
-                                    cBest = point;
+                                    bestPoint = point;
                                 }
                             }
                         }
                     }
                     oreAdded.Add(point);
-                    objectsList.AddObject("OreNode", (Vec3D)point, cLast);
+                    objectsList.AddObject("OreNode", (Vec3D)point, oreAngle);
                     orenodeLocations.Add(point);
-                    orenodeAngles.Add(cLast);
+                    orenodeAngles.Add(oreAngle);
                 }
             }
         }
