@@ -45,9 +45,9 @@ namespace RA3Map
 		public void Load(string file)
 		{
 
-			using (FileStream uncompressedFile = new FileStream(file, FileMode.Open, FileAccess.Read))
+			using (FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read))
 
-			using (BinaryReader uncompressedData = new BinaryReader(uncompressedFile))
+			using (BinaryReader fileReader = new BinaryReader(fileStream))
 
 			{
 				BinaryReader mapData;
@@ -55,12 +55,12 @@ namespace RA3Map
 				// The first four bytes choose the format. Save writes the uncompressed value at
 				// the start, before compressing the whole buffer. Any other value returns early
 				// and leaves assetContainer as it was.
-				switch (uncompressedData.ReadUInt32())
+				switch (fileReader.ReadUInt32())
 				{
 
 					case 0x704D6B43:
 
-						mapData = uncompressedData;
+						mapData = fileReader;
 
 						break;
 
@@ -68,13 +68,13 @@ namespace RA3Map
 
 						BinaryWriter writer = new BinaryWriter(
 
-							new MemoryStream((int)uncompressedData.BaseStream.Length));
+							new MemoryStream((int)fileReader.BaseStream.Length));
 
 						// Skips the four-byte tag already read and the next four bytes; the
 						// compressed stream starts after them.
-						uncompressedData.BaseStream.Position = 8;
+						fileReader.BaseStream.Position = 8;
 
-						IOUtility.DecompressData(uncompressedData, writer);
+						IOUtility.DecompressData(fileReader, writer);
 
 						mapData = new BinaryReader(writer.BaseStream);
 
@@ -381,17 +381,17 @@ namespace RA3Map
 					{
 						// Popping from the stack gives each name its 1-based position in
 						// enumeration order. With keys A, B, C it writes C→3, B→2, A→1.
-						var stackObjs = new Stack<string>();
+						var names = new Stack<string>();
 
-						foreach (var pair in assetContainer.nameIDs.Keys)
+						foreach (var key in assetContainer.nameIDs.Keys)
 						{
-							stackObjs.Push(pair);
+							names.Push(key);
 						}
 
-						while (stackObjs.Count > 0)
+						while (names.Count > 0)
 						{
-							writer.Write(stackObjs.Pop());
-							writer.Write(stackObjs.Count + 1);
+							writer.Write(names.Pop());
+							writer.Write(names.Count + 1);
 						}
 					}
 					
@@ -403,10 +403,10 @@ namespace RA3Map
 
 					// GetBuffer can be larger than the written data, so only ms.Length bytes are
 					// compressed.
-					RefpackHelper.RefPackCompress(ms.GetBuffer().Skip(0).Take((int)ms.Length).ToArray(),out var ret);
+					RefpackHelper.RefPackCompress(ms.GetBuffer().Skip(0).Take((int)ms.Length).ToArray(),out var compressed);
 					using (var fs = File.OpenWrite(filePath))
 					{
-						fs.Write(ret, 0, ret.Length);
+						fs.Write(compressed, 0, compressed.Length);
 					}
 				}
 			}
@@ -500,7 +500,7 @@ namespace RA3Map
 			
 			int waterBodyColor = Color.FromArgb(68, 94, 106).ToArgb();
 			
-			HashSet<string> set = new HashSet<string>();
+			HashSet<string> textureNames = new HashSet<string>();
 
 			// Precedence per cell: impassable cells are black, ramp texture is white, and cells
 			// above water get their texture colour. The rest get the water body colour.
@@ -511,7 +511,7 @@ namespace RA3Map
 					// converts y to the way that StormEditor does it
 
 					int i = x + ((mapHeight - 1 - y) * mapWidth);
-					set.Add(blendTile.textures[blendTile.GetTexture(x, y)].name);
+					textureNames.Add(blendTile.textures[blendTile.GetTexture(x, y)].name);
 					if (blendTile.passability[x, y] != 0)
 					{
 						mapData[i] = waterColor;
@@ -535,7 +535,7 @@ namespace RA3Map
 				}
 			}
 
-			foreach (var s in set)
+			foreach (var s in textureNames)
 			{
 				LogUtil.WriteLine(s);
 			}
