@@ -259,8 +259,6 @@ namespace RA3Map
 			{
 				assetContainer = this.assetContainer
 			}.generate();
-			
-			string mapName = MapConfig.mapName ?? "Map" + DateTime.Now.ToString("yyyyMMddHHmmssff");
 
 			generateMiniMapForQQ();
 
@@ -294,11 +292,7 @@ namespace RA3Map
 		{
 			assetContainer = new AssetContainer(mapWidth, mapHeight, 0);
 
-			int temp = playerCount;
-			
 			UpdateFromAssetContainer();
-
-			playerCount = temp;
 		}
 
 		public void SaveToRa3(bool generateMinimap = true)
@@ -403,7 +397,7 @@ namespace RA3Map
 
 					// GetBuffer can be larger than the written data, so only ms.Length bytes are
 					// compressed.
-					RefpackHelper.RefPackCompress(ms.GetBuffer().Skip(0).Take((int)ms.Length).ToArray(),out var compressed);
+					RefpackHelper.RefPackCompress(ms.GetBuffer().Take((int)ms.Length).ToArray(),out var compressed);
 					using (var fs = File.OpenWrite(filePath))
 					{
 						fs.Write(compressed, 0, compressed.Length);
