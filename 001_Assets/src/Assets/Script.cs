@@ -112,8 +112,8 @@ namespace Assets
                 int assetIndex = br.ReadInt32();
                 // First throws if no registered name has this index, so an unregistered type ID
                 // stops the load.
-                string nameId = Asset.assetContainer.nameIDs.First(item => ( item.Value == assetIndex)).Key;
-                switch(nameId) {
+                string assetName = Asset.assetContainer.nameIDs.First(item => ( item.Value == assetIndex)).Key;
+                switch(assetName) {
                     case "OrCondition":
                         // Step back over the 4-byte ID just read, because the child's own
                         // constructor reads its full header, ID included.
@@ -134,7 +134,7 @@ namespace Assets
                         scriptActionFalses.Add(scriptActionFalse);
                         break;
                     // Any child type other than these three aborts the whole script.
-                    default: throw new Exception("unknown asset " + nameId);
+                    default: throw new Exception("unknown asset " + assetName);
                 }
             }
 

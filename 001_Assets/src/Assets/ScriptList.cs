@@ -28,8 +28,8 @@ namespace Assets
             // then dropped, so the first one read wins.
             while(br.BaseStream.Position - dataPos < dataSize) {
                 uint assetIndex = br.ReadUInt32();
-                var nameId = Asset.assetContainer.nameIDs.First(item => (item.Value == (int)assetIndex)).Key;
-                switch (nameId) {
+                var assetName = Asset.assetContainer.nameIDs.First(item => (item.Value == (int)assetIndex)).Key;
+                switch (assetName) {
                     case "Script":
                             br.BaseStream.Position -= 4;
                             Script script = new Script(br);
@@ -47,7 +47,7 @@ namespace Assets
                             scriptGroups.Add(scriptGroup.scriptGroupName, scriptGroup);
                             break;
                     default: 
-                        throw new Exception("unknown asset " + nameId);
+                        throw new Exception("unknown asset " + assetName);
                 }
             }
             CheckParsedSize(br);
