@@ -41,7 +41,7 @@ namespace RMGlib.Core
 
         public BlendTileData mBlendTileData { get; set; }
 
-        public float[,] arr { get; set; }
+        public float[,] seedGrid { get; set; }
 
         /// <summary>
         /// Keeps the caller's array. generate writes the heights into it in place.
@@ -81,7 +81,7 @@ namespace RMGlib.Core
             // Reseeding from MapConfig.terrainNoiseSeed makes the same seed produce the same
             // layout.
             NativeRandom.reset(MapConfig.terrainNoiseSeed);
-            arr = new float[seedArrSize, seedArrSize];
+            seedGrid = new float[seedArrSize, seedArrSize];
             // init with level 0
 
 
@@ -89,7 +89,7 @@ namespace RMGlib.Core
             {
                 for (int j = 0; j < seedArrSize; j++)
                 {
-                    arr[i, j] = level0;
+                    seedGrid[i, j] = level0;
                 }
             }
 
@@ -134,7 +134,7 @@ namespace RMGlib.Core
             int x = (int)Math.Min(seedArrSize - 1, Math.Round(a));
             int y = (int)Math.Min(seedArrSize - 1, Math.Round(b));
 
-            finalArr[i, j] = arr[x, y];
+            finalArr[i, j] = seedGrid[x, y];
         }
 
 
@@ -149,10 +149,10 @@ namespace RMGlib.Core
                     // A cell becomes level1 when the draw is below LandPossiblity + 0.0001.
                     if (NativeRandom.nextDouble() - MapConfig.LandPossiblity < 0.0001)
                     {
-                        arr[i, j] = level1;
+                        seedGrid[i, j] = level1;
                     } else
                     {
-                        arr[i, j] = level0;
+                        seedGrid[i, j] = level0;
                     }
                 }
             }
@@ -177,29 +177,29 @@ namespace RMGlib.Core
                                     continue;
                                 }
 
-                                if (arr[i + a, j + b] == level1)
+                                if (seedGrid[i + a, j + b] == level1)
                                 {
                                     num++;
                                 }
                             }
                         }
-                        if (arr[i, j] == level1)
+                        if (seedGrid[i, j] == level1)
                         {
                             if (num >= 4)
                             {
-                                arr[i, j] = level1;
+                                seedGrid[i, j] = level1;
                             } else
                             {
-                                arr[i, j] = level0;
+                                seedGrid[i, j] = level0;
                             }
                         } else
                         {
                             if (num >= 5)
                             {
-                                arr[i, j] = level1;
+                                seedGrid[i, j] = level1;
                             } else
                             {
-                                arr[i, j] = level0;
+                                seedGrid[i, j] = level0;
                             }
                         }
                     }
@@ -216,14 +216,14 @@ namespace RMGlib.Core
                 for (int j = 1; j < seedArrSize - 1; j++)
                 {
                     // Only level1 cells can be promoted, using a 0.53 draw threshold.
-                    if (arr[i, j] == level1)
+                    if (seedGrid[i, j] == level1)
                     {
                         if (NativeRandom.nextDouble() - 0.53 < 0.0001)
                         {
-                            arr[i, j] = level2;
+                            seedGrid[i, j] = level2;
                         } else
                         {
-                            arr[i, j] = level1;
+                            seedGrid[i, j] = level1;
                         }
                     }
                 }
@@ -237,7 +237,7 @@ namespace RMGlib.Core
                         // Skipping level0 is required: the else branch below would otherwise lift
                         // base cells to level1. A level2 cell with fewer than 4 level2 neighbours
                         // drops to level1; a level1 cell with 5 or more rises.
-                        if (arr[i, j] == level0)
+                        if (seedGrid[i, j] == level0)
                         {
                             continue;
                         }
@@ -251,30 +251,30 @@ namespace RMGlib.Core
                                 {
                                     continue;
                                 }
-                                if (arr[i + a, j + b] == level2)
+                                if (seedGrid[i + a, j + b] == level2)
                                 {
                                     num += 1;
                                 }
                             }
                         }
 
-                        if (arr[i, j] == level2)
+                        if (seedGrid[i, j] == level2)
                         {
                             if (num >= 4)
                             {
-                                arr[i, j] = level2;
+                                seedGrid[i, j] = level2;
                             } else
                             {
-                                arr[i, j] = level1;
+                                seedGrid[i, j] = level1;
                             }
                         } else
                         {
                             if (num >= 5)
                             {
-                                arr[i, j] = level2;
+                                seedGrid[i, j] = level2;
                             } else
                             {
-                                arr[i, j] = level1;
+                                seedGrid[i, j] = level1;
                             }
                         }
 
