@@ -490,77 +490,77 @@ namespace RA3Map
                     // The checks run in fixed priority: two-sided corners first, then single
                     // edges, then diagonal-only contacts. The first match wins, so each cell gets
                     // at most one blend.
-                    ushort tempBlend = current;
+                    ushort neighbourTexture = current;
 
                     //Figure out how it should be blended, if at all
 
                     if (right == top && current != top)
                     {
                         dir = BlendDirection.BottomRight;
-                        tempBlend = top;
+                        neighbourTexture = top;
                     }
                     else if (left == top && current != top)
                     {
                         dir = BlendDirection.BottomLeft;
-                        tempBlend = top;
+                        neighbourTexture = top;
                     }
                     else if (left == bottom && current != bottom)
                     {
                         dir = BlendDirection.TopLeft;
-                        tempBlend = bottom;
+                        neighbourTexture = bottom;
                     }
                     else if (right == bottom && current != bottom)
                     {
                         dir = BlendDirection.TopRight;
-                        tempBlend = bottom;
+                        neighbourTexture = bottom;
                     }
                     else if (right != current)
                     {
                         dir = BlendDirection.Right;
-                        tempBlend = right;
+                        neighbourTexture = right;
                     }
                     else if (left != current)
                     {
                         dir = BlendDirection.Left;
-                        tempBlend = left;
+                        neighbourTexture = left;
                     }
                     else if (top != current)
                     {
                         dir = BlendDirection.Bottom;
-                        tempBlend = top;
+                        neighbourTexture = top;
                     }
                     else if (bottom != current)
                     {
                         dir = BlendDirection.Top;
-                        tempBlend = bottom;
+                        neighbourTexture = bottom;
                     }
                     else if (topright != current)
                     {
                         dir = BlendDirection.ExceptTopLeft;
-                        tempBlend = topright;
+                        neighbourTexture = topright;
                     }
                     else if (topleft != current)
                     {
                         dir = BlendDirection.ExceptTopRight;
-                        tempBlend = topleft;
+                        neighbourTexture = topleft;
                     }
                     else if (bottomleft != current)
                     {
                         dir = BlendDirection.ExceptBottomRight;
-                        tempBlend = bottomleft;
+                        neighbourTexture = bottomleft;
                     }
                     else if (bottomright != current)
                     {
                         dir = BlendDirection.ExceptBottomLeft;
-                        tempBlend = bottomright;
+                        neighbourTexture = bottomright;
                     }
                     else
                         continue;
                     //Cannot blend with higher tile type
-                    if (current > tempBlend)
+                    if (current > neighbourTexture)
                         continue;
                     blendCount++;
-                    blendTileData.AddBlend(x, y, tempBlend, dir);
+                    blendTileData.AddBlend(x, y, neighbourTexture, dir);
                 }
             }
             LogUtil.WriteLine("{0} Tiles blended using {1} blends in {2}ms", blendCount, blendTileData.blendInfo.Length, sw.ElapsedMilliseconds);
@@ -1302,7 +1302,7 @@ namespace RA3Map
                         end2.x < 0 || end2.x >= mapWidth || end2.y < 0 || end2.y >= mapHeight)
                         continue;
 
-                    bool noImpassable = true;
+                    bool allImpassable = true;
                     //Find the corners of the rectangle
                     Vec2D toSide = new Vec2D(7, 0).Rotate(direction + Math.PI / 2);
                     Vec2D side1 = xy + toSide;
@@ -1320,14 +1320,14 @@ namespace RA3Map
                         {
                             if (blendTileData.passability[xx, yy] != Passability.Impassable)
                             {
-                                noImpassable = false;
+                                allImpassable = false;
                                 break;
                             }
                         }
-                        if (!noImpassable)
+                        if (!allImpassable)
                             break;
                     }
-                    if (!noImpassable)
+                    if (!allImpassable)
                         continue;
 
 
@@ -1472,10 +1472,10 @@ namespace RA3Map
                 for (int i = 0; i < playerLoc; i++)
                 {
                     Vec2D newPoint = orenodeLocations[i].ReflectX(mapWidth * 10 - 10);
-                    float newA = ReflectAngleX(orenodeAngles[i]);
-                    objectsList.AddOreNode((Vec3D)newPoint, newA);
+                    float newAngle = ReflectAngleX(orenodeAngles[i]);
+                    objectsList.AddOreNode((Vec3D)newPoint, newAngle);
                     orenodeLocations.Add(newPoint);
-                    orenodeAngles.Add(newA);
+                    orenodeAngles.Add(newAngle);
                 }
                 // Grows the working width back up, capped at the original.
                 mapWidth = Math.Min(width, mapWidth * 2);
@@ -1509,10 +1509,10 @@ namespace RA3Map
                 for (int i = 0; i < playerLoc; i++)
                 {
                     Vec2D newPoint = orenodeLocations[i].ReflectY(mapHeight * 10 - 10);
-                    float newA = ReflectAngleY(orenodeAngles[i]);
-                    objectsList.AddOreNode((Vec3D)newPoint, newA);
+                    float newAngle = ReflectAngleY(orenodeAngles[i]);
+                    objectsList.AddOreNode((Vec3D)newPoint, newAngle);
                     orenodeLocations.Add(newPoint);
-                    orenodeAngles.Add(newA);
+                    orenodeAngles.Add(newAngle);
                 }
                 mapHeight = Math.Min(height, mapHeight * 2);
             }
