@@ -1458,18 +1458,18 @@ namespace RA3Map
                     }
                 }
                 //generate starting location
-                int playerLoc = startingLocations.Count;
+                int count = startingLocations.Count;
                 // Mirrored starts continue the player numbering after the existing ones.
-                for (int i = playerLoc + 1; i <= playerLoc * 2; i++)
+                for (int i = count + 1; i <= count * 2; i++)
                 {
                     /* -10 because -1 block width */
-                    Vec2D newPoint = startingLocations[i - playerLoc - 1].ReflectX(mapWidth * 10 - 10);
+                    Vec2D newPoint = startingLocations[i - count - 1].ReflectX(mapWidth * 10 - 10);
                     objectsList.AddPlayerStart((Vec3D)newPoint, i, false);
                     startingLocations.Add(newPoint);
                 }
                 //generate ore
-                playerLoc = orenodeLocations.Count;
-                for (int i = 0; i < playerLoc; i++)
+                count = orenodeLocations.Count;
+                for (int i = 0; i < count; i++)
                 {
                     Vec2D newPoint = orenodeLocations[i].ReflectX(mapWidth * 10 - 10);
                     float newAngle = ReflectAngleX(orenodeAngles[i]);
@@ -1496,17 +1496,17 @@ namespace RA3Map
                     }
                 }
                 //generate starting location
-                int playerLoc = startingLocations.Count;
-                for (int i = playerLoc + 1; i <= playerLoc * 2; i++)
+                int count = startingLocations.Count;
+                for (int i = count + 1; i <= count * 2; i++)
                 {
                     /* -10 because -1 block width */
-                    Vec2D newPoint = startingLocations[i - playerLoc - 1].ReflectY(mapHeight * 10 - 10);
+                    Vec2D newPoint = startingLocations[i - count - 1].ReflectY(mapHeight * 10 - 10);
                     objectsList.AddPlayerStart((Vec3D)newPoint, i, false);
                     startingLocations.Add(newPoint);
                 }
                 //generate ore
-                playerLoc = orenodeLocations.Count;
-                for (int i = 0; i < playerLoc; i++)
+                count = orenodeLocations.Count;
+                for (int i = 0; i < count; i++)
                 {
                     Vec2D newPoint = orenodeLocations[i].ReflectY(mapHeight * 10 - 10);
                     float newAngle = ReflectAngleY(orenodeAngles[i]);

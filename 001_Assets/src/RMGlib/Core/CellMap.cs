@@ -167,7 +167,7 @@ namespace RMGlib.Core
                 {
                     for (int j = 1; j < seedArrSize - 1; j++)
                     {
-                        int num = 0;
+                        int neighbours = 0;
                         for (int a = -1; a <= 1; a++)
                         {
                             for (int b = -1; b <= 1; b++)
@@ -179,13 +179,13 @@ namespace RMGlib.Core
 
                                 if (seedGrid[i + a, j + b] == level1)
                                 {
-                                    num++;
+                                    neighbours++;
                                 }
                             }
                         }
                         if (seedGrid[i, j] == level1)
                         {
-                            if (num >= 4)
+                            if (neighbours >= 4)
                             {
                                 seedGrid[i, j] = level1;
                             } else
@@ -194,7 +194,7 @@ namespace RMGlib.Core
                             }
                         } else
                         {
-                            if (num >= 5)
+                            if (neighbours >= 5)
                             {
                                 seedGrid[i, j] = level1;
                             } else
@@ -242,7 +242,7 @@ namespace RMGlib.Core
                             continue;
                         }
 
-                        int num = 0;
+                        int neighbours = 0;
                         for (int a = -1; a <= 1; a++)
                         {
                             for (int b = -1; b <= 1; b++)
@@ -253,14 +253,14 @@ namespace RMGlib.Core
                                 }
                                 if (seedGrid[i + a, j + b] == level2)
                                 {
-                                    num += 1;
+                                    neighbours += 1;
                                 }
                             }
                         }
 
                         if (seedGrid[i, j] == level2)
                         {
-                            if (num >= 4)
+                            if (neighbours >= 4)
                             {
                                 seedGrid[i, j] = level2;
                             } else
@@ -269,7 +269,7 @@ namespace RMGlib.Core
                             }
                         } else
                         {
-                            if (num >= 5)
+                            if (neighbours >= 5)
                             {
                                 seedGrid[i, j] = level2;
                             } else

@@ -699,7 +699,7 @@ namespace RMGlib.Core
 
 
 
-            int num = 0;
+            int blendCount = 0;
 
             int w = MapConfig.width;
 
@@ -785,7 +785,7 @@ namespace RMGlib.Core
 
                     if (cur.CompareTo(tex) < 0)
                     {
-                        num++;
+                        blendCount++;
                         blendTile.AddBlend(i, j, tex, direction);
                     }
 
@@ -814,7 +814,7 @@ namespace RMGlib.Core
 
             var heightMap = map.getHeightMap().elevations;
 
-            var deg = MapConfig.unPassableAngle;
+            var threshold = MapConfig.unPassableAngle;
 
             var passabilityMap = map.assetContainer.blendTile.passability;
 
@@ -826,7 +826,7 @@ namespace RMGlib.Core
 
                     if (i > 0)
                     {
-                        if (Math.Abs((heightMap[i, j] - heightMap[i - 1, j]) / 10) < deg)
+                        if (Math.Abs((heightMap[i, j] - heightMap[i - 1, j]) / 10) < threshold)
                         {
                             numSmooth++;
                         }
@@ -834,7 +834,7 @@ namespace RMGlib.Core
 
                     if (i < w - 1)
                     {
-                        if (Math.Abs((heightMap[i, j] - heightMap[i + 1, j]) / 10) < deg)
+                        if (Math.Abs((heightMap[i, j] - heightMap[i + 1, j]) / 10) < threshold)
                         {
                             numSmooth++;
                         }
@@ -842,7 +842,7 @@ namespace RMGlib.Core
 
                     if (j > 0)
                     {
-                        if (Math.Abs((heightMap[i, j] - heightMap[i, j - 1]) / 10) < deg)
+                        if (Math.Abs((heightMap[i, j] - heightMap[i, j - 1]) / 10) < threshold)
                         {
                             numSmooth++;
                         }
@@ -850,7 +850,7 @@ namespace RMGlib.Core
 
                     if (j < h - 1)
                     {
-                        if (Math.Abs((heightMap[i, j] - heightMap[i, j + 1]) / 10) < deg)
+                        if (Math.Abs((heightMap[i, j] - heightMap[i, j + 1]) / 10) < threshold)
                         {
                             numSmooth++;
                         }
