@@ -1072,15 +1072,15 @@ namespace RA3Map
             borderSize /= 10;
             for (int i = 0; i < rList.Length; i++)
             {
-                int randomWidth, randomHeight;
+                int randomX, randomY;
                 do
                 {
-                    randomWidth = NativeRandom.nextIntRange(borderSize, width - borderSize); // [range, range)
-                    randomHeight = NativeRandom.nextIntRange(borderSize, height - borderSize); // [range, range)
-                } while (cUsed[randomWidth, randomHeight]);
-                cUsed[randomWidth, randomHeight] = true;
+                    randomX = NativeRandom.nextIntRange(borderSize, width - borderSize); // [range, range)
+                    randomY = NativeRandom.nextIntRange(borderSize, height - borderSize); // [range, range)
+                } while (cUsed[randomX, randomY]);
+                cUsed[randomX, randomY] = true;
 
-                rList[i] = new Vec2D(randomWidth * 10, randomHeight * 10);
+                rList[i] = new Vec2D(randomX * 10, randomY * 10);
             }
             return rList;
         }
@@ -1097,15 +1097,15 @@ namespace RA3Map
             Vec2D[] rList = new Vec2D[pTotal];
             for (int i = 0; i < rList.Length; i++)
             {
-                int randomWidth, randomHeight; bool error;
+                int randomX, randomY; bool error;
                 do
                 {
-                    randomWidth = NativeRandom.nextIntRange(0, width);
-                    randomHeight = NativeRandom.nextIntRange(0, height);
-                    error = cUsed[randomWidth, randomHeight] || blendTileData.passability[randomWidth, randomHeight] == Passability.Impassable;
+                    randomX = NativeRandom.nextIntRange(0, width);
+                    randomY = NativeRandom.nextIntRange(0, height);
+                    error = cUsed[randomX, randomY] || blendTileData.passability[randomX, randomY] == Passability.Impassable;
                 } while (error);
-                cUsed[randomWidth, randomHeight] = true;
-                rList[i] = new Vec2D(randomWidth * 10, randomHeight * 10);
+                cUsed[randomX, randomY] = true;
+                rList[i] = new Vec2D(randomX * 10, randomY * 10);
             }
             return rList;
         }
