@@ -158,7 +158,7 @@ namespace RA3Map
         public int CountDifferentArea(Vec2D p1, Vec2D p2, float rectHalfWidth,
             int area, out int outOfBound, out int totalChecked, int maxDifferent)
         {
-            int res = 0;
+            int different = 0;
             totalChecked = 0;
             outOfBound = 0;
             float len = p1.Distance(p2);
@@ -167,8 +167,8 @@ namespace RA3Map
             {
                 for (int x = (int)(Math.Min(p1.x, p2.x) - rectHalfWidth); x <= (int)(Math.Max(p1.x, p2.x) + rectHalfWidth); x++)
                 {
-                    if (outOfBound > maxDifferent || res > maxDifferent)
-                        return res;
+                    if (outOfBound > maxDifferent || different > maxDifferent)
+                        return different;
                     Vec2D point = new Vec2D(x, y);
                     Vec2D projection = (point - p1).Project(p2 - p1) + p1;
                     float projLen1 = projection.Distance(p1);//投影在起点侧
@@ -187,11 +187,11 @@ namespace RA3Map
                     {
                         totalChecked++;
                         if (areas[x, y] != area)
-                            res++;
+                            different++;
                     }
                 }
             }
-            return res;
+            return different;
         }
 
         /// <summary>
