@@ -53,10 +53,10 @@ namespace CoronaBGMPlayer
         {
             using var _ = new Locker(this);
             if (_isDisposed) return 0;
-            var c = _reader.Read(buffer, offset, count);
+            var read = _reader.Read(buffer, offset, count);
             // Dispose enters the monitor this method already holds; Monitor locks are reentrant.
-            if (c == 0) Dispose();
-            return c;
+            if (read == 0) Dispose();
+            return read;
         }
 
         public void Dispose()

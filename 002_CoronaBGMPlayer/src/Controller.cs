@@ -42,7 +42,7 @@ namespace CoronaBGMPlayer
             // Converts each batch of samples read into elapsed ticks and carries the leftover into
             // the next batch so no time is lost to rounding. For example, 1000 samples give 1000 *
             // 10,000,000 / 88200 = 113378 ticks, and 60400 is carried.
-            _player.SamplesRead += (_, value) =>
+            _player.SamplesRead += (_, samplesRead) =>
             {
                 // The audio thread can still fire after Dispose has released the state machine and
                 // Lua, so updates stop once the flag is set; the lock lets a running batch finish first.
@@ -54,9 +54,9 @@ namespace CoronaBGMPlayer
                     }
                     // The remainder is taken and zeroed atomically, then added back, so a concurrent
                     // batch cannot reuse the same leftover.
-                    var read = Interlocked.Exchange(ref previousRemainder, 0);
-                    long fullTicks = Math.DivRem(value * TimeSpan.TicksPerSecond + read, samplesPerSecond, out read);
-                    Interlocked.Add(ref previousRemainder, read);
+                    var remainder = Interlocked.Exchange(ref previousRemainder, 0);
+                    long fullTicks = Math.DivRem(samplesRead * TimeSpan.TicksPerSecond + remainder, samplesPerSecond, out remainder);
+                    Interlocked.Add(ref previousRemainder, remainder);
                     TimeSpan.FromTicks(fullTicks);
                     Update(TimeSpan.FromTicks(fullTicks));
                 }

@@ -47,9 +47,9 @@ namespace CoronaBGMPlayer
         /// </summary>
         static FSM()
         {
-            var num = GetStateNames(null, 0);
-            var buffer = new nint[num];
-            GetStateNames(buffer, num);
+            var count = GetStateNames(null, 0);
+            var buffer = new nint[count];
+            GetStateNames(buffer, count);
             States = buffer.Select(ToString).ToArray();
         }
 

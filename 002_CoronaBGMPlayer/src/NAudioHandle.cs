@@ -91,10 +91,10 @@ namespace CoronaBGMPlayer
             if (count == 0) return 0;
             lock (_lock)
             {
-                var c = _source.Read(buffer, offset, count);
+                var read = _source.Read(buffer, offset, count);
                 // A read that returns no samples marks the handle stopped.
-                _stopped = c == 0;
-                var slice = buffer.AsSpan(offset, c);
+                _stopped = read == 0;
+                var slice = buffer.AsSpan(offset, read);
                 switch (_fadeState)
                 {
                     case FadeState.Silence:
@@ -107,7 +107,7 @@ namespace CoronaBGMPlayer
                         FadeOut(slice);
                         break;
                 }
-                _position += c;
+                _position += read;
                 // Includes the initial skip. For example, 88200 samples at 44100 Hz stereo gives
                 // 1000 ms.
                 _adjustedMilliseconds = (int)(_position * 1000 / (WaveFormat.Channels * WaveFormat.SampleRate));
@@ -119,7 +119,7 @@ namespace CoronaBGMPlayer
                 {
                     slice[i] *= modifier;
                 }
-                return c;
+                return read;
             }
         }
 

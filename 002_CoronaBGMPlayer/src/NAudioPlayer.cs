@@ -82,10 +82,10 @@ namespace CoronaBGMPlayer
 
         public WaveFormat WaveFormat => _sampleProvider.WaveFormat;
 
-        public NAudioPlayer(int sampleCount = 44100, int channels = 2)
+        public NAudioPlayer(int sampleRate = 44100, int channels = 2)
         {
-            // sampleCount is the sample rate, for example 44100 Hz stereo 32-bit float.
-            var waveFormat = WaveFormat.CreateIeeeFloatWaveFormat(sampleCount, channels);
+            // For example 44100 Hz stereo 32-bit float.
+            var waveFormat = WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, channels);
             // ReadFully makes the mixer return silence when it has no inputs, so the output device
             // keeps playing between tracks.
             _sampleProvider = new SampleProvider(waveFormat) { ReadFully = true };

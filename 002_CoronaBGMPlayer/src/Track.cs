@@ -132,16 +132,16 @@ namespace CoronaBGMPlayer
             {
                 // toBeRemoved must match an existing entry by Time, otherwise the index is
                 // negative and RemoveAt throws.
-                var ri = result.BinarySearch(toBeRemoved, CheckPoint.Comparer);
-                result = result.RemoveAt(ri);
+                var removeIndex = result.BinarySearch(toBeRemoved, CheckPoint.Comparer);
+                result = result.RemoveAt(removeIndex);
             }
             if (toBeAdded is not null)
             {
                 // Removal happens first, so a checkpoint can be replaced by one at the same time.
                 // Adding at a time still in use makes the constructor throw.
-                var ii = result.BinarySearch(toBeAdded, CheckPoint.Comparer);
-                if (ii < 0) ii = ~ii;
-                result = result.Insert(ii, toBeAdded);
+                var insertIndex = result.BinarySearch(toBeAdded, CheckPoint.Comparer);
+                if (insertIndex < 0) insertIndex = ~insertIndex;
+                result = result.Insert(insertIndex, toBeAdded);
             }
             return SetCheckPoints(result);
         }
@@ -178,10 +178,10 @@ namespace CoronaBGMPlayer
         {
             if (BeatsPerMinutes <= 0) return 0;
 
-            var b = seconds / 60 * BeatsPerMinutes;
+            var beats = seconds / 60 * BeatsPerMinutes;
             // Rounds toward zero to a sixteenth of a beat. At 120 BPM, 1.3 s gives 2.6 beats,
             // which becomes 2.5625.
-            return b - b % 0.0625;
+            return beats - beats % 0.0625;
         }
 
         public double GetSecondsFromBB(int bars, double beats)

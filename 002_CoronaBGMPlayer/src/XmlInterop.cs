@@ -264,7 +264,7 @@ public static class XmlInterop
         // Load resolves them against.
         var xmlData = new XmlBgmData
         {
-            Includes = includes.Select(xmlData => new Include(Path.GetRelativePath(directory.FullName, xmlData.path)))
+            Includes = includes.Select(include => new Include(Path.GetRelativePath(directory.FullName, include.path)))
                 .Append(new Include(Path.GetRelativePath(directory.FullName, unitWeightsFile)))
                 .Append(new Include(Path.GetRelativePath(directory.FullName, fsmConfigFile)))
                 .ToArray(),
