@@ -57,7 +57,6 @@ namespace CoronaBGMPlayer
                     var remainder = Interlocked.Exchange(ref previousRemainder, 0);
                     long fullTicks = Math.DivRem(samplesRead * TimeSpan.TicksPerSecond + remainder, samplesPerSecond, out remainder);
                     Interlocked.Add(ref previousRemainder, remainder);
-                    TimeSpan.FromTicks(fullTicks);
                     Update(TimeSpan.FromTicks(fullTicks));
                 }
             };

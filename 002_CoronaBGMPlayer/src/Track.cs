@@ -189,8 +189,7 @@ namespace CoronaBGMPlayer
             if (BeatsPerMinutes <= 0 || BeatsPerBar <= 0) return 0;
 
             // At 120 BPM and 4 beats per bar, 2 bars plus 1 beat gives (8 + 1) / 120 * 60 = 4.5 s.
-            var s = (bars * BeatsPerBar + beats) / BeatsPerMinutes * 60;
-            return s;
+            return (bars * BeatsPerBar + beats) / BeatsPerMinutes * 60;
         }
 
         #endregion

@@ -325,13 +325,12 @@ public static class XmlInterop
     /// </summary>
     private static byte[] WriteXmlBgmData(IEnumerable<object> data)
     {
-        var serializer = Serializer;
         // Settings returns a new instance on each access, so changes a caller makes do not reach
         // other writers.
         var settings = Settings;
         var xmlBgmData = new XmlBgmData { Items = data.ToArray() };
 
-        using var stream = new StringReader(serializer.Serialize(settings, xmlBgmData));
+        using var stream = new StringReader(Serializer.Serialize(settings, xmlBgmData));
         return FormatXml(Transform(OutputProcessor, stream));
     }
 }
