@@ -11,7 +11,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using TechnologyAssembler.Core.Hashing;
-using PipeStream = System.IO.Pipes.NamedPipeServerStreamConstructors;
 using System.IO.Pipes;
 
 namespace CoronaBGMPlayer
@@ -280,7 +279,7 @@ namespace CoronaBGMPlayer
                     }
                     }
 
-                    using var connection = PipeStream.New("RA3CoronaBGMPlayer", PipeDirection.InOut, 1, OperatingSystem.IsWindows() ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, pipeSecurity, HandleInheritability.None, 0);
+                    using var connection = NamedPipeServerStreamConstructors.New("RA3CoronaBGMPlayer", PipeDirection.InOut, 1, OperatingSystem.IsWindows() ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, pipeSecurity, HandleInheritability.None, 0);
                     await connection.WaitForConnectionAsync(token);
                     Trace.WriteLine("IPC Connected!");
                     lock (_lock)
