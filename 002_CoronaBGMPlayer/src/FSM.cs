@@ -238,11 +238,11 @@ namespace CoronaBGMPlayer
                 _fsmConfig.AdvantageThreshold,
                 _fsmConfig.DisadvantageThreshold
             };
-            var str = JsonSerializer.Serialize(data, new JsonSerializerOptions
+            var json = JsonSerializer.Serialize(data, new JsonSerializerOptions
             {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase
             });
-            SetWeightTable(_fsm, str);
+            SetWeightTable(_fsm, json);
         }
 
         /// <summary>
@@ -362,16 +362,16 @@ namespace CoronaBGMPlayer
             {
                 // Registering again frees the previous delegate first.
                 FreeCallback();
-                var c = new Callback((message, _) => callback(Marshal.PtrToStringUTF8(message) ?? "<Failed to decode UTF8>"));
-                _callbackHandle = GCHandle.Alloc(c);
-                FSM.SetCallback(this, Marshal.GetFunctionPointerForDelegate(c), IntPtr.Zero);
+                var nativeCallback = new Callback((message, _) => callback(Marshal.PtrToStringUTF8(message) ?? "<Failed to decode UTF8>"));
+                _callbackHandle = GCHandle.Alloc(nativeCallback);
+                FSM.SetCallback(this, Marshal.GetFunctionPointerForDelegate(nativeCallback), IntPtr.Zero);
             }
             public void SetCallLua(Action<string> callLua)
             {
                 FreeCallLua();
-                var c = new Callback((message, _) => callLua(Marshal.PtrToStringUTF8(message) ?? "<Failed to decode UTF8>"));
-                _callLuaHandle = GCHandle.Alloc(c);
-                FSM.SetCallLua(this, Marshal.GetFunctionPointerForDelegate(c), IntPtr.Zero);
+                var nativeCallback = new Callback((message, _) => callLua(Marshal.PtrToStringUTF8(message) ?? "<Failed to decode UTF8>"));
+                _callLuaHandle = GCHandle.Alloc(nativeCallback);
+                FSM.SetCallLua(this, Marshal.GetFunctionPointerForDelegate(nativeCallback), IntPtr.Zero);
             }
             protected override void Dispose(bool disposing)
             {
