@@ -261,9 +261,9 @@ namespace CoronaBGMPlayer
             // Without subscribers, the comparisons are skipped.
             if (PropertyChanged is not null)
             {
-                RaiseIfPropertyChanged(originalData.Item1, CurrentTrackId, nameof(CurrentTrackId));
-                RaiseIfPropertyChanged(originalData.Item2, CurrentPosition, nameof(CurrentPosition));
-                RaiseIfPropertyChanged(originalData.Item3, CurrentPlayerIndex, nameof(CurrentPlayerIndex));
+                RaiseIfPropertyChanged(originalData.CurrentTrackId, CurrentTrackId, nameof(CurrentTrackId));
+                RaiseIfPropertyChanged(originalData.CurrentPosition, CurrentPosition, nameof(CurrentPosition));
+                RaiseIfPropertyChanged(originalData.CurrentPlayerIndex, CurrentPlayerIndex, nameof(CurrentPlayerIndex));
             }
         }
     }
