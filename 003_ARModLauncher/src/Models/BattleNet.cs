@@ -44,7 +44,7 @@ internal class BattleNetLauncher : INotifyPropertyChanged
             if (string.Equals(_pingLabelText, value, StringComparison.Ordinal))
                 return;
             _pingLabelText = value;
-            PropertyChanged?.Invoke(this, gs.PingLabelText);
+            PropertyChanged?.Invoke(this, PropertyChangedEventArgsCache.PingLabelText);
         }
     }
 
@@ -56,7 +56,7 @@ internal class BattleNetLauncher : INotifyPropertyChanged
             if (string.Equals(_versionLabelText, value, StringComparison.Ordinal))
                 return;
             _versionLabelText = value;
-            PropertyChanged?.Invoke(this, gs.VersionLabelText);
+            PropertyChanged?.Invoke(this, PropertyChangedEventArgsCache.VersionLabelText);
         }
     }
 
@@ -71,7 +71,7 @@ internal class BattleNetLauncher : INotifyPropertyChanged
             if (_pingTime == value)
                 return;
             _pingTime = value;
-            PropertyChanged?.Invoke(this, gs.PingTime);
+            PropertyChanged?.Invoke(this, PropertyChangedEventArgsCache.PingTime);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace ARModLauncher;
 /// "ARModFolder"). The order has no effect at runtime.
 /// </summary>
 [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto), GeneratedCode("PropertyChanged.Fody", "3.4.1.0"), DebuggerNonUserCode]
-internal static class gs
+internal static class PropertyChangedEventArgsCache
 {
 
     /// <summary>
