@@ -12,7 +12,6 @@ using ARModLauncher.ViewModels;
 using System.Text.Json.Serialization;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization.Metadata;
-using ARModLauncher.Languages;
 
 namespace ARModLauncher.Models
 {
@@ -251,12 +250,12 @@ namespace ARModLauncher.Models
         {
             // Read on every access: Simplified Chinese picks the _CN text, any other language
             // picks the _EN text.
-            get { return AppData.LauncherConfig.LauncherLanguage == LauncherLanguageType.ChineseSimplified ? DisplayName_CN : DisplayName_EN; }
+            get { return AppData.LauncherConfig.LauncherLanguage == LauncherLang.CHS ? DisplayName_CN : DisplayName_EN; }
         }
 
         public string DisplayDesc
         {
-            get { return AppData.LauncherConfig.LauncherLanguage == LauncherLanguageType.ChineseSimplified ? DisplayDesc_CN : DisplayDesc_EN; }
+            get { return AppData.LauncherConfig.LauncherLanguage == LauncherLang.CHS ? DisplayDesc_CN : DisplayDesc_EN; }
         }
 
         public ActionCommand MoveUpPlaysetItem { get; }

@@ -7,7 +7,6 @@ using System.Windows;
 using AsmResolver.PE;
 using AsmResolver.PE.File;
 using AsmResolver.IO;
-using ARModLauncher.Languages;
 using ARModLauncher.Properties;
 using ARModLauncher.Utils;
 

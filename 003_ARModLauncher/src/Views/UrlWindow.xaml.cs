@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
-using cfOS.Classes;
 using ARModLauncher.Models;
 using ARModLauncher.Utils;
 using ARModLauncher.ViewModels;
@@ -208,7 +207,7 @@ namespace ARModLauncher.Views
             textBlock.Inlines.Add(new LineBreak());
             // A Chinese interface gets these links and the group list. Every other language gets
             // the English links below instead.
-            if (AppData.LauncherConfig.LauncherLanguage == LanguageClass.LanguageEnum.Chinese)
+            if (AppData.LauncherConfig.LauncherLanguage == LauncherLang.CHS)
             {
                 switch (type)
                 {
