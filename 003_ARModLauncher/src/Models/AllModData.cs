@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
-using ARModLauncher.ConfigIO;
 using ARModLauncher.Utils;
 
 namespace ARModLauncher.Models;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 
-using ARModLauncher.Helpers;
 using ARModLauncher.Models;
 using ARModLauncher.Properties;
 #pragma warning disable CS0067

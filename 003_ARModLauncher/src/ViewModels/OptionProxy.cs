@@ -1,5 +1,4 @@
 using ARModLauncher.BackgroundTasks;
-using ARModLauncher.Configuration;
 using ARModLauncher.Models;
 using ARModLauncher.Properties;
 using Microsoft.NodejsTools.SharedProject;
