@@ -396,15 +396,15 @@ namespace ARModLauncher
             {
                 try
                 {
-                    var x = new System.Diagnostics.Process();
-                    x.StartInfo = new System.Diagnostics.ProcessStartInfo
+                    var process = new System.Diagnostics.Process();
+                    process.StartInfo = new System.Diagnostics.ProcessStartInfo
                     {
                         FileName = mapGeneratorPath,
                     };
                     // The working directory is the creator's folder, so paths relative to it
                     // resolve there.
-                    x.StartInfo.WorkingDirectory = AppData.LauncherConfig.MapCreatorFolder;
-                    x.Start();
+                    process.StartInfo.WorkingDirectory = AppData.LauncherConfig.MapCreatorFolder;
+                    process.Start();
                 }
                 catch (Exception ex)
                 {

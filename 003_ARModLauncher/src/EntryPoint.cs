@@ -35,16 +35,16 @@ internal class EntryPoint
                 if (_executablePath == null)
                 {
                     var stringBuilder = new StringBuilder(256);
-                    uint num;
+                    uint length;
 
-                    num = GetModuleFileName(IntPtr.Zero, stringBuilder, stringBuilder.Capacity);
+                    length = GetModuleFileName(IntPtr.Zero, stringBuilder, stringBuilder.Capacity);
                     // GetModuleFileName returns the buffer size when the path is truncated, so a
                     // result equal to capacity means the buffer is too small. The buffer doubles
                     // until the path fits (256, 512, 1024…).
-                    while (num >= stringBuilder.Capacity)
+                    while (length >= stringBuilder.Capacity)
                     {
                         stringBuilder.Capacity *= 2;
-                        num = GetModuleFileName(IntPtr.Zero, stringBuilder, stringBuilder.Capacity);
+                        length = GetModuleFileName(IntPtr.Zero, stringBuilder, stringBuilder.Capacity);
                     }
 
                     _executablePath = stringBuilder.ToString();

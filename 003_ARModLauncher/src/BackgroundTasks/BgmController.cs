@@ -482,10 +482,10 @@ public sealed partial class BgmController : IDisposable
 
             var strVal = options["MusicVolume = ".Length..];
             // Invariant culture keeps '.' as the decimal separator whatever the user's locale.
-            var intVal = float.Parse(strVal, System.Globalization.CultureInfo.InvariantCulture);
+            var musicVolume = float.Parse(strVal, System.Globalization.CultureInfo.InvariantCulture);
             // Maps the ini value to 0..1: 2 or below gives 0, 51 gives 0.5, and 100 or above gives
             // 1.
-            return Math.Clamp((intVal - 2) / 98, 0, 1);
+            return Math.Clamp((musicVolume - 2) / 98, 0, 1);
         }
         catch (IOException) when (retry != null)
         {

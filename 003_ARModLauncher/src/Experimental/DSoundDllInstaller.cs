@@ -62,9 +62,9 @@ namespace ARModLauncher.Experimental
             catch (Exception e)
             {
                 string message;
-                if (e is UserMessage message1)
+                if (e is UserMessage userMessage)
                 {
-                    message = message1.Message;
+                    message = userMessage.Message;
                 }
                 else
                 {
@@ -94,9 +94,9 @@ namespace ARModLauncher.Experimental
             catch (Exception e)
             {
                 string message;
-                if (e is UserMessage message1)
+                if (e is UserMessage userMessage)
                 {
-                    message = message1.Message;
+                    message = userMessage.Message;
                 }
                 else
                 {

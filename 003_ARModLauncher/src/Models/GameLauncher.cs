@@ -445,14 +445,14 @@ namespace ARModLauncher.Models
             args[argiCfg + 1] = csf;
 
             // Built from the quoted input, not from the rewritten argument list.
-            object obj = RA3LuaBridge.BuildLuaCustomData(dataPath, input, modFile.ModVersion);
+            object luaCustomData = RA3LuaBridge.BuildLuaCustomData(dataPath, input, modFile.ModVersion);
             string rCmdln = string.Join(" ", args.Select(FormatWithQuotes));
             // This is a substring test, so -runver 1.12 anywhere in the line counts as present.
             if (!rCmdln.Contains("-runver 1.12"))
             {
                 rCmdln += " -runver 1.12";
             }
-            string custJson = JsonSerializer.Serialize(obj, new JsonSerializerOptions
+            string custJson = JsonSerializer.Serialize(luaCustomData, new JsonSerializerOptions
             { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
             // The debug command follows the GenerateDump setting, and a null Uuid is sent as an
             // empty string.

@@ -44,17 +44,17 @@ public static class LauncherFixer
                             returnPaths.Add(path.Replace("add-big ", "").Replace("\"", ""));
                         }
                     }
-                    var checkResult = Path.GetDirectoryName(result) ?? "";
-                    App.Log($"ImportModFile.OpenFileDialog returns result: {checkResult}.");
+                    var sourceFolder = Path.GetDirectoryName(result) ?? "";
+                    App.Log($"ImportModFile.OpenFileDialog returns result: {sourceFolder}.");
                     // The paths are compared as exact strings. Copying happens only when the
                     // chosen file lies outside the mod folder, and only the listed files are
                     // copied, not the .skudef itself.
-                    if (checkResult != AppData.LauncherConfig.ARModFolder)
+                    if (sourceFolder != AppData.LauncherConfig.ARModFolder)
                     {
-                        foreach (var i in returnPaths)
+                        foreach (var file in returnPaths)
                         {
-                            var from = Path.Combine(checkResult, i);
-                            var to = Path.Combine(AppData.LauncherConfig.ARModFolder, i);
+                            var from = Path.Combine(sourceFolder, file);
+                            var to = Path.Combine(AppData.LauncherConfig.ARModFolder, file);
                             App.Log($"Copy from: {from} to {to}.");
                             // A return value of 0 is logged as success, and any other value as an
                             // error.

@@ -234,10 +234,10 @@ internal static class FsUtils {
         foreach (FileInfo file in directoryInfo.GetFiles()) {
             length += file.Length;
         }
-        DirectoryInfo[] dis = directoryInfo.GetDirectories();
-        if (dis.Length > 0) {
-            for (int i = 0; i < dis.Length; i++) {
-                length += GetDirectoryLength(dis[i].FullName);
+        DirectoryInfo[] subDirectories = directoryInfo.GetDirectories();
+        if (subDirectories.Length > 0) {
+            for (int i = 0; i < subDirectories.Length; i++) {
+                length += GetDirectoryLength(subDirectories[i].FullName);
             }
         }
         return length;

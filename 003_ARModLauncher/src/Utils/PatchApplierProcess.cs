@@ -55,11 +55,11 @@ internal class PatchApplierProcess : ProcessWrapper {
     }
 
     public static async Task PatchAsync(string patchPath, string sourcePath, string destinationPath, IProgress<int?> progress, CancellationToken cancel) {
-        string sourceName = Path.GetFileName(destinationPath);
+        string destinationName = Path.GetFileName(destinationPath);
         // The temporary name is the destination file name plus ".temp". Destinations with the same
         // file name in different folders therefore share one temporary path.
-        string sourceNameWithExtension = sourceName + ".temp";
-        string temporaryPath = Path.Combine(AppData.LauncherConfig.TempFolder, sourceNameWithExtension);
+        string temporaryName = destinationName + ".temp";
+        string temporaryPath = Path.Combine(AppData.LauncherConfig.TempFolder, temporaryName);
 
         using PatchApplierProcess process = new(patchPath, sourcePath, temporaryPath, progress);
         App.Log($"Launching PatchApplier Process...");

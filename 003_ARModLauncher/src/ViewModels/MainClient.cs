@@ -276,8 +276,8 @@ class MainClient : OptionProxy
         App.Log("MainViewModel InitProcessor end");
 
         // After startup, an offline result gets one more refresh. If that refresh reports a
-        // connection, initialization is run again: at once if ready, or otherwise through pb once
-        // the client becomes ready.
+        // connection, initialization is run again: at once if ready, or otherwise through
+        // RetryInitializationWhenReady once the client becomes ready.
         if (OnlineData?.IsConnectedToInternet != true)
         {
             var onlineData = await AppData.UpdateOnlineDataAsync();
@@ -292,7 +292,7 @@ class MainClient : OptionProxy
             else
             {
                 // Listener stops caring about itself
-                PropertyChanged += pb;
+                PropertyChanged += RetryInitializationWhenReady;
             }
         }
     }
@@ -641,16 +641,16 @@ class MainClient : OptionProxy
             await MainAction(modFile);
     }
 
-    public Task MainAction(ModFile modFiles)
+    public Task MainAction(ModFile modFile)
     {
         HandyControl.Controls.Growl.InfoGlobal(new GrowlInfo
         {
             ShowDateTime = true,
             ShowCloseButton = true,
-            Message = $"{Properties.Resources.Main_LaunchVersionDesc} {modFiles.ModFullName}",
+            Message = $"{Properties.Resources.Main_LaunchVersionDesc} {modFile.ModFullName}",
             WaitTime = 5
         });
-        return MainAction(gameProgress => GameLauncher.LaunchModAsync(modFiles, gameProgress));
+        return MainAction(gameProgress => GameLauncher.LaunchModAsync(modFile, gameProgress));
     }
 
     public async Task MainAction(Func<IProgress<LaunchProgress>, Task<bool>> action)
@@ -711,14 +711,14 @@ class MainClient : OptionProxy
     /// Fires only when IsReady turns true and the online data has changed since the last run. It
     /// unsubscribes before rerunning, so it can trigger at most one rerun per subscription.
     /// </summary>
-    void pb(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    void RetryInitializationWhenReady(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         if (e.PropertyName != nameof(IsReady))
             return;
         if (!IsReady || OnlineData == AppData.OnlineData)
             return;
 
-        PropertyChanged -= pb;
+        PropertyChanged -= RetryInitializationWhenReady;
         DoInitialization();
     }
 }

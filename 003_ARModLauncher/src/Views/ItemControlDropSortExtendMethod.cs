@@ -32,8 +32,8 @@ namespace ARModLauncher.Views
         public static bool GetDragItem(this MouseEventArgs e, object? sender, out object? data)
         {
             data = null;
-            var p = e.GetPosition((IInputElement)sender);
-            var result = VisualTreeHelper.HitTest((Visual)sender, p);
+            var position = e.GetPosition((IInputElement)sender);
+            var result = VisualTreeHelper.HitTest((Visual)sender, position);
             if (result == null)
             {
                 return false;
@@ -55,8 +55,8 @@ namespace ARModLauncher.Views
         {
             from = null;
             to = null;
-            var p = e.GetPosition((IInputElement)sender);
-            var result = VisualTreeHelper.HitTest((Visual)sender, p);
+            var position = e.GetPosition((IInputElement)sender);
+            var result = VisualTreeHelper.HitTest((Visual)sender, position);
             if (result == null)
             {
                 return false;
@@ -97,18 +97,18 @@ namespace ARModLauncher.Views
                     return;
                 }
                 itemSource.Remove(from);
-                var num = itemSource.IndexOf(to);
-                if (num == 0 && pre == 0)
+                var toIndex = itemSource.IndexOf(to);
+                if (toIndex == 0 && pre == 0)
                 {
                     itemSource.Insert(0, from);
                     return;
                 }
-                if (num == itemSource.Count - 1 && pre == 1)
+                if (toIndex == itemSource.Count - 1 && pre == 1)
                 {
                     itemSource.Add(from);
                     return;
                 }
-                itemSource.Insert(num + pre, from);
+                itemSource.Insert(toIndex + pre, from);
             }
         }
     }

@@ -58,8 +58,8 @@ namespace ARModLauncher.Views
 
         private async void ButtonClose_Click(object sender, RoutedEventArgs e)
         {
-            var savePositionStoryBoard = (Storyboard)Resources["HideWindow"];
-            await BeginStoryBoardAsync(savePositionStoryBoard);
+            var hideWindowStoryBoard = (Storyboard)Resources["HideWindow"];
+            await BeginStoryBoardAsync(hideWindowStoryBoard);
             AppData.LauncherConfig.WindowPositionX = (int)this.Left;
             AppData.LauncherConfig.WindowPositionY = (int)this.Top;
             Close();

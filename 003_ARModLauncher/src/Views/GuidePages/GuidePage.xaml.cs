@@ -365,17 +365,17 @@ public partial class GuidePage3 : BasePage
 
         if (dialog.ShowDialog().GetValueOrDefault())
         {
-            var invalidRA3Dir = Directory.GetParent(dialog.FileName)?.FullName;
+            var ra3Dir = Directory.GetParent(dialog.FileName)?.FullName;
             // A file was picked, but only its folder is kept, and that folder must contain
             // RA3.exe.
-            if (invalidRA3Dir == null || !File.Exists(Path.Combine(invalidRA3Dir, "RA3.exe")))
+            if (ra3Dir == null || !File.Exists(Path.Combine(ra3Dir, "RA3.exe")))
             {
                 App.ShowMessageBox(Properties.Resources.Option_InvalidPathway, Properties.Resources.Error_General, MessageBoxIcon.Error);
-                App.LogError($"Selected new RA3 Path is invalid: {invalidRA3Dir}");
+                App.LogError($"Selected new RA3 Path is invalid: {ra3Dir}");
                 return;
             }
 
-            GamePath = invalidRA3Dir;
+            GamePath = ra3Dir;
         }
 
         // This also runs when the dialog is cancelled, so the border always matches GamePath.
