@@ -375,8 +375,7 @@ namespace ARModLauncher
             if (owner is not null) wnd.Owner = owner;
             wnd.ShowDialog();
             // This is read after the dialog closes and may be null.
-            var returnValue = wnd.returnValue;
-            return returnValue;
+            return wnd.returnValue;
         }
 
         /// <summary>
@@ -474,16 +473,11 @@ namespace ARModLauncher
             // the fallback.
             if (info is null)
             {
-                var before = title;
-                var message = content;
-
                 // True only for a single OK button.
                 var linkReqired = (button == MessageBoxButton.OK);
-                var buttonFalseContent = buttonNoContent;
                 // Blank or whitespace text for the confirm button falls back to the default label.
                 // The "no" text is passed through even when empty.
                 var buttoTrueContent = string.IsNullOrWhiteSpace(buttonContent) ? ARModLauncher.Properties.Resources.Message_DefaultButtonContent : buttonContent;
-                var bigFont = isBigFont;
 
                 LauncherFixer.MsgType type;
                 // Question maps to Ask, and unknown icons show as Info.
@@ -510,13 +504,13 @@ namespace ARModLauncher
                 }
 
                 info = new AutoFixInfo(
-                    before,
-                    message,
+                    title,
+                    content,
                     "",
                     buttoTrueContent,
-                    buttonFalseContent,
+                    buttonNoContent,
                     linkReqired,
-                    bigFont,
+                    isBigFont,
                     null,
                     type
                 );

@@ -120,7 +120,7 @@ namespace ARModLauncher.Experimental
                 return false;
             }
 
-            if (!IsOurDll(PEImage.FromBytes((await Utils.FsUtils.SharedReadAllBytes(destinationPath))), out var gameVersion))
+            if (!IsOurDll(PEImage.FromBytes(await Utils.FsUtils.SharedReadAllBytes(destinationPath)), out var gameVersion))
             {
                 throw new UserMessage("由于游戏路径存在不兼容的 Dsound.dll，无法启用 DLL 预加载模式，您可以联系制作组以调查这个问题");
             }
@@ -156,7 +156,7 @@ namespace ARModLauncher.Experimental
             // Any read or parse failure of the resource copy counts as a missing file.
             try
             {
-                if (IsOurDll(PEImage.FromBytes((await Utils.FsUtils.SharedReadAllBytes(DllPrototypePath))), out var modDllVersion) && modDllVersion >= DSoundDllVersion)
+                if (IsOurDll(PEImage.FromBytes(await Utils.FsUtils.SharedReadAllBytes(DllPrototypePath)), out var modDllVersion) && modDllVersion >= DSoundDllVersion)
                 {
                     ourDllExists = true;
                 }
@@ -265,8 +265,7 @@ namespace ARModLauncher.Experimental
                     throw new UserMessage("在启用 DLL 预加载模式之前，必须先设置一个有效的游戏路径", MessageBoxIcon.Info);
                 }
 
-                var destinationPath = Path.Combine(ra3Path, "Data", "dsound.dll");
-                return destinationPath;
+                return Path.Combine(ra3Path, "Data", "dsound.dll");
             });
         }
 

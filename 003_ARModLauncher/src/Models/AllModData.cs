@@ -292,8 +292,7 @@ internal partial class AllModData : INotifyPropertyChanged
     {
         // Only the built-in "none" option is listed, so a saved name that doesn't match falls back
         // to it.
-        var orginal = new List<SkyBoxFile>() { new SkyBoxFile(Properties.Resources.Option_GameDisplaySkyboxNone, "", true) };
-        AllSkyBoxes = orginal;
+        AllSkyBoxes = new List<SkyBoxFile>() { new SkyBoxFile(Properties.Resources.Option_GameDisplaySkyboxNone, "", true) };
         SelectedSkyBox = AllSkyBoxes.FirstOrDefault(mod => mod.SkyBoxFileName == LauncherConfig.SelectedSkyBoxName) ?? AllSkyBoxes.FirstOrDefault();
     }
 

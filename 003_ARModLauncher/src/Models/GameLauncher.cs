@@ -96,8 +96,7 @@ namespace ARModLauncher.Models
             // Example: FullScreenWindowed with custom resolution 1920x1080 and an empty
             // GameParameter gives "-runver 1.12  -fullscreen -win -xres 1920 -yres 1080 ". A
             // display mode outside the three cases adds nothing.
-            ans = "-runver 1.12 " + ans + " " + AppData.LauncherConfig.GameParameter;
-            return ans;
+            return "-runver 1.12 " + ans + " " + AppData.LauncherConfig.GameParameter;
         }
 
         /// <summary>

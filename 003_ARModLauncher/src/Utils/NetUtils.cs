@@ -23,8 +23,7 @@ internal static class NetUtils {
             content.Headers.ContentType = new("application/json");
             var response = await client.PostAsync(url, content);
             response.EnsureSuccessStatusCode();
-            var resultString = await response.Content.ReadAsStringAsync();
-            return resultString;
+            return await response.Content.ReadAsStringAsync();
         } catch (Exception e) {
             string message = "Error when post to API: " + e.Message;
             App.LogError(message);

@@ -358,9 +358,7 @@ class MainClient : OptionProxy
         // Read after App.InitializeAsync, so OnlineData gets the data that call loaded or
         // refreshed.
         await App.InitializeAsync(initQueue);
-        var onlineData = AppData.OnlineData;
-
-        OnlineData = onlineData;
+        OnlineData = AppData.OnlineData;
 
         if (OnlineData.IsConnectedToInternet)
         {
@@ -542,11 +540,10 @@ class MainClient : OptionProxy
             MessageBoxIcon.Info, MessageBoxButton.YesNo, Properties.Resources.Message_DefaultButtonNoContent,
             Properties.Resources.Message_DefaultButtonContent) == MessageBoxResult.Yes)
         {
-            var progressDescription = modProgressDescription;
             try
             {
-                ((IProgress<string>)progressDescription).Report(String.Format(Properties.Resources.Update_UpdatingBattleNetVersion, versionName));
-                await updater.UpdateLiveContentAsync(progressDescription, modProgress, speedProgress, cancel);
+                ((IProgress<string>)modProgressDescription).Report(String.Format(Properties.Resources.Update_UpdatingBattleNetVersion, versionName));
+                await updater.UpdateLiveContentAsync(modProgressDescription, modProgress, speedProgress, cancel);
                 HandyControl.Controls.Growl.InfoGlobal(new GrowlInfo()
                 {
                     ShowDateTime = true,

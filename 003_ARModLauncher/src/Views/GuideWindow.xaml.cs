@@ -40,8 +40,7 @@ namespace ARModLauncher.Views
             if (type != null)
             {
                 var assembly = type.Assembly;
-                var obj = assembly.CreateInstance(typeName);
-                var page = obj as Page;
+                var page = assembly.CreateInstance(typeName) as Page;
 
                 Frame.Content = page;
 

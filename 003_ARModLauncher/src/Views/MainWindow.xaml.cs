@@ -73,9 +73,6 @@ namespace ARModLauncher.Views
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            var x = AppData.LauncherConfig.WindowPositionX;
-            var y = AppData.LauncherConfig.WindowPositionY;
-
             StartLoadLocalImageList();
 
             ((INotifyPropertyChanged)DataContext).PropertyChanged += OnPropertyChanged;
