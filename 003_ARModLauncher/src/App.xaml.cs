@@ -474,7 +474,7 @@ namespace ARModLauncher
             if (info is null)
             {
                 // True only for a single OK button.
-                var linkReqired = (button == MessageBoxButton.OK);
+                var isYesOnly = (button == MessageBoxButton.OK);
                 // Blank or whitespace text for the confirm button falls back to the default label.
                 // The "no" text is passed through even when empty.
                 var buttoTrueContent = string.IsNullOrWhiteSpace(buttonContent) ? ARModLauncher.Properties.Resources.Message_DefaultButtonContent : buttonContent;
@@ -509,7 +509,7 @@ namespace ARModLauncher
                     "",
                     buttoTrueContent,
                     buttonNoContent,
-                    linkReqired,
+                    isYesOnly,
                     isBigFont,
                     null,
                     type

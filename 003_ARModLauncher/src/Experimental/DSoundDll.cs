@@ -196,12 +196,12 @@ namespace ARModLauncher.Experimental
         private static EventWaitHandle CreateEvent()
         {
             var securityAttributes = new System.Security.AccessControl.EventWaitHandleSecurity();
-            var admin = new System.Security.AccessControl.EventWaitHandleAccessRule(
+            var everyoneRule = new System.Security.AccessControl.EventWaitHandleAccessRule(
                 new System.Security.Principal.SecurityIdentifier(
                     System.Security.Principal.WellKnownSidType.WorldSid, null),
                     System.Security.AccessControl.EventWaitHandleRights.Modify,
                     System.Security.AccessControl.AccessControlType.Allow);
-            securityAttributes.AddAccessRule(admin);
+            securityAttributes.AddAccessRule(everyoneRule);
 
             EventWaitHandle ewh = System.Threading.EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, SyncEventName, out var createdNew, securityAttributes);
             

@@ -620,13 +620,13 @@ class MainClient : OptionProxy
             messageBuilder.AppendLine(Properties.Resources.Message_VerifyFilesContent2);
             App.LogError(messageBuilder.ToString());
 
-            var toShow = App.ShowMessageBox(new AutoFixInfo(Properties.Resources.Message_VerifyFilesTitle, messageBuilder.ToString(), string.Empty,
+            var answer = App.ShowMessageBox(new AutoFixInfo(Properties.Resources.Message_VerifyFilesTitle, messageBuilder.ToString(), string.Empty,
                 Properties.Resources.Message_InvalidGamePathButtonNoContent,
                 Properties.Resources.Message_DefaultButtonNoContent, false, false, null,
                 LauncherFixer.MsgType.Error));
             // Yes or a closed box (None) aborts the launch, and any other answer continues despite
             // the failed hashes.
-            if (toShow == MessageBoxResult.Yes || toShow == MessageBoxResult.None)
+            if (answer == MessageBoxResult.Yes || answer == MessageBoxResult.None)
             {
                 return;
             }
