@@ -102,7 +102,7 @@ namespace ARModLauncher.Views
         {
             // _pageIndex moves to the last page too, so later Next and Prev count from it.
             _pageIndex = _pageCount;
-            Navigate("GuidePage6");
+            Navigate($"GuidePage{_pageCount}");
         }
 
         private void GuideWindow_OnLoaded(object sender, RoutedEventArgs e)
