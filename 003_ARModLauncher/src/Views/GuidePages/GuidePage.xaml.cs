@@ -45,8 +45,6 @@ public partial class GuidePage1 : BasePage
         IsUIEnabled = false;
         DataContext = this;
         // Non-Chinese text uses 28 instead of the XAML default of 32.
-        if (!IsChinese()) WelcomeBackText.FontSize = 28;
-
         if (!IsChinese())
         {
             WelcomeBackText.FontSize = 28;
