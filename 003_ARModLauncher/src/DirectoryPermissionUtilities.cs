@@ -25,8 +25,8 @@ namespace ARModLauncher
 
             // Only this second window's answer decides the restart; the result of the box above is
             // not read.
-            var MsgResult = App.CreateMessageWindow(new AutoFixInfo(Properties.Resources.Message_DefaultTitle, msg, "", Properties.Resources.Message_DefaultButtonContent, Properties.Resources.Message_DefaultButtonNoContent, false, true, null, LauncherFixer.MsgType.Ask));
-            if (MsgResult == MessageBoxResult.Yes)
+            var msgResult = App.CreateMessageWindow(new AutoFixInfo(Properties.Resources.Message_DefaultTitle, msg, "", Properties.Resources.Message_DefaultButtonContent, Properties.Resources.Message_DefaultButtonNoContent, false, true, null, LauncherFixer.MsgType.Ask));
+            if (msgResult == MessageBoxResult.Yes)
             {
                 EntryPoint.Restart(options, true);
             }

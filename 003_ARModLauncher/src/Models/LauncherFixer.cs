@@ -34,14 +34,14 @@ public static class LauncherFixer
                 {
                     var content = File.ReadAllLines(result);
                     var returnPaths = new List<string>();
-                    foreach (var path in content)
+                    foreach (var line in content)
                     {
                         // Each line containing "add-big " has that token and every double quote
                         // stripped, and the rest is taken as a path relative to the .skudef's
                         // folder. For example, add-big "data\a.big" becomes data\a.big.
-                        if (path.Contains("add-big "))
+                        if (line.Contains("add-big "))
                         {
-                            returnPaths.Add(path.Replace("add-big ", "").Replace("\"", ""));
+                            returnPaths.Add(line.Replace("add-big ", "").Replace("\"", ""));
                         }
                     }
                     var sourceFolder = Path.GetDirectoryName(result) ?? "";
