@@ -130,8 +130,6 @@ namespace ARModLauncher.Experimental
 
         private static async Task<bool> EnsureDSoundDllInstalled(bool notifyWhenMissingFile)
         {
-            _ = Models.AppData.LauncherConfig;
-
             // Windows loads a KnownDLLs entry from the system directory and ignores a copy beside
             // the game, so the proxy would never load. The name is checked with and without its
             // extension, and a missing key passes.
