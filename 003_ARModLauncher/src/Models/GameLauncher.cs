@@ -75,28 +75,28 @@ namespace ARModLauncher.Models
 
         public static string GetComputedLaunchArguments()
         {
-            string ans = "";
+            string arguments = "";
             switch (AppData.LauncherConfig.GameDisplayMode)
             {
                 case GameDisplayMode.FullScreen:
-                    ans += " -fullscreen";
+                    arguments += " -fullscreen";
                     break;
                 case GameDisplayMode.Windowed:
-                    ans += " -win";
+                    arguments += " -win";
                     break;
                 case GameDisplayMode.FullScreenWindowed:
-                    ans += " -fullscreen -win";
+                    arguments += " -fullscreen -win";
                     break;
             }
             if (AppData.LauncherConfig.GameUseCustomRes)
             {
-                ans += $" -xres {AppData.LauncherConfig.GameResolutionX}";
-                ans += $" -yres {AppData.LauncherConfig.GameResolutionY}";
+                arguments += $" -xres {AppData.LauncherConfig.GameResolutionX}";
+                arguments += $" -yres {AppData.LauncherConfig.GameResolutionY}";
             }
             // Example: FullScreenWindowed with custom resolution 1920x1080 and an empty
             // GameParameter gives "-runver 1.12  -fullscreen -win -xres 1920 -yres 1080 ". A
             // display mode outside the three cases adds nothing.
-            return "-runver 1.12 " + ans + " " + AppData.LauncherConfig.GameParameter;
+            return "-runver 1.12 " + arguments + " " + AppData.LauncherConfig.GameParameter;
         }
 
         /// <summary>
@@ -533,7 +533,7 @@ namespace ARModLauncher.Models
         }
         private static string FormatWithQuotes(string s)
         {
-            static string DoubQt(string v)
+            static string EscapeQuotes(string v)
             {
                 if (!v.Contains('\"')) { return v; }
                 return v.Replace("\"", "\\\"");
@@ -546,7 +546,7 @@ namespace ARModLauncher.Models
             }
             else if (s.Contains(' ') || s.Contains('\"'))
             {
-                return "\"" + DoubQt(s) + "\"";
+                return "\"" + EscapeQuotes(s) + "\"";
             }
             return s;
         }
