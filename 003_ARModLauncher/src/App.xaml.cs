@@ -328,8 +328,7 @@ namespace ARModLauncher
         /// </summary>
         public static void CreateGuideWindow()
         {
-            var wnd = new GuideWindow()
-            { };
+            var wnd = new GuideWindow();
             // No owner is set, so the wizard is not tied to the main window. ShowDialog blocks
             // until it closes.
             wnd.ShowDialog();
@@ -578,8 +577,7 @@ namespace ARModLauncher
             }
 
             var link = new UrlHyperLinkLibrary(downloadName, downloadUrl);
-            var wnd = new UrlWindow(title, message, MsgType, link, buttonContent, type, isBigFont)
-            { };
+            var wnd = new UrlWindow(title, message, MsgType, link, buttonContent, type, isBigFont);
             if (owner is not null) wnd.Owner = owner;
             wnd.ShowDialog();
             return wnd.ReturnValue;
