@@ -490,7 +490,7 @@ namespace RA3Map
 
 			var mapData = heightMap.SaveElevationMap(false);
 
-			int waterColor = Color.Black.ToArgb();
+			int impassableColor = Color.Black.ToArgb();
 			
 			int waterBodyColor = Color.FromArgb(68, 94, 106).ToArgb();
 			
@@ -508,7 +508,7 @@ namespace RA3Map
 					textureNames.Add(blendTile.textures[blendTile.GetTexture(x, y)].name);
 					if (blendTile.passability[x, y] != 0)
 					{
-						mapData[i] = waterColor;
+						mapData[i] = impassableColor;
 					}
 					else if (blendTile.textures[blendTile.GetTexture(x, y)].name.Equals(generator.RampTexture))
 					{
