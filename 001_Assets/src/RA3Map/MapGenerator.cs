@@ -376,9 +376,9 @@ namespace RA3Map
             blendTileData.UpdatePassabilityMap();
             areas.UpdateConnectivityMap(passabilityMap);
 
-            Vec2D p = new Vec2D(mapWidth * 1.0 / 2, mapHeight * 1.0 / 2);
+            Vec2D circlePoint = new Vec2D(mapWidth * 1.0 / 2, mapHeight * 1.0 / 2);
             if (MapConfig.gameMode == GameMode.GrabTerritory)
-                AddStartLocationsForGrabTerritory(-1, 6000, true, out p);
+                AddStartLocationsForGrabTerritory(-1, 6000, true, out circlePoint);
             else
                 AddStartLocations(-1, 6000, true);
 
@@ -393,7 +393,7 @@ namespace RA3Map
                     AddObjects(MapConfig.ExtraOreNodeCount, addOreNodeWithArgs, oreNodeLocationJudge);
                 }
                 else
-                    AddStartOreForGrabTerritory(p);
+                    AddStartOreForGrabTerritory(circlePoint);
             }
             // The separate seed keeps derrick placement reproducible regardless of the ore stages
             // above.
