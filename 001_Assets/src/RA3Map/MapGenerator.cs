@@ -1340,10 +1340,10 @@ namespace RA3Map
                        || areaRamps[area2] > areas.areaSizes[area2] / 800)
                         continue;
                     bool validEnd = true;
-                    foreach (Vec2D line in rampLocations)
+                    foreach (Vec2D rampCentre in rampLocations)
                     {
                         // Ramp centres stay at least 80 cells apart, measured in cells here.
-                        if (line.Distance(xy) < 80)
+                        if (rampCentre.Distance(xy) < 80)
                         {
                             validEnd = false;
                             break;
@@ -1633,10 +1633,10 @@ namespace RA3Map
                         areaRamps[sideArea1] > 0 && areaRamps[sideArea2] > 0)
                         break;
                     bool validEnd = true;
-                    foreach (Vec2D line in rampLocationList)
+                    foreach (Vec2D rampCentre in rampLocationList)
                     {
                         // Ramp centres here stay at least 48 cells apart.
-                        if (line.Distance(xy) < 6 * 8)
+                        if (rampCentre.Distance(xy) < 6 * 8)
                         {
                             validEnd = false;
                             break;
