@@ -805,8 +805,8 @@ namespace RA3Map
                     Vec2D p2 = new Vec2D(-30, 0).Rotate(Math.PI / 4) + location / 10;
 
                     int outOfBound, totalArea;
-                    int playersAreaChecked = areas.CountDifferentArea(p1, p2, 30, area, out outOfBound, out totalArea, 200);
-                    if (playersAreaChecked <= 200 && outOfBound <= 200)
+                    int differentCount = areas.CountDifferentArea(p1, p2, 30, area, out outOfBound, out totalArea, 200);
+                    if (differentCount <= 200 && outOfBound <= 200)
                     {
                         // The last playerCount-i+1 candidates are held back so later players still
                         // have locations.
