@@ -128,11 +128,11 @@ namespace RMGlib.Core
         /// </summary>
         private void nearestLerp(int i, double scaleW, int j, double scaleH, float[,] finalArr)
         {
-            double a = Math.Min(seedArrSize - 1, i / scaleW);
-            double b = Math.Min(seedArrSize - 1, j / scaleH);
+            double seedX = Math.Min(seedArrSize - 1, i / scaleW);
+            double seedY = Math.Min(seedArrSize - 1, j / scaleH);
 
-            int x = (int)Math.Min(seedArrSize - 1, Math.Round(a));
-            int y = (int)Math.Min(seedArrSize - 1, Math.Round(b));
+            int x = (int)Math.Min(seedArrSize - 1, Math.Round(seedX));
+            int y = (int)Math.Min(seedArrSize - 1, Math.Round(seedY));
 
             finalArr[i, j] = seedGrid[x, y];
         }
