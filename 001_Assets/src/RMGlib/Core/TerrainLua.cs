@@ -94,11 +94,11 @@ namespace RMGlib.Core
             int stride = (bitmap.Width * 3 + 3) / 4 * 4;
             for (int i=0;i<bitmap.Width*bitmap.Height*3;i+=3)
             {
-                int p = (bitmap.Height-1-i/3/bitmap.Width)*stride + i/3%bitmap.Width*3;
+                int offset = (bitmap.Height-1-i/3/bitmap.Width)*stride + i/3%bitmap.Width*3;
                 // BMP stores each pixel as blue, green, red, so this rebuilds colorGuard's
                 // packing. Pixel index i/3 becomes x = index % width and y = index / width. With
                 // width 4, i = 15 gives (1, 1).
-                customMap.setHeight(i/3%bitmap.Width,i/3/bitmap.Width,buffer[p]+(buffer[p+1]<<8)+(buffer[p+2]<<16));
+                customMap.setHeight(i/3%bitmap.Width,i/3/bitmap.Width,buffer[offset]+(buffer[offset+1]<<8)+(buffer[offset+2]<<16));
             }
 
             //回收资源
