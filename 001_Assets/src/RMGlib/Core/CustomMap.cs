@@ -258,11 +258,11 @@ namespace RMGlib.Core
         /// <summary>
         /// At most 15 names. A name's position in this array + 1 is the index that setTexture(name)
         /// uses, leaving 0 for the base from initBasic. With duplicate names, the first occurrence
-        /// wins. The cast throws if t is not a string[].
+        /// wins. The cast throws if textureNames is not a string[].
         /// </summary>
-        public void initTextures(object[] t)
+        public void initTextures(object[] textureNames)
         {
-            textures = t.Cast<string>().ToArray();
+            textures = textureNames.Cast<string>().ToArray();
             if (textures.Length > 15)
             {
                 error = true;
