@@ -269,8 +269,6 @@ namespace RMGlib.Core
                 throw new Exception("贴图数量不能超过15种");
             }
 
-            this.textures = textures;
-
             this.texturesSet = new HashSet<String>(this.textures);
 
             foreach( var texture in textures)
