@@ -14,7 +14,7 @@ namespace Assets
         {
             // Only exactly 1 reads as enabled. Any other value becomes false and is saved back as
             // 0.
-            enabled = br.ReadInt32() == 1 ? true : false;
+            enabled = br.ReadInt32() == 1;
             start = br.ReadSingle();
             end = br.ReadSingle();
 

@@ -21,7 +21,7 @@ namespace Assets
         public GlobalWaterSettings(BinaryReader br) : base(br)
         {
             // Only exactly 1 reads as true. Other values load as false and are saved back as 0.
-            reflection = br.ReadInt32() == 1 ? true : false;
+            reflection = br.ReadInt32() == 1;
             reflectionPlaneZ = br.ReadSingle();
 
             CheckParsedSize(br);
