@@ -26,8 +26,7 @@ namespace Assets
             if (reserved != 0)
                 LogUtil.WriteLine("!\t Asset: TriggerArea expected short 0");
             id = br.ReadInt32();
-            int pointnumber = br.ReadInt32();
-            points = new Vec2D[pointnumber];
+            points = new Vec2D[br.ReadInt32()];
             for (int j = 0; j < points.Length; j++)
             {
                 points[j] = new Vec2D(br);
