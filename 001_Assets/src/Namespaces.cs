@@ -1,29 +1,4 @@
-// Namespaces that files of this library import with `using` lines. Only RMGlib.Core.Assets holds a
-// type: the base of Assets.Object that `Assets.Object` binds to inside the RMGlib.Core namespaces.
-
-namespace RA3Map.Assets
-{
-}
-
-namespace RA3Map.Utility
-{
-}
-
-namespace RMGlib.Utility
-{
-}
-
-namespace RMGlib.Core.MapConstructor
-{
-}
-
-namespace Utility.Serializer
-{
-}
-
-namespace Assets.AssetUtility
-{
-}
+// The base of Assets.Object, the type that `Assets.Object` binds to inside the RMGlib.Core namespaces.
 
 namespace RMGlib.Core.Assets
 {

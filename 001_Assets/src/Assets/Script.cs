@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using RMGlib.Core.Utility;
 using Utility;
-using Assets.AssetUtility;
 using System.IO;
 using System.Collections.Generic;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using RMGlib.Core.Utility;
 using Utility;
-using Assets.AssetUtility;
 using System.IO;
 
 namespace Assets

@@ -7,8 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Compress;
-using RA3Map.Assets;
-using RA3Map.Utility;
 using RMGlib;
 using RMGlib.Core;
 using RMGlib.Core.Assets;

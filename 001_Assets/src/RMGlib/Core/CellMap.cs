@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using Assets;
 using System.IO;
 using RA3Map;
-using RMGlib.Utility;
 using RMGlib.Core.Utility;
 
 

@@ -4,14 +4,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MapCreatorCoreLib.Core.Utility.Js;
-using RMGlib.Utility;
 using Utility;
 using RMGlib.Core.Utility;
 using System.Drawing;
 using Assets;
 using static RMGlib.Core.Utility.TriggerAreaHelper;
 using static Assets.ObjectsList;
-using Utility.Serializer;
 
 namespace RMGlib.Core
 {
