@@ -29,7 +29,7 @@ namespace Assets
             int key = br.ReadInt32();
             // The packed int keeps the sub-asset type in the low byte and the name index in the
             // bits above it. For example, type 3 with index 5 gives 5 * 256 + 3 = 1283.
-            subAssetType = (SubAsset.SubAssetType)(byte)(key & 0xFF);
+            subAssetType = (SubAsset.SubAssetType)(key & 0xFF);
             nameIndex = (key >> 8);
             // First throws when the name index is not registered.
             contentName = Asset.assetContainer.nameIDs.First(item => (item.Value == nameIndex)).Key;

@@ -46,7 +46,7 @@ namespace Assets
                 int key = br.ReadInt32();
                 int nameIndex = key >> 8;
                 string name = assetContainer.nameIDs.First(item => item.Value == nameIndex).Key;
-                switch ((SubAssetType)(byte)(key & 0xFF))
+                switch ((SubAssetType)(key & 0xFF))
                 {
                     case SubAssetType.boolType:
                         new SubAsset<bool>(name, br.ReadByte() != 0, collection);
