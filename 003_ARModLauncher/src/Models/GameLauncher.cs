@@ -306,10 +306,10 @@ namespace ARModLauncher.Models
                      i >= 0;
                      i = input.LastIndexOf(".game", i - 1, StringComparison.OrdinalIgnoreCase))
             {
-                var oPath = input.Substring(0, i + ".game".Length);
-                if (TestIsPathRa3Like(oPath))
+                var candidatePath = input.Substring(0, i + ".game".Length);
+                if (TestIsPathRa3Like(candidatePath))
                 {
-                    return oPath;
+                    return candidatePath;
                 }
             }
             return null;
@@ -345,24 +345,24 @@ namespace ARModLauncher.Models
             }
 
             App.Log("RewriteArguments: Original input: " + input);
-            var pPath = PredictActualRA3Path(input);
-            if (pPath != null)
+            var predictedPath = PredictActualRA3Path(input);
+            if (predictedPath != null)
             {
-                input = ReplaceFirstSubString(input, pPath);
-                CheckAndSetGpuPreference(pPath);
+                input = ReplaceFirstSubString(input, predictedPath);
+                CheckAndSetGpuPreference(predictedPath);
             }
             List<string> args = input.SplitArgs(false).ToList();
             // The last -config wins, and it must be followed by a value. Otherwise the command
             // line is left alone by returning null.
-            var argiCfg = args.FindLastIndex(s => s.Equals("-config", StringComparison.OrdinalIgnoreCase));
-            if (argiCfg == -1 || argiCfg + 1 >= args.Count)
+            var configIndex = args.FindLastIndex(s => s.Equals("-config", StringComparison.OrdinalIgnoreCase));
+            if (configIndex == -1 || configIndex + 1 >= args.Count)
             {
                 App.Log("User is launching RA3, but config is missing");
                 return null;
             }
-            var argi = args.FindLastIndex(s => s.Equals("-modconfig", StringComparison.OrdinalIgnoreCase));
+            var modConfigIndex = args.FindLastIndex(s => s.Equals("-modconfig", StringComparison.OrdinalIgnoreCase));
             string curSkudefFile = null;
-            if (argi == -1)
+            if (modConfigIndex == -1)
             {
                 // Vanilla RA3
                 if (!convertVanillaRa3)
@@ -373,16 +373,16 @@ namespace ARModLauncher.Models
                 else
                 {
                     App.Log("User is launching original RA3, will write arguments so it becomes Mod");
-                    var tmodSkudef = CheckModFilesForAutohook(modFile);
-                    if (tmodSkudef is null) { return null; }
-                    curSkudefFile = tmodSkudef;
+                    var tempSkudef = CheckModFilesForAutohook(modFile);
+                    if (tempSkudef is null) { return null; }
+                    curSkudefFile = tempSkudef;
                     args.Add("-modconfig");
                     args.Add(curSkudefFile);
                 }
             }
-            else if (argi + 1 < args.Count)
+            else if (modConfigIndex + 1 < args.Count)
             {
-                curSkudefFile = args[argi + 1];
+                curSkudefFile = args[modConfigIndex + 1];
                 // The check uses only the file name prefix, case-insensitive, so the same mod's
                 // skudef counts from any folder.
                 if (!Path.GetFileName(curSkudefFile).StartsWith(modFile.ModSkudefFileName, StringComparison.OrdinalIgnoreCase))
@@ -406,58 +406,58 @@ namespace ARModLauncher.Models
 
             // The per-mod search folder is emptied and recreated on every rewrite. A failure only
             // shows a warning, and the rewrite goes on.
-            string csp = Path.Combine(dataPath, "mods", modFile.ModName);
-            App.Log("Current custom search path: " + csp);
+            string customSearchPath = Path.Combine(dataPath, "mods", modFile.ModName);
+            App.Log("Current custom search path: " + customSearchPath);
             try
             {
-                FsUtils.DeleteFolder(csp);
-                Directory.CreateDirectory(csp);
+                FsUtils.DeleteFolder(customSearchPath);
+                Directory.CreateDirectory(customSearchPath);
             }
             catch (Exception ex)
             {
                 App.LogError($"Failed to delete custom search path: {ex.ToString()}");
-                App.ShowMessageBox(string.Format(Resources.Error_CantDeleteGCSP, csp),
+                App.ShowMessageBox(string.Format(Resources.Error_CantDeleteGCSP, customSearchPath),
                     MessageBoxIcon.Warning, MessageBoxButton.OK);
             }
             // The skudef name is fixed, so every rewrite overwrites the previous one.
-            string csf = Path.Combine(dataPath, "RA3_english_1.12.Skudef");
-            if (File.Exists(csf))
+            string customSkudefPath = Path.Combine(dataPath, "RA3_english_1.12.Skudef");
+            if (File.Exists(customSkudefPath))
             {
-                File.Delete(csf);
-                App.Log("Skudef file already exists, remove at " + csf);
+                File.Delete(customSkudefPath);
+                App.Log("Skudef file already exists, remove at " + customSkudefPath);
             }
-            App.Log("Creating new skudef at " + csf);
+            App.Log("Creating new skudef at " + customSkudefPath);
             // Read to get the old config
-            var oCfg = args[argiCfg + 1];
+            var oldConfig = args[configIndex + 1];
             // get THE dir of our old config
-            var oCfgDir = Path.GetDirectoryName(oCfg);
-            App.Log("Will inherit game search path which is `" + oCfgDir + "`");
+            var oldConfigFolder = Path.GetDirectoryName(oldConfig);
+            App.Log("Will inherit game search path which is `" + oldConfigFolder + "`");
             // The generated file loads the old config, then searches the per-mod folder first,
             // then big:, then the old config's own folder.
             var skudefContent = new List<string>() {
-                "add-config " + oCfg,
-                "set-search-path " + csp + ";big:;" + oCfgDir
+                "add-config " + oldConfig,
+                "set-search-path " + customSearchPath + ";big:;" + oldConfigFolder
             };
             // Create
-            File.WriteAllLines(csf, skudefContent);
+            File.WriteAllLines(customSkudefPath, skudefContent);
             // Replace arg
-            args[argiCfg + 1] = csf;
+            args[configIndex + 1] = customSkudefPath;
 
             // Built from the quoted input, not from the rewritten argument list.
             object luaCustomData = RA3LuaBridge.BuildLuaCustomData(dataPath, input, modFile.ModVersion);
-            string rCmdln = string.Join(" ", args.Select(FormatWithQuotes));
+            string newCommandLine = string.Join(" ", args.Select(FormatWithQuotes));
             // This is a substring test, so -runver 1.12 anywhere in the line counts as present.
-            if (!rCmdln.Contains("-runver 1.12"))
+            if (!newCommandLine.Contains("-runver 1.12"))
             {
-                rCmdln += " -runver 1.12";
+                newCommandLine += " -runver 1.12";
             }
-            string custJson = JsonSerializer.Serialize(luaCustomData, new JsonSerializerOptions
+            string luaCustomDataJson = JsonSerializer.Serialize(luaCustomData, new JsonSerializerOptions
             { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
             // The debug command follows the GenerateDump setting, and a null Uuid is sent as an
             // empty string.
             return new GameIpc.OutputMessage(
-                rCmdln,
-                custJson,
+                newCommandLine,
+                luaCustomDataJson,
                 EaDebugIpc.GetDebugCommand(curCfg.GenerateDump),
                 AppData.OnlineData.GameLicense,
                 AppData.Uuid ?? string.Empty);
@@ -482,12 +482,12 @@ namespace ARModLauncher.Models
             App.Log("Rewriting arguments for Wu World Builder: " + JsonSerializer.Serialize(args));
             // Only the single-token form --modConfig=value is recognised, and the last one is
             // removed from the list.
-            var argi = args.FindLastIndex(s => s.StartsWith("--modConfig=", StringComparison.OrdinalIgnoreCase));
+            var modConfigIndex = args.FindLastIndex(s => s.StartsWith("--modConfig=", StringComparison.OrdinalIgnoreCase));
             string curSkudefFile = null;
-            if (argi != -1)
+            if (modConfigIndex != -1)
             {
-                curSkudefFile = args[argi].Substring("--modConfig=".Length);
-                args.RemoveAt(argi);
+                curSkudefFile = args[modConfigIndex].Substring("--modConfig=".Length);
+                args.RemoveAt(modConfigIndex);
             }
             // Vanilla RA3
             if (string.IsNullOrWhiteSpace(curSkudefFile))
@@ -505,9 +505,9 @@ namespace ARModLauncher.Models
             {
                 App.Log("User is already starting same mod, will not rewrite modConfig");
             }
-            string rCmdln = string.Join(" ", args.Select(FormatWithQuotes));
+            string newCommandLine = string.Join(" ", args.Select(FormatWithQuotes));
             return new GameIpc.OutputMessage(
-                rCmdln,
+                newCommandLine,
                 string.Empty,
                 EaDebugIpc.GetDebugCommand(false),
                 AppData.OnlineData.GameLicense,
