@@ -553,31 +553,31 @@ namespace ARModLauncher
             Window? owner = null
         )
         {
-            LauncherFixer.MsgType MsgType;
+            LauncherFixer.MsgType msgType;
             switch (icon)
             {
                 case MessageBoxIcon.Error:
-                    MsgType = LauncherFixer.MsgType.Error;
+                    msgType = LauncherFixer.MsgType.Error;
                     break;
                 case MessageBoxIcon.Info:
-                    MsgType = LauncherFixer.MsgType.Info;
+                    msgType = LauncherFixer.MsgType.Info;
                     break;
                 case MessageBoxIcon.Question:
-                    MsgType = LauncherFixer.MsgType.Ask;
+                    msgType = LauncherFixer.MsgType.Ask;
                     break;
                 case MessageBoxIcon.Warning:
-                    MsgType = LauncherFixer.MsgType.Warning;
+                    msgType = LauncherFixer.MsgType.Warning;
                     break;
                 case MessageBoxIcon.Success:
-                    MsgType = LauncherFixer.MsgType.Success;
+                    msgType = LauncherFixer.MsgType.Success;
                     break;
                 default:
-                    MsgType = LauncherFixer.MsgType.Info;
+                    msgType = LauncherFixer.MsgType.Info;
                     break;
             }
 
             var link = new UrlHyperLinkLibrary(downloadName, downloadUrl);
-            var wnd = new UrlWindow(title, message, MsgType, link, buttonContent, type, isBigFont);
+            var wnd = new UrlWindow(title, message, msgType, link, buttonContent, type, isBigFont);
             if (owner is not null) wnd.Owner = owner;
             wnd.ShowDialog();
             return wnd.ReturnValue;
