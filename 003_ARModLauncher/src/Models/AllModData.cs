@@ -298,7 +298,7 @@ internal partial class AllModData : INotifyPropertyChanged
 
     public void InitCustomContents()
     {
-        var plays = new List<CustomContentPlayset>();
+        var playsets = new List<CustomContentPlayset>();
         AllCustomContents = ModManager.GetAllCustomContentConfigs();
         // Each saved playset is rebuilt with its saved entries first, in saved order. Entries that
         // are no longer installed are dropped, and installed contents the playset lacks are added
@@ -306,8 +306,8 @@ internal partial class AllModData : INotifyPropertyChanged
         // active), B(1), C(2).
         foreach (var pair in LauncherConfig.CustomContentPlaysets)
         {
-            ObservableCollection<CustomContentData> cnts = new();
-            var play = new CustomContentPlayset(pair.Key, cnts);
+            ObservableCollection<CustomContentData> items = new();
+            var play = new CustomContentPlayset(pair.Key, items);
             int pos = 0;
             List<CustomContentConfig> contents = new List<CustomContentConfig>();
             foreach (var cfgPair in pair.Value)
@@ -317,21 +317,21 @@ internal partial class AllModData : INotifyPropertyChanged
                 // only the first one.
                 if (content != null)
                 {
-                    cnts.Add(new CustomContentData(content, cfgPair.Active, play, pos));
+                    items.Add(new CustomContentData(content, cfgPair.Active, play, pos));
                     pos += 1;
                     contents.Add(content);
                 }
             }
             foreach(var item in AllCustomContents.Except(contents))
             {
-                cnts.Add(new CustomContentData(item, false, play, pos));
+                items.Add(new CustomContentData(item, false, play, pos));
                 pos += 1;
             }
-            plays.Add(play);
+            playsets.Add(play);
         }
-        AllCustomContentPlaysets = plays;
+        AllCustomContentPlaysets = playsets;
         // The first playset is selected, or null when none are saved.
-        SelectedCustomContentPlayset = plays.FirstOrDefault();
+        SelectedCustomContentPlayset = playsets.FirstOrDefault();
     }
 
 
@@ -364,7 +364,7 @@ internal partial class AllModData : INotifyPropertyChanged
 
     public void SaveCustomContents()
     {
-        Dictionary<string, IList<CustomContentSetting>> trans = new Dictionary<string, IList<CustomContentSetting>>();
+        Dictionary<string, IList<CustomContentSetting>> playsetSettings = new Dictionary<string, IList<CustomContentSetting>>();
         foreach (var playset in AllCustomContentPlaysets)
         {
             List<CustomContentSetting> items = new List<CustomContentSetting>();
@@ -381,10 +381,10 @@ internal partial class AllModData : INotifyPropertyChanged
 
             // Dictionary.Add throws on a repeated name. Loaded names come from the config's keys,
             // and AddNewPlayset skips names that already exist.
-            trans.Add(playset.Name, items);
+            playsetSettings.Add(playset.Name, items);
         }
 
         // The whole map is replaced, so a playset missing from the list is gone from the config.
-        LauncherConfig.CustomContentPlaysets = trans;
+        LauncherConfig.CustomContentPlaysets = playsetSettings;
     }
 }
