@@ -349,10 +349,9 @@ internal partial class AllModData : INotifyPropertyChanged
                 pos += 1;
             }
 
-            CustomContentPlayset[]  plays =[play];
             // A new list is built so that the reference check in the setter sees a change and
             // raises it.
-            AllCustomContentPlaysets = AllCustomContentPlaysets.Concat(plays).ToList();
+            AllCustomContentPlaysets = AllCustomContentPlaysets.Concat([play]).ToList();
             SelectedCustomContentPlayset = play;
         }
     }

@@ -94,8 +94,7 @@ internal static class NetUtils {
             // This is a plain text replace of the version pattern with an installed version. It
             // builds the exact title expected for a patch from that version, e.g. "Armor
             // Rush_1.23A_<new>.lyix.torrent".
-            var replace = regex.Replace("[1-9].[0-9][0-9][0-9A-Z]", version);
-            ExpectedLyixList.Add(replace);
+            ExpectedLyixList.Add(regex.Replace("[1-9].[0-9][0-9][0-9A-Z]", version));
         }
 
         //找到所需的Lyix
