@@ -459,7 +459,7 @@ public sealed partial class BgmController : IDisposable
             if (playerName == null) return null;
 
             var optionsPath = Path.Combine(profilesPath, playerName, "Options.ini");
-            string? options = null;
+            string? volumeLine = null;
             using (var sr = FsUtils.SharedReadTextFile(optionsPath))
             {
                 string? line;
@@ -468,19 +468,19 @@ public sealed partial class BgmController : IDisposable
                     // The first line with this exact prefix, spacing included, is used.
                     if (line.StartsWith("MusicVolume = "))
                     {
-                        options = line;
+                        volumeLine = line;
                         break;
                     }
                 }
             }
 
-            if (options == null)
+            if (volumeLine == null)
             {
                 App.LogError("Failed find volume value from player settings");
                 return null;
             }
 
-            var strVal = options["MusicVolume = ".Length..];
+            var strVal = volumeLine["MusicVolume = ".Length..];
             // Invariant culture keeps '.' as the decimal separator whatever the user's locale.
             var musicVolume = float.Parse(strVal, System.Globalization.CultureInfo.InvariantCulture);
             // Maps the ini value to 0..1: 2 or below gives 0, 51 gives 0.5, and 100 or above gives
