@@ -524,7 +524,7 @@ public sealed partial class BgmController : IDisposable
     }
     
     internal static BgmDevice? DeviceFromIdObject(string description, object? id)
-        => id?.ToString() is {} id2 ? new BgmDevice(description, id2) : null;
+        => id?.ToString() is {} idText ? new BgmDevice(description, idText) : null;
 
     #region ViewModel
 

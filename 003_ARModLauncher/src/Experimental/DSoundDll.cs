@@ -203,17 +203,17 @@ namespace ARModLauncher.Experimental
                     System.Security.AccessControl.AccessControlType.Allow);
             securityAttributes.AddAccessRule(everyoneRule);
 
-            EventWaitHandle ewh = System.Threading.EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, SyncEventName, out var createdNew, securityAttributes);
+            EventWaitHandle syncEvent = System.Threading.EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, SyncEventName, out var createdNew, securityAttributes);
             
             // Another holder of the name, such as a second launcher, makes this throw, so only one
             // waiter exists at a time.
             if (!createdNew)
             {
-                ewh.Dispose();
+                syncEvent.Dispose();
                 throw new Exception("Event already created");
             }
 
-            return ewh;
+            return syncEvent;
         }
         
         /// <summary>

@@ -270,20 +270,20 @@ namespace ARModLauncher.Experimental
         private static bool IsOurDll(PEImage image, [NotNullWhen(true)] out Version? dllVersion)
         {
             dllVersion = null;
-            var rsrc = image.Resources;
-            if (rsrc is null)
+            var resources = image.Resources;
+            if (resources is null)
             {
                 return false;
             }
-            var ver = VersionInfoResource.FromDirectory(rsrc);
-            if (ver is null)
+            var versionInfo = VersionInfoResource.FromDirectory(resources);
+            if (versionInfo is null)
             {
                 return false;
             }
 
             // The version is set even when the export check fails, so callers rely on it only when
             // the result is true.
-            dllVersion = ver.FixedVersionInfo.FileVersion;
+            dllVersion = versionInfo.FixedVersionInfo.FileVersion;
 
             return image.Exports?.Entries.Any(e => e.Name == "galnonorProxyDllDefinition") == true;
         }

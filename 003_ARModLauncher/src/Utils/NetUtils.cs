@@ -89,16 +89,16 @@ internal static class NetUtils {
             }
         }
 
-        List<string> ExpectedLyixList = new();
+        List<string> expectedLyixTitles = new();
         foreach (var version in installedVersions) {
             // This is a plain text replace of the version pattern with an installed version. It
             // builds the exact title expected for a patch from that version, e.g. "Armor
             // Rush_1.23A_<new>.lyix.torrent".
-            ExpectedLyixList.Add(regex.Replace("[1-9].[0-9][0-9][0-9A-Z]", version));
+            expectedLyixTitles.Add(regex.Replace("[1-9].[0-9][0-9][0-9A-Z]", version));
         }
 
         //找到所需的Lyix
-        FeedItem? resultItem = lyixItemsList.FirstOrDefault(i => ExpectedLyixList.Contains(i.Title));
+        FeedItem? resultItem = lyixItemsList.FirstOrDefault(i => expectedLyixTitles.Contains(i.Title));
         //未找到，Lyix为null
         RssData? lyix = null;
         string? oldVersion = null;
