@@ -480,9 +480,9 @@ public sealed partial class BgmController : IDisposable
                 return null;
             }
 
-            var strVal = volumeLine["MusicVolume = ".Length..];
+            var volumeText = volumeLine["MusicVolume = ".Length..];
             // Invariant culture keeps '.' as the decimal separator whatever the user's locale.
-            var musicVolume = float.Parse(strVal, System.Globalization.CultureInfo.InvariantCulture);
+            var musicVolume = float.Parse(volumeText, System.Globalization.CultureInfo.InvariantCulture);
             // Maps the ini value to 0..1: 2 or below gives 0, 51 gives 0.5, and 100 or above gives
             // 1.
             return Math.Clamp((musicVolume - 2) / 98, 0, 1);

@@ -223,8 +223,8 @@ namespace ARModLauncher.Experimental
         private static async Task WaitAsync(WaitHandle handle, CancellationToken token)
         {
             var taskSource = new TaskCompletionSource();
-            using var ctrInner = token.Register(() => taskSource.TrySetCanceled());
-            var waitHandleInner = ThreadPool.RegisterWaitForSingleObject(handle, (state, timeout) =>
+            using var cancelRegistration = token.Register(() => taskSource.TrySetCanceled());
+            var waitRegistration = ThreadPool.RegisterWaitForSingleObject(handle, (state, timeout) =>
             {
                 if (timeout)
                 {
@@ -241,7 +241,7 @@ namespace ARModLauncher.Experimental
             {
                 // The pool registration is removed on every path, so it never outlives the handle
                 // that the caller disposes.
-                waitHandleInner.Unregister(null);
+                waitRegistration.Unregister(null);
             }
         }
         

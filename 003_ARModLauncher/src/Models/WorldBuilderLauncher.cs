@@ -39,8 +39,8 @@ static class WorldBuilderLauncher
         // generate WB config file
         var sb = new StringBuilder();
         sb.AppendLine("set-search-path big:;.");
-        var vBigPath = Path.Combine(AppData.DefaultResourceFolder, "StaticVersion.big");
-        sb.AppendLine($"add-big {vBigPath}");
+        var versionBigPath = Path.Combine(AppData.DefaultResourceFolder, "StaticVersion.big");
+        sb.AppendLine($"add-big {versionBigPath}");
 
         if (include != null)
         {

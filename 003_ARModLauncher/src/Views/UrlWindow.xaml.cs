@@ -239,9 +239,9 @@ namespace ARModLauncher.Views
                 // The label is followed by every group link, with a space after each. An empty
                 // list leaves just the label and the line break.
                 textBlock.Inlines.Add(new System.Windows.Documents.Run(Properties.Resources.Main_QQGroup));
-                foreach (UrlHyperLinkLibrary qQGroupLink in AppData.QQGroupLinkList)
+                foreach (UrlHyperLinkLibrary qqGroupLink in AppData.QQGroupLinkList)
                 {
-                    textBlock.Inlines.Add(CreateHypeyLink(qQGroupLink));
+                    textBlock.Inlines.Add(CreateHypeyLink(qqGroupLink));
                     textBlock.Inlines.Add(new Run(" "));
                 }
                 textBlock.Inlines.Add(new LineBreak());
