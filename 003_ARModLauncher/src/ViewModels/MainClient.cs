@@ -412,15 +412,15 @@ class MainClient : OptionProxy
 
                 // Progress<T> posts reports to the context current at construction, so these
                 // setters run there and bindings see the changes.
-                var modProgress = new Progress<int?>(progress =>
+                var launcherProgress = new Progress<int?>(progress =>
                 {
                     TaskProgress = progress;
                 });
-                var modProgressDescription = new Progress<string>(taskName =>
+                var launcherProgressDescription = new Progress<string>(taskName =>
                 {
                     TaskName = taskName;
                 });
-                await LauncherUpdater.UpgradeLauncherTask(modProgress, modProgressDescription,
+                await LauncherUpdater.UpgradeLauncherTask(launcherProgress, launcherProgressDescription,
                     cancelSource.Token);
             }
             finally
@@ -513,11 +513,11 @@ class MainClient : OptionProxy
         TaskName = Properties.Resources.Update_UpdatingBattleNet;
         TaskProgress = null;
 
-        var modProgressDescription = new Progress<string>(text =>
+        var battleNetProgressDescription = new Progress<string>(text =>
         {
             TaskName = text;
         });
-        var modProgress = new Progress<int?>(progress =>
+        var battleNetProgress = new Progress<int?>(progress =>
         {
             TaskProgress = progress;
         });
@@ -542,8 +542,8 @@ class MainClient : OptionProxy
         {
             try
             {
-                ((IProgress<string>)modProgressDescription).Report(String.Format(Properties.Resources.Update_UpdatingBattleNetVersion, versionName));
-                await updater.UpdateLiveContentAsync(modProgressDescription, modProgress, speedProgress, cancel);
+                ((IProgress<string>)battleNetProgressDescription).Report(String.Format(Properties.Resources.Update_UpdatingBattleNetVersion, versionName));
+                await updater.UpdateLiveContentAsync(battleNetProgressDescription, battleNetProgress, speedProgress, cancel);
                 HandyControl.Controls.Growl.InfoGlobal(new GrowlInfo()
                 {
                     ShowDateTime = true,
